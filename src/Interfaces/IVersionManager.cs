@@ -1,0 +1,10 @@
+namespace GaltaTia.Interfaces
+{
+    /// <summary>
+    /// Returns the installed app version as a string.
+    /// </summary>
+    public interface IVersionManager
+    {
+        string GetAppVersion();
+    }
+}
