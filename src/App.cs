@@ -26,6 +26,8 @@ namespace GaltaTia
 
         HomePage homepage;
 
+        public static new App Current => (App)Application.Current;
+
         public App()
         {
             dallatoApiService = new DallatoApiService();

@@ -5,8 +5,6 @@ using GaltaTia.Views.Scannen;
 using System;
 using System.Globalization;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration;
-using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 
 namespace GaltaTia.Views
 {

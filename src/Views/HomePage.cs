@@ -14,6 +14,7 @@ using GaltaTia.Views.Scannen;
 using GaltaTia.Views.Statistiek;
 using GaltaTia.Views.Settings;
 using Plugin.Clipboard;
+using static Xamarin.Forms.Application;
 
 namespace GaltaTia.Views
 {

@@ -9,8 +9,8 @@ namespace GaltaTia.CustomControls.GenericRadioButton
         public GenericRadioButtonCell()
         {
             InitializeComponent();
-            checkedIcon.SetBinding(IsVisibleProperty, new Binding("IsChecked"));
-            notCheckedIcon.SetBinding(IsVisibleProperty, new Binding("IsNotChecked"));
+            checkedIcon.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsChecked"));
+            notCheckedIcon.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsNotChecked"));
             text.SetBinding(Label.TextProperty, new Binding("Object"));
             status.SetBinding(Label.TextProperty, new Binding("Text"));
         }

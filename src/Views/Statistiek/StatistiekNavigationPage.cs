@@ -1,4 +1,3 @@
-using Microcharts;
 using GaltaTia.DataModels;
 using GaltaTia.Services;
 using GaltaTia.ViewModels;
