@@ -2,7 +2,6 @@ using Xamarin.Forms;
 using GaltaTia.Interfaces;
 using GaltaTia.Services;
 using GaltaTia.Views;
-using GaltaTia.Views.ProductInfo;
 using System.Threading.Tasks;
 using System;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using GaltaTia.Services;
-using GaltaTia.Events;
 using GaltaTia.Interfaces;
 using GaltaTia.ViewModels;
 

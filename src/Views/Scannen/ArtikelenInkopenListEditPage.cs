@@ -7,7 +7,6 @@ using GaltaTia.ViewModels;
 using Xamarin.Forms;
 
 using Plugin.Clipboard;
-using GaltaTia.Events;
 
 using static Xamarin.Forms.Application;
 

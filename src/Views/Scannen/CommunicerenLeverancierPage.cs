@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using GaltaTia.Interfaces;
 using GaltaTia.DataModels;
 using GaltaTia.Services;
-using GaltaTia.Views.Scannen.BestelAdvies;
 using Xamarin.Forms;
 using System.Collections.ObjectModel;
 using GaltaTia.ViewModels;

@@ -4,7 +4,6 @@ using Microcharts.Forms;
 using Newtonsoft.Json;
 using GaltaTia.DataModels;
 using GaltaTia.Interfaces;
-using GaltaTia.Models;
 using GaltaTia.Services;
 using SkiaSharp;
 using System;

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using GaltaTia.DataModels;
-using GaltaTia.DataServices;
 using GaltaTia.ViewModels.Carousel;
 using GaltaTia.Views.Scannen.Carousel;
-using GaltaTia.ViewServices;
 using Xamarin.Forms;
 
 namespace GaltaTia.Views.Scannen

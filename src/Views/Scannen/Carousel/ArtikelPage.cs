@@ -1,16 +1,11 @@
 using GaltaTia.Helpers;
 using GaltaTia.ViewModels;
 using GaltaTia.ViewModels.Converters;
-using GaltaTia.Views.Artikelen;
 using System;
 using Xamarin.Forms;
-using GaltaTia.Views.Loading;
-using GaltaTia.AuthenticationFolder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using GaltaTia.Models;
 using GaltaTia.Services;
-using GaltaTia.Database;
 using System.Collections.Generic;
 using Application = Xamarin.Forms.Application;
 

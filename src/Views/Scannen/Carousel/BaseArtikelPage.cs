@@ -4,7 +4,6 @@ using System.Linq;
 using Xamarin.Forms;
 using Plugin.Toast;
 using System.Threading.Tasks;
-using GaltaTia.Extensions;
 using GaltaTia.Interfaces;
 using GaltaTia.Services;
 using System.Globalization;

@@ -1,0 +1,7 @@
+namespace GaltaTia.DataModels
+{
+    public class Location
+    {
+        public string Code { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace GaltaTia.DataModels
+{
+    public class ProductStatus
+    {
+        public string Status { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace GaltaTia.DataModels
+{
+    public class Replacement
+    {
+        public string ReplacementEancode { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace GaltaTia.DataModels
+{
+    public class Role
+    {
+        public string RoleName { get; set; }
+    }
+}
