@@ -298,6 +298,7 @@ namespace GaltaTia.Views
                 // the first match is stored.
                 Shop selectedShop = ((App)Current).databaseService.GetShops().Where(x => x.Description == (string)winkelPicker.SelectedItem).FirstOrDefault();
                 ((App)Current).databaseService.RegisterUser(user.APIUsername, selectedShop.ShopCode, user.Username, null);
+                ((App)Current).defaultShop = selectedShop.Description;
                 listView.IsVisible = true;
                 versionLabel.IsVisible = true;
             };

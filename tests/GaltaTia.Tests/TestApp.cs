@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using GaltaTia.Host;
+using GaltaTia.RetailApi;
+using GaltaTia.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Xamarin.Forms;
+using Xunit;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GaltaTia.Tests
+{
+    /// <summary>
+    /// One run of the app as Program starts it: a fresh data folder, the retail stand-in in-process
+    /// on a free loopback port, the platform stand-in of stubs/Host.
+    /// </summary>
+    public sealed class TestApp : IAsyncDisposable
+    {
+        static readonly DevicePlatform device = new DevicePlatform();
+
+        public DevicePlatform Device => device;
+        public WebApplication Server { get; private set; }
+        public RetailState Retail => Server.Services.GetRequiredService<RetailState>();
+        public HostSettings Settings { get; } = new HostSettings { DataFolder = Path.Combine(Path.GetTempPath(), "galtatia-" + Guid.NewGuid().ToString("N")) };
+        public App App { get; private set; }
+        int crashes, toasts;
+        public AppServices Services { get; private set; }
+
+        public static async Task<TestApp> StartServer()
+        {
+            var test = new TestApp { crashes = device.Ui.Crashes.Count, toasts = Plugin.Toast.CrossToastPopUp.Current.Messages.Count };
+            test.Server = RetailServer.Build("http://127.0.0.1:0");
+            await test.Server.StartAsync();
+            DallatoApiService.BaseAddress = test.Server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/";
+            while (device.AlertAnswers.TryDequeue(out _)) { }
+            while (device.Dialogs.TryDequeue(out _)) { }
+            return test;
+        }
+
+        /// <summary>Starts the server and the app with the given account.</summary>
+        public static async Task<TestApp> Start(string account = "jan.devries@galtatia.example", Action<HostSettings> settings = null, Action<RetailState> retail = null)
+        {
+            var test = await StartServer();
+            retail?.Invoke(test.Retail);
+            test.Settings.Account = account;
+            settings?.Invoke(test.Settings);
+            test.App = Program.Start(device, test.Settings, out var services);
+            test.Services = services;
+            return test;
+        }
+
+        public T Ui<T>(Func<T> func) => device.Ui.Invoke(func);
+
+        public void Ui(Action action) => device.Ui.Invoke(action);
+
+        public Page Top => Ui(() => App.MainPage.Navigation.NavigationStack.Last());
+
+        /// <summary>Waits until the condition, checked on the UI thread, holds.</summary>
+        public async Task Until(Func<bool> condition, string what, int seconds = 15)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!Ui(condition))
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException("Not reached: " + what);
+                await Task.Delay(20);
+            }
+        }
+
+        public Task UntilDialog(string text) => Until(() => device.Dialogs.Any(d => d.Contains(text)), "dialog " + text);
+
+        public Task UntilToast(string text) => Until(() => Plugin.Toast.CrossToastPopUp.Current.Messages.Skip(toasts).Any(m => m.Contains(text)), "toast " + text);
+
+        /// <summary>The first element below root of type T that fits.</summary>
+        public T Find<T>(Element root, Func<T, bool> fits = null) where T : Element => Ui(() => Descendants(root).OfType<T>().FirstOrDefault(e => fits == null || fits(e)));
+
+        public Button Button(Element root, string text) => Find<Button>(root, b => b.Text == text);
+
+        static System.Collections.Generic.IEnumerable<Element> Descendants(Element element)
+        {
+            foreach (Element child in ((IElementController)element).LogicalChildren)
+            {
+                yield return child;
+                foreach (Element below in Descendants(child)) yield return below;
+            }
+        }
+
+        /// <summary>Waits until a page of type T is on top of the navigation stack.</summary>
+        public async Task<T> UntilPage<T>() where T : Page
+        {
+            await Until(() => App.MainPage.Navigation.NavigationStack.Last() is T, "page " + typeof(T).Name);
+            return (T)Top;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            Assert.Empty(device.Ui.Crashes.Skip(crashes));
+            await Server.StopAsync();
+            await Server.DisposeAsync();
+        }
+    }
+}
