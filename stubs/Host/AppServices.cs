@@ -17,7 +17,7 @@ namespace GaltaTia.Host
     public class HostSettings
     {
         /// <summary>GALTATIA_ACCOUNT: the account that signs in.</summary>
-        public string Account { get; set; } = Environment.GetEnvironmentVariable("GALTATIA_ACCOUNT") ?? "jan.devries@galtatia.example";
+        public string Account { get; set; } = Environment.GetEnvironmentVariable("GALTATIA_ACCOUNT") ?? "anna.smit@galtatia.example";
 
         /// <summary>GALTATIA_DATA: the folder of the local database.</summary>
         public string DataFolder { get; set; } = Environment.GetEnvironmentVariable("GALTATIA_DATA") ?? "data";

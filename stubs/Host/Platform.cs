@@ -152,6 +152,7 @@ namespace GaltaTia.Host
                 }
                 app.MainPage.IsPlatformEnabled = true;
                 if (app.MainPage is NavigationPage root) root.CurrentPage.IsPlatformEnabled = true;
+                Console.WriteLine("[page] " + Top(app).GetType().Name);
                 app.MainPage.SendAppearing();
             });
         }

@@ -45,7 +45,7 @@ namespace GaltaTia.Host
             }
         }
 
-        /// <summary>Prints the home list each time it is shown.</summary>
+        /// <summary>Prints the home list, and the shop choice, each time it is shown.</summary>
         static void PrintHomeList(App app)
         {
             var home = (Views.HomePage)((NavigationPage)app.MainPage).RootPage;
@@ -55,6 +55,15 @@ namespace GaltaTia.Host
                 {
                     var rows = home.listView.ItemsSource.Cast<ViewModels.HomePageListRow>().Select(r => r.description);
                     Console.WriteLine("[home] " + string.Join(" | ", rows) + (app.defaultShop == null ? "" : "  (winkel: " + app.defaultShop + ")"));
+                }
+            };
+            var shopChoice = (Layout)((StackLayout)home.Content).Children.OfType<StackLayout>().First(l => l.Children.OfType<Picker>().Any());
+            shopChoice.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(VisualElement.IsVisible) && shopChoice.IsVisible)
+                {
+                    var picker = ((StackLayout)shopChoice).Children.OfType<Picker>().First();
+                    Console.WriteLine("[home] Selecteer standaard winkel: " + string.Join(" | ", picker.ItemsSource.Cast<string>()));
                 }
             };
         }
