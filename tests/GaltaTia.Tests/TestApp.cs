@@ -32,6 +32,13 @@ namespace GaltaTia.Tests
         int crashes, toasts;
         public AppServices Services { get; private set; }
 
+        /// <summary>The app's DatabaseService on a new database file, without the app.</summary>
+        public static DatabaseService NewDatabase()
+        {
+            new AppServices(new TestApp().Settings);
+            return new DatabaseService();
+        }
+
         public static async Task<TestApp> StartServer()
         {
             var test = new TestApp { crashes = device.Ui.Crashes.Count, toasts = Plugin.Toast.CrossToastPopUp.Current.Messages.Count };
