@@ -22,7 +22,12 @@ namespace GaltaTia.Tests
     /// </summary>
     public sealed class TestApp : IAsyncDisposable
     {
-        static readonly DevicePlatform device = new DevicePlatform();
+        static readonly DevicePlatform device;
+
+        static TestApp()
+        {
+            device = new DevicePlatform();
+        }
 
         public DevicePlatform Device => device;
         public WebApplication Server { get; private set; }
