@@ -150,11 +150,40 @@ namespace GaltaTia.Host
                     navigation.Popped += (s, e) => Switch(e.Page, navigation.CurrentPage);
                     navigation.PoppedToRoot += (s, e) => Switch(((PoppedToRootEventArgs)e).PoppedPages.LastOrDefault(), navigation.CurrentPage);
                 }
+                app.DescendantAdded += (s, e) => HookFocus(e.Element);
+                HookFocus(app.MainPage);
+                foreach (Element element in app.MainPage.Descendants()) HookFocus(element);
                 app.MainPage.IsPlatformEnabled = true;
                 if (app.MainPage is NavigationPage root) root.CurrentPage.IsPlatformEnabled = true;
                 Console.WriteLine("[page] " + Top(app).GetType().Name);
                 app.MainPage.SendAppearing();
             });
+        }
+
+        VisualElement focused;
+
+        /// <summary>
+        /// Focus as a device gives it: one element at a time, and only an enabled, visible one;
+        /// Focused and Unfocused follow.
+        /// </summary>
+        void HookFocus(Element element)
+        {
+            if (element is not VisualElement visual) return;
+            visual.FocusChangeRequested += (s, request) =>
+            {
+                if (request.Focus && !(visual.IsEnabled && visual.IsVisible))
+                {
+                    request.Result = false;
+                    return;
+                }
+                if (request.Focus && focused != null && focused != visual)
+                {
+                    ((IElementController)focused).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+                }
+                focused = request.Focus ? visual : focused == visual ? null : focused;
+                ((IElementController)visual).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, request.Focus);
+                request.Result = true;
+            };
         }
 
         static Page Top(Application app) =>

@@ -102,6 +102,43 @@ namespace GaltaTia.Tests
             }
         }
 
+        /// <summary>A control a page keeps in a field of its own.</summary>
+        public T Field<T>(object owner, string name)
+        {
+            var type = owner.GetType();
+            System.Reflection.FieldInfo field = null;
+            while (field == null && type != null)
+            {
+                field = type.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                type = type.BaseType;
+            }
+            return Ui(() => (T)field.GetValue(owner));
+        }
+
+        /// <summary>Selects the row of a list whose text (read by the given member) is text.</summary>
+        public void Select(ListView list, Func<object, string> text, string value) =>
+            Ui(() => list.SelectedItem = list.ItemsSource.Cast<object>().First(r => text(r) == value));
+
+        /// <summary>Types text into an entry and leaves it.</summary>
+        public void Type(Entry entry, string text) => Ui(() =>
+        {
+            entry.Focus();
+            entry.Text = text;
+            entry.Unfocus();
+        });
+
+        /// <summary>Signs in (one shop, both roles), opens Scannen and then the row.</summary>
+        public static async Task<(TestApp, T)> OpenScanPage<T>(string row, Action<RetailState> retail = null) where T : Page
+        {
+            var t = await Start("anna.smit@galtatia.example", retail: retail);
+            var home = t.Ui(() => (Views.HomePage)((NavigationPage)t.App.MainPage).RootPage);
+            await t.Until(() => home.listView.IsVisible, "home list");
+            t.Select(home.listView, r => ((ViewModels.HomePageListRow)r).description, "Scannen");
+            var scannen = await t.UntilPage<Views.Scannen.ScannenNavigationPage>();
+            t.Select(t.Field<ListView>(scannen, "listView"), r => ((ViewModels.ScannerListRow)r).text, row);
+            return (t, await t.UntilPage<T>());
+        }
+
         /// <summary>Waits until a page of type T is on top of the navigation stack.</summary>
         public async Task<T> UntilPage<T>() where T : Page
         {
