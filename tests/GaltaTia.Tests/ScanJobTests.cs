@@ -34,5 +34,41 @@ namespace GaltaTia.Tests
             Assert.Equal(9, t.Retail.Article(Tulp).Stock["W01"].Quantity);
             Assert.Contains(t.Retail.Requests, r => r.Kind == "Voorraadcorrectie" && r.Detail == "Breuk" && r.Shop == "W01");
         }
+    
+        [Fact]
+        public async Task ArtikelenBestellenOrdersTheListedArticlesScannedByCameraAndScanner()
+        {
+            var (t, page) = await TestApp.OpenScanPage<ArtikelBestellenPage>("Artikelen bestellen");
+            await using var _ = t;
+            var stock = t.Field<Entry>(page, "aantalopvoorraadEntry");
+            var add = t.Button(page, "Toevoegen");
+
+            t.Ui(() => t.Button(page, "Scannen").SendClicked());
+            var camera = await t.UntilPage<ZXing.Net.Mobile.Forms.ZXingScannerPage>();
+            t.Ui(() => camera.Scan(Tulp));
+            await t.Until(() => t.Top == page && stock.Text == "12" && add.IsEnabled, "camera scan looked up");
+            t.Type(t.Field<Entry>(page, "aantalbestellenEntry"), "3");
+            t.Ui(() => add.SendClicked());
+
+            t.Services.Scanner.ClipboardChanged("8711111000028");
+            await t.Until(() => stock.Text == "40" && add.IsEnabled, "hardware scan looked up");
+            t.Ui(() => add.SendClicked());
+
+            t.Ui(() => t.Button(page, "Artikellijst").SendClicked());
+            var list = await t.UntilPage<ArtikelenBestellenListPage>();
+            var rows = t.Field<ListView>(list, "listView");
+            Assert.Equal(2, t.Ui(() => rows.ItemsSource.Cast<object>().Count()));
+
+            // The row's trash icon removes it, after the question is answered "Ja".
+            t.TapIcon(rows, 1);
+            await t.UntilDialog("niet wilt bestellen?");
+            await t.Until(() => rows.ItemsSource.Cast<object>().Count() == 1, "row removed");
+
+            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            await t.UntilToast("Artikelen zijn besteld.");
+            Assert.Equal(3, t.Retail.Article(Tulp).Stock["W01"].Ordered);
+            Assert.DoesNotContain(t.Retail.Requests, r => r.Eancode == "8711111000028");
+            await t.Until(() => t.Top == page, "back on the order page");
+        }
     }
 }

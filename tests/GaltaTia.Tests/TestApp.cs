@@ -119,6 +119,14 @@ namespace GaltaTia.Tests
         public void Select(ListView list, Func<object, string> text, string value) =>
             Ui(() => list.SelectedItem = list.ItemsSource.Cast<object>().First(r => text(r) == value));
 
+        /// <summary>Taps the icon of a list row's cell.</summary>
+        public void TapIcon(ListView list, int row) => Ui(() =>
+        {
+            var cell = (ViewCell)list.TemplatedItems[row];
+            var icon = Descendants(cell.View).OfType<Image>().First(i => i.GestureRecognizers.Count > 0);
+            ((TapGestureRecognizer)icon.GestureRecognizers[0]).Command.Execute(null);
+        });
+
         /// <summary>Types text into an entry and leaves it.</summary>
         public void Type(Entry entry, string text) => Ui(() =>
         {

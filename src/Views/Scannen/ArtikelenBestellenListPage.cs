@@ -232,6 +232,7 @@ namespace GaltaTia.Views.Scannen
                     // came from this list. Only the first matching product is removed when several
                     // share a code.
                     ArtikelBestellen.Remove(ArtikelBestellen.Where(x => x.Eancode == eancode).First());
+                    ArtikelListRow.Remove(ArtikelListRow.First(x => x.eancode == eancode));
                     aantalArtikelen.Text = "Aantal regels: " + ArtikelBestellen.Count.ToString();
 
                     // With nothing left to order, the send button is disabled rather than posting
@@ -243,8 +244,7 @@ namespace GaltaTia.Views.Scannen
                     else if (ArtikelListRow[0].hasSeperator)
                     {
                         // After a removal the new top row may still have its separator, so it is
-                        // cleared to keep the list starting without a divider. This reads
-                        // ArtikelListRow, which this method does not change.
+                        // cleared to keep the list starting without a divider.
                         ArtikelListRow[0].hasSeperator = false;
                     }
                 }
