@@ -70,5 +70,60 @@ namespace GaltaTia.Tests
             Assert.DoesNotContain(t.Retail.Requests, r => r.Eancode == "8711111000028");
             await t.Until(() => t.Top == page, "back on the order page");
         }
+    
+        [Fact]
+        public async Task InkopenZonderOrderAddsTheDeliveredArticlesToStockWithTheChosenSupplier()
+        {
+            var (t, page) = await TestApp.OpenScanPage<ArtikelInkopenPage>("Inkopen zonder order");
+            await using var _ = t;
+            var scanner = t.Field<Entry>(page, "scannerartikelEntry");
+            var count = t.Field<Entry>(page, "aantalgeteldEntry");
+            // The hardware scanner types into the scanner entry; each scan counts one more.
+            t.Ui(() => scanner.Text = Tulp);
+            await t.Until(() => count.Text == "1" && scanner.Text == "", "first scan counted");
+            t.Ui(() => scanner.Text = Tulp);
+            await t.Until(() => count.Text == "2", "second scan counted");
+
+            t.Ui(() => t.Button(page, "Artikellijst").SendClicked());
+            var list = await t.UntilPage<ArtikelenInkopenListPage>();
+            t.Ui(() => t.Button(list, "Leverancier").SendClicked());
+            var suppliers = await t.UntilPage<CommunicerenLeverancierPage>();
+            var picker = t.Find<Picker>(suppliers);
+            await t.Until(() => picker.ItemsSource != null && picker.ItemsSource.Count == 2, "suppliers loaded");
+            t.Ui(() => picker.SelectedItem = "Glas en Co");
+            t.Ui(() => t.Button(suppliers, "Selecteren").SendClicked());
+            await t.Until(() => t.Top == list, "back on the list");
+
+            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            await t.UntilToast("Artikel is ingekocht, voorraad is aangepast.");
+            Assert.Equal(14, t.Retail.Article(Tulp).Stock["W01"].Quantity);
+            Assert.Contains(t.Retail.Requests, r => r.Kind == "Inkoop" && r.Quantity == 2 && r.Detail == "L02");
+        }
+
+        [Fact]
+        public async Task LabelPrintenRequestsTheCountedLabels()
+        {
+            var (t, page) = await TestApp.OpenScanPage<EtiketofSchaplabelPrintenPage>("Label printen");
+            await using var _ = t;
+            var print = t.Button(page, "Printlijst");
+            t.Services.Scanner.ClipboardChanged(Tulp);
+            await t.Until(() => print.IsEnabled, "first label listed");
+            t.Services.Scanner.ClipboardChanged(Tulp);
+            t.Ui(() => print.SendClicked());
+            var list = await t.UntilPage<EtiketofSchaplabelListPage>();
+            var rows = t.Field<ListView>(list, "listView");
+            Assert.Equal("2", t.Ui(() => rows.ItemsSource.Cast<ViewModels.EtiketofSchaplabelListRow>().Single().aantal));
+
+            // The row's pen opens the edit page, whose "+" changes the listed count.
+            t.TapIcon(rows, 0);
+            var edit = await t.UntilPage<Views.EtiketofSchaplabelListEditPage>();
+            t.Ui(() => t.Button(edit, "+").SendClicked());
+            t.Ui(() => edit.Navigation.PopAsync(false));
+            await t.Until(() => t.Top == list, "back on the list");
+
+            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            await t.UntilToast("Labels worden geprint");
+            Assert.Contains(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == Tulp && r.Quantity == 3 && r.Shop == "W01");
+        }
     }
 }
