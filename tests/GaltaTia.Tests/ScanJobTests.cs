@@ -125,5 +125,38 @@ namespace GaltaTia.Tests
             await t.UntilToast("Labels worden geprint");
             Assert.Contains(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == Tulp && r.Quantity == 3 && r.Shop == "W01");
         }
+    
+        [Fact]
+        public async Task InventariserenSendsEachBatchOfFiveLinesAndTheRestFromTheList()
+        {
+            var (t, login) = await TestApp.OpenScanPage<InventariserenLoginPage>("Inventariseren");
+            await using var _ = t;
+            t.Ui(() => t.Field<Entry>(login, "naamEntry").Text = "Anna");
+            // An inactive count does not open.
+            t.Ui(() => t.Field<Entry>(login, "codeEntry").Text = "1999");
+            t.Ui(() => t.Button(login, "Inloggen").SendClicked());
+            Assert.Same(login, t.Top);
+            t.Ui(() => t.Field<Entry>(login, "codeEntry").Text = "2024");
+            t.Ui(() => t.Button(login, "Inloggen").SendClicked());
+            var page = await t.UntilPage<InventariserenPage>();
+
+            var scanner = t.Field<Entry>(page, "scannenartikelEntry");
+            foreach (string code in new[] { "1001", "1002", "1002", "1003", "1004", "1005", "1006" })
+            {
+                t.Ui(() => scanner.Text = code);
+            }
+            await t.UntilToast("Vorige 5 artikelregels verstuurd.");
+            var count = t.Retail.Inventarisations.Single(i => i.Code == "2024");
+            Assert.Equal(5, count.Lines.Count);
+            Assert.Equal("2", count.Lines[1].GetProperty("Amount").GetString());
+            Assert.Equal("Anna", count.Lines[0].GetProperty("User").GetString());
+
+            t.Ui(() => t.Button(page, "Artikellijst").SendClicked());
+            var list = await t.UntilPage<InventariserenListPage>();
+            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            await t.UntilToast("Voorraad Geinventariseerd.");
+            Assert.Equal("1006", count.Lines.Last().GetProperty("Eancode").GetString());
+            Assert.Equal(6, count.Lines.Count);
+        }
     }
 }
