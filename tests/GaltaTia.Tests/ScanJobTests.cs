@@ -158,5 +158,40 @@ namespace GaltaTia.Tests
             Assert.Equal("1006", count.Lines.Last().GetProperty("Eancode").GetString());
             Assert.Equal(6, count.Lines.Count);
         }
+    
+        [Fact]
+        public async Task OrderControleChecksTheDeliveryAndProcessesItPartly()
+        {
+            var (t, page) = await TestApp.OpenScanPage<OrderControlePage>("Order controle");
+            await using var _ = t;
+            var number = t.Field<Entry>(page, "ordernrEntry");
+            t.Type(number, "999");
+            await t.UntilDialog("Order 999 is niet gevonden.");
+
+            t.Type(number, "5001");
+            var check = t.Button(page, "Controleer order");
+            await t.Until(() => t.Field<Label>(page, "supplierLabelResult").Text == "Kwekerij Hollandia" && check.IsEnabled, "order shown");
+            Assert.Equal(("2", "Open"), t.Ui(() => (t.Field<Label>(page, "aantalArtikelenLabelResult").Text, t.Field<Label>(page, "statusOrderResult").Text)));
+            t.Ui(() => check.SendClicked());
+            var articles = await t.UntilPage<OrderControleArtikelPage>();
+
+            var scanner = t.Field<Entry>(articles, "scannerartikelEntry");
+            for (int i = 0; i < 3; i++)
+            {
+                t.Ui(() => scanner.Text = Tulp);
+            }
+            t.Ui(() => t.Button(articles, "Artikellijst").SendClicked());
+            var list = await t.UntilPage<OrderControleArtikelListPage>();
+            var rows = t.Ui(() => t.Field<ListView>(list, "listView").ItemsSource.Cast<ViewModels.OrderControleListRow>().ToList());
+            Assert.Equal("3.0", rows.Single(r => r.Eancode == Tulp).Delivered);
+            Assert.Equal(Color.Red, rows.Single(r => r.Eancode == Tulp).DefaultColor);
+
+            t.Device.ActionSheetAnswers.Enqueue("Gedeeltelijk");
+            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            await t.UntilToast("Order controle is verwerkt.");
+            await t.Until(() => t.Top == page, "back on the order page");
+            Assert.Equal(15, t.Retail.Article(Tulp).Stock["W01"].Quantity);
+            Assert.Equal("Gedeeltelijk verwerkt", t.Retail.PurchaseOrders.Single().Status);
+        }
     }
 }
