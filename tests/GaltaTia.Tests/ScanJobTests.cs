@@ -193,5 +193,24 @@ namespace GaltaTia.Tests
             Assert.Equal(15, t.Retail.Article(Tulp).Stock["W01"].Quantity);
             Assert.Equal("Gedeeltelijk verwerkt", t.Retail.PurchaseOrders.Single().Status);
         }
+    
+        [Fact]
+        public async Task StatistiekArtikelChartsTheWeeklySalesOfAScannedArticle()
+        {
+            var (t, page) = await TestApp.OpenScanPage<StatistiekArtikelPage>("Statistiek artikel");
+            await using var _ = t;
+            var chart = t.Field<Microcharts.Forms.ChartView>(page, "chartView");
+            t.Services.Scanner.ClipboardChanged(Tulp);
+            await t.Until(() => chart.Chart.Entries != null, "chart drawn");
+
+            var expected = await t.App.dallatoApiService.GetKPIArticle(Tulp, "Afgelopen6WKHJ");
+            var entries = t.Ui(() => chart.Chart.Entries.ToList());
+            Assert.Equal(expected.Select(k => "Wk " + k.Week), entries.Select(e => e.Label));
+            Assert.Equal(expected.Select(k => (float)k.SalesCount), entries.Select(e => e.Value));
+
+            t.Services.Scanner.ClipboardChanged("123");
+            await t.UntilDialog("Statistiek artikel: Onbekend artikel");
+            await t.Until(() => chart.Chart.Entries == null, "chart cleared");
+        }
     }
 }
