@@ -195,7 +195,13 @@ namespace GaltaTia.Host
             return modals.LastOrDefault() ?? (app.MainPage as NavigationPage)?.CurrentPage ?? app.MainPage;
         }
 
-        static void Switch(Page from, Page to)
+        /// <summary>
+        /// As on the device, the pages change their state once the navigation has been drawn: after
+        /// the work already queued on the UI thread.
+        /// </summary>
+        void Switch(Page from, Page to) => Ui.Post(_ => Show(from, to), null);
+
+        static void Show(Page from, Page to)
         {
             from?.SendDisappearing();
             if (to != null)

@@ -212,5 +212,29 @@ namespace GaltaTia.Tests
             await t.UntilDialog("Statistiek artikel: Onbekend artikel");
             await t.Until(() => chart.Chart.Entries == null, "chart cleared");
         }
+    
+        [Fact]
+        public async Task MagazijnLocatiesRemovesAStockLocationOnCommuniceren()
+        {
+            var (t, page) = await TestApp.OpenScanPage<Views.Scannen.MagazijnLocatie.MagazijnLocatiesPage>("Magazijn locaties");
+            await using var _ = t;
+            await t.Until(() => t.Field<Entry>(page, "scannerartikelEntry") != null, "page built");
+            var table = t.Field<Views.Scannen.MagazijnLocatie.MagazijnLocatiesTableLayout>(page, "magazijnLocatiesTableLayout");
+            await t.Until(() => t.Field<ListView>(table, "_magezijnListView") != null, "table built");
+            var rows = t.Field<ListView>(table, "_magezijnListView");
+
+            t.Ui(() => t.Field<Entry>(page, "scannerartikelEntry").Text = Tulp);
+            await t.Until(() => rows.ItemsSource != null && rows.ItemsSource.Cast<object>().Count() == 2, "locations of the article");
+            var noord = t.Ui(() => rows.ItemsSource.Cast<DataModels.StockLocation>().Single(s => s.BranchName == "Winkel Noord"));
+            Assert.Equal("C-01", noord.Location.Code);
+
+            t.Ui(() => rows.SelectedItem = noord);
+            t.Tap(t.Field<Image>(table, "_trashImage"));
+            var send = t.Field<Button>(table, "_communicerenButton");
+            await t.Until(() => send.Text == "Communiceren (1 Update)" && send.IsEnabled, "delete queued");
+            t.Ui(() => send.SendClicked());
+            await t.Until(() => Helpers.CacheService.ToDeleteStockLocations.Count == 0, "queue sent");
+            Assert.Equal(1, Assert.Single(t.Retail.StockLocations).RowId);
+        }
     }
 }

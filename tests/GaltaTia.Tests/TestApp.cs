@@ -123,9 +123,11 @@ namespace GaltaTia.Tests
         public void TapIcon(ListView list, int row) => Ui(() =>
         {
             var cell = (ViewCell)list.TemplatedItems[row];
-            var icon = Descendants(cell.View).OfType<Image>().First(i => i.GestureRecognizers.Count > 0);
-            ((TapGestureRecognizer)icon.GestureRecognizers[0]).Command.Execute(null);
+            Tap(Descendants(cell.View).OfType<Image>().First(i => i.GestureRecognizers.Count > 0));
         });
+
+        /// <summary>Taps a view that reacts to a tap.</summary>
+        public void Tap(View view) => Ui(() => ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view));
 
         /// <summary>Types text into an entry and leaves it.</summary>
         public void Type(Entry entry, string text) => Ui(() =>
