@@ -1,0 +1,55 @@
+using System.Linq;
+using System.Threading.Tasks;
+using GaltaTia.CustomControls.CheckBox;
+using GaltaTia.CustomControls.GenericRadioButton;
+using GaltaTia.CustomControls.RadioButton;
+using GaltaTia.DataModels;
+using GaltaTia.Views.Scannen;
+using GaltaTia.Views.Scannen.ArtikelRapen;
+using Xamarin.Forms;
+using Xunit;
+
+namespace GaltaTia.Tests
+{
+    public class PickingTests
+    {
+        [Fact]
+        public async Task ArtikelenRapenPicksTheScannedArticlesOfTheChosenOrdersAtALockedLocation()
+        {
+            var (t, page) = await TestApp.OpenScanPage<ArtikelRapenPage>("Artikelen rapen");
+            await using var _ = t;
+            var shops = t.Field<ScRadioButton>(page, "_radioBtnListView");
+            await t.Until(() => ((ListView)shops).ItemsSource != null, "warehouses with their order counts");
+            var row = t.Ui(() => ((ListView)shops).ItemsSource.Cast<ScRadioButtonModel>().Single());
+            Assert.Equal(("Winkel Centrum", "2"), (row.Magazijn.Description, row.Orders));
+            t.Ui(() => shops.NotifyRowTapped(0, null));
+            Assert.True(row.IsChecked);
+            t.Ui(() => t.Button(page, "Volgende").SendClicked());
+
+            var orders = await t.UntilPage<ArtikelRapenListOrders>();
+            await t.Until(() => t.Field<System.Collections.Generic.Dictionary<CustomerOrder, ScCheckBox>>(orders, "_orderCheckBoxDic").Count == 2, "orders listed");
+            foreach (var checkbox in t.Field<System.Collections.Generic.Dictionary<CustomerOrder, ScCheckBox>>(orders, "_orderCheckBoxDic").Values)
+            {
+                t.Tap((View)t.Ui(() => checkbox.Parent));
+            }
+            t.Ui(() => t.Button(orders, "Volgende").SendClicked());
+
+            await t.Until(() => t.Top.GetType().Name == "MagazijnLocatieSelectiePage", "location choice");
+            var locations = t.Top;
+            GenericRadioButton list = null;
+            await t.Until(() => ((ListView)(list = t.Field<GenericRadioButton>(locations, "_radioBtnListView"))).ItemsSource != null, "locations listed");
+            var rows = t.Ui(() => ((ListView)list).ItemsSource.Cast<GenericRadioButtonModel>().ToList());
+            Assert.Equal(new[] { "A-01:Pickbaar", "A-02:Pickbaar" }, rows.Select(r => r.Object + ":" + r.Text).OrderBy(s => s));
+            t.Ui(() => list.NotifyRowTapped(rows.FindIndex(r => r.Object == "A-01"), null));
+            t.Ui(() => t.Button(locations, "Volgende").SendClicked());
+
+            await t.UntilPage<ArtikelRapenScanPage>();
+            Assert.Contains("W01/A-01", t.Retail.Locks);
+            t.Services.Scanner.ClipboardChanged("8711111000011");
+            await t.UntilToast("Correct, neem product mee");
+            await t.Until(() => t.Retail.CustomerOrders.SelectMany(o => o.Lines).Sum(l => l.Delivered) == 1, "picked quantity stored");
+            t.Services.Scanner.ClipboardChanged("8711111000028");
+            await t.UntilToast("Hoeft niet geraapt worden");
+        }
+    }
+}
