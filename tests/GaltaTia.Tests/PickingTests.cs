@@ -6,6 +6,7 @@ using GaltaTia.CustomControls.RadioButton;
 using GaltaTia.DataModels;
 using GaltaTia.Views.Scannen;
 using GaltaTia.Views.Scannen.ArtikelRapen;
+using GaltaTia.Services;
 using Xamarin.Forms;
 using Xunit;
 
@@ -13,11 +14,10 @@ namespace GaltaTia.Tests
 {
     public class PickingTests
     {
-        [Fact]
-        public async Task ArtikelenRapenPicksTheScannedArticlesOfTheChosenOrdersAtALockedLocation()
+        /// <summary>Chooses Winkel Centrum, both orders and location A-01, and ends on the scan page.</summary>
+        static async Task<TestApp> OpenScanPage()
         {
             var (t, page) = await TestApp.OpenScanPage<ArtikelRapenPage>("Artikelen rapen");
-            await using var _ = t;
             var shops = t.Field<ScRadioButton>(page, "_radioBtnListView");
             await t.Until(() => ((ListView)shops).ItemsSource != null, "warehouses with their order counts");
             var row = t.Ui(() => ((ListView)shops).ItemsSource.Cast<ScRadioButtonModel>().Single());
@@ -45,11 +45,39 @@ namespace GaltaTia.Tests
 
             await t.UntilPage<ArtikelRapenScanPage>();
             Assert.Contains("W01/A-01", t.Retail.Locks);
+            return t;
+        }
+
+        [Fact]
+        public async Task ArtikelenRapenPicksTheScannedArticlesOfTheChosenOrdersAtALockedLocation()
+        {
+            await using var t = await OpenScanPage();
             t.Services.Scanner.ClipboardChanged("8711111000011");
             await t.UntilToast("Correct, neem product mee");
             await t.Until(() => t.Retail.CustomerOrders.SelectMany(o => o.Lines).Sum(l => l.Delivered) == 1, "picked quantity stored");
             t.Services.Scanner.ClipboardChanged("8711111000028");
             await t.UntilToast("Hoeft niet geraapt worden");
+        }
+    
+        [Fact]
+        public async Task PickedLinesSavedLocallyAreSentWhenTheHomePageAppears()
+        {
+            await using var t = await OpenScanPage();
+            var page = t.Top;
+            string server = DallatoApiService.BaseAddress;
+            DallatoApiService.BaseAddress = "http://127.0.0.1:9/";
+            t.Services.Scanner.ClipboardChanged("8711111000011");
+            await t.UntilToast("Het is niet gelukt om de gescande producten te versturen naar de server.");
+            var saveLocal = t.Button(page, "Lokaal opslaan om later te synchroniseren");
+            Assert.True(t.Ui(() => saveLocal.IsVisible));
+            t.Ui(() => saveLocal.SendClicked());
+            await t.Until(() => t.Top != page, "page closed after saving");
+
+            DallatoApiService.BaseAddress = server;
+            t.Ui(() => t.App.MainPage.Navigation.PopToRootAsync(false));
+            await t.UntilToast("Synchroniseren van 2 orderLines en 0 StockLocations");
+            await t.UntilToast("Synchroniseren van lokaal opgeslagen data is gelukt.");
+            Assert.Equal(1, t.Retail.CustomerOrders.SelectMany(o => o.Lines).Sum(l => l.Delivered));
         }
     }
 }
