@@ -1,0 +1,74 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using GaltaTia.DataModels;
+using GaltaTia.ViewModels;
+using GaltaTia.Views;
+using GaltaTia.Views.Settings;
+using GaltaTia.Views.Statistiek;
+using Xamarin.Forms;
+using Xunit;
+
+namespace GaltaTia.Tests
+{
+    public class HomeJobTests
+    {
+        static async Task<T> OpenHomeRow<T>(TestApp t, string row) where T : Page
+        {
+            var home = t.Ui(() => (HomePage)((NavigationPage)t.App.MainPage).RootPage);
+            await t.Until(() => home.listView.IsVisible, "home list");
+            t.Select(home.listView, r => ((HomePageListRow)r).description, row);
+            return await t.UntilPage<T>();
+        }
+
+        [Fact]
+        public async Task StatistiekShowsTheShopsOfTheDayAndChartsAShopPerHourAndPerWeek()
+        {
+            await using var t = await TestApp.Start("anna.smit@galtatia.example");
+            var shops = await OpenHomeRow<StatistiekNavigationPage>(t, "Statistiek");
+            await t.Until(() => shops.listView.ItemsSource != null, "shops of the day");
+            var today = t.Ui(() => shops.listView.ItemsSource.Cast<StatistiekShop>().Single());
+            Assert.Equal(("Winkel Centrum", 34.90m, 2m, 13m), (today.Branch, today.TurnoverInclVAT, today.TransactionCount, today.SalesCount));
+
+            t.Ui(() => shops.listView.SelectedItem = today);
+            var shop = await t.UntilPage<StatistiekPage>();
+            var chart = t.Field<Microcharts.Forms.ChartView>(shop, "chartView");
+            await t.Until(() => chart.Chart.Entries != null, "hours charted");
+            var hours = t.Ui(() => chart.Chart.Entries.ToList());
+            Assert.Equal(14, hours.Count);
+            Assert.Equal(22.40f, hours.Single(e => e.Label == "09:00").Value, 2);
+            Assert.Equal(12.50f, hours.Single(e => e.Label == "14:00").Value, 2);
+            Assert.Equal(2, t.App.databaseService.GetStatistiekenFromShopPerHour(DateTime.Today, "Winkel Centrum").Count);
+
+            t.Ui(() => t.Field<Picker>(shop, "typePicker").SelectedIndex = 1);
+            await t.Until(() => chart.Chart.Entries.Count() == 7, "week charted");
+            var week = t.Ui(() => chart.Chart.Entries.ToList());
+            Assert.Equal(DateTime.Today.ToString("dd-MM-yy"), week.Last().Label);
+            Assert.Equal(34.90f, week.Last().Value, 2);
+            Assert.Equal(29.80f, week[5].Value, 2);
+        }
+
+        [Fact]
+        public async Task InstellingenChangesTheDefaultShopAndFetchesTheShopsAgain()
+        {
+            await using var t = await TestApp.Start("jan.devries@galtatia.example");
+            var home = t.Ui(() => (HomePage)((NavigationPage)t.App.MainPage).RootPage);
+            var choose = t.Button(home, "Selecteer winkel");
+            await t.Until(() => ((View)choose.Parent).IsVisible, "shop choice");
+            t.Ui(() => choose.SendClicked());
+
+            var settings = await OpenHomeRow<SettingsPage>(t, "Instellingen");
+            var picker = t.Find<Picker>(settings);
+            await t.Until(() => (string)picker.SelectedItem == "Winkel Centrum", "current shop");
+            t.Ui(() => picker.SelectedItem = "Winkel Noord");
+            Assert.Equal("W02", t.App.databaseService.GetUser().DefaultShop);
+            Assert.Equal("Winkel Noord", t.App.defaultShop);
+
+            t.Retail.Shops.Add(new RetailApi.ShopInfo { ShopCode = "W03", Description = "Winkel Zuid" });
+            t.Retail.Users.Single(u => u.Name == "JDEVRIES").Shops.Add("W03");
+            t.Ui(() => t.Button(settings, "Winkels opnieuw ophalen").SendClicked());
+            await t.Until(() => picker.ItemsSource.Count == 3, "shops fetched again");
+            Assert.Equal(3, t.App.databaseService.GetShops().Count);
+        }
+    }
+}
