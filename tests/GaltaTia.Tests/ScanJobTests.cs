@@ -180,6 +180,20 @@ namespace GaltaTia.Tests
             {
                 t.Ui(() => scanner.Text = Tulp);
             }
+
+            // Tapping the counted row opens its warehouse locations; a location removed there is
+            // queued until Communiceren.
+            t.Tap(t.Ui(() => articles.tableRow));
+            var table = t.Field<Views.Scannen.MagazijnLocatie.MagazijnLocatiesTableLayout>(articles, "_magazijnLocatiesTableLayout");
+            var locations = t.Field<ListView>(table, "_magezijnListView");
+            await t.Until(() => locations.ItemsSource != null && locations.ItemsSource.Cast<object>().Count() == 2, "locations of the article");
+            t.Ui(() => locations.SelectedItem = locations.ItemsSource.Cast<object>().First());
+            t.Tap(t.Field<Image>(table, "_trashImage"));
+            Assert.Equal("Communiceren (1 Update)", t.Ui(() => t.Field<Button>(table, "_communicerenButton").Text));
+            Assert.Single(Helpers.CacheService.ToDeleteStockLocations);
+            Helpers.CacheService.ToDeleteStockLocations.Clear();
+            t.Ui(() => articles.ClosePopop());
+
             t.Ui(() => t.Button(articles, "Artikellijst").SendClicked());
             var list = await t.UntilPage<OrderControleArtikelListPage>();
             var rows = t.Ui(() => t.Field<ListView>(list, "listView").ItemsSource.Cast<ViewModels.OrderControleListRow>().ToList());

@@ -29,7 +29,7 @@ namespace GaltaTia.Views.Scannen
         ObservableCollection<OrderControleListRow> copiedOrderLines;
         ObservableCollection<OrderControleListRow> orderLines;
         public StackLayout tableRow;
-        StackLayout aantalGeteldStack, automatischOphogenStack, layout;
+        StackLayout aantalGeteldStack, automatischOphogenStack;
         public Switch automatischOphogenSwitch;
         Label geteldLabel;
         List<Label> infoArticleLabels;
