@@ -79,5 +79,22 @@ namespace GaltaTia.Tests
             await t.UntilToast("Synchroniseren van lokaal opgeslagen data is gelukt.");
             Assert.Equal(1, t.Retail.CustomerOrders.SelectMany(o => o.Lines).Sum(l => l.Delivered));
         }
+    
+        [Fact]
+        public async Task ALocationLockedForPickingIsUnlockedFromItsRow()
+        {
+            await using var t = await OpenScanPage();
+            t.Ui(() => t.Top.Navigation.PopAsync(false));
+            await t.Until(() => t.Top.GetType().Name == "MagazijnLocatieSelectiePage", "back on the location choice");
+            var locations = t.Top;
+            GenericRadioButton list = null;
+            await t.Until(() => ((ListView)(list = t.Field<GenericRadioButton>(locations, "_radioBtnListView"))).ItemsSource?.Cast<GenericRadioButtonModel>().Any(r => r.Text == "locked") == true, "locked location listed");
+            int row = t.Ui(() => ((ListView)list).ItemsSource.Cast<GenericRadioButtonModel>().ToList().FindIndex(r => r.Object == "A-01"));
+
+            var unlock = t.Ui(() => ((GenericRadioButtonCell)list.TemplatedItems[row]).FindByName<Button>("unlockButton"));
+            t.Ui(() => unlock.SendClicked());
+            await t.UntilToast("Locatie is unlocked");
+            Assert.Empty(t.Retail.Locks);
+        }
     }
 }
