@@ -74,7 +74,7 @@ namespace GaltaTia.Tests
             await t.Until(() => t.Top != page, "page closed after saving");
 
             DallatoApiService.BaseAddress = server;
-            t.Ui(() => t.App.MainPage.Navigation.PopToRootAsync(false));
+            await t.Ui(() => t.App.MainPage.Navigation.PopToRootAsync(false));
             await t.UntilToast("Synchroniseren van 2 orderLines en 0 StockLocations");
             await t.UntilToast("Synchroniseren van lokaal opgeslagen data is gelukt.");
             Assert.Equal(1, t.Retail.CustomerOrders.SelectMany(o => o.Lines).Sum(l => l.Delivered));
@@ -84,7 +84,7 @@ namespace GaltaTia.Tests
         public async Task ALocationLockedForPickingIsUnlockedFromItsRow()
         {
             await using var t = await OpenScanPage();
-            t.Ui(() => t.Top.Navigation.PopAsync(false));
+            await t.Ui(() => t.Top.Navigation.PopAsync(false));
             await t.Until(() => t.Top.GetType().Name == "MagazijnLocatieSelectiePage", "back on the location choice");
             var locations = t.Top;
             GenericRadioButton list = null;

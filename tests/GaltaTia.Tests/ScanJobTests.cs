@@ -118,7 +118,7 @@ namespace GaltaTia.Tests
             t.TapIcon(rows, 0);
             var edit = await t.UntilPage<Views.EtiketofSchaplabelListEditPage>();
             t.Ui(() => t.Button(edit, "+").SendClicked());
-            t.Ui(() => edit.Navigation.PopAsync(false));
+            await t.Ui(() => edit.Navigation.PopAsync(false));
             await t.Until(() => t.Top == list, "back on the list");
 
             t.Ui(() => t.Button(list, "Communiceren").SendClicked());
