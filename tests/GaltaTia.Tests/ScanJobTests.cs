@@ -36,6 +36,27 @@ namespace GaltaTia.Tests
         }
     
         [Fact]
+        public async Task VoorraadWarnsOfUnknownExpiredAndReplacedArticles()
+        {
+            var (t, page) = await TestApp.OpenScanPage<VoorraadPage>("Voorraad");
+            await using var _ = t;
+            var stock = t.Field<Entry>(page, "aantalopvoorraadEntry");
+
+            t.Services.Scanner.ClipboardChanged("123");
+            await t.UntilDialog("Error: Onbekend artikel");
+
+            t.Services.Scanner.ClipboardChanged("8711111000059");
+            await t.UntilDialog("Let op: Dit artikel is niet meer leverbaar.");
+
+            // The replaced vase: "Ja" shows its replacement.
+            t.Device.AlertAnswers.Enqueue(true);
+            t.Services.Scanner.ClipboardChanged("8711111000035");
+            await t.UntilDialog("Dit product heeft een vervanger. Wilt u de vervanger zien?");
+            await t.Until(() => stock.Text == "6" && t.Field<Entry>(page, "artikelEntry").Text == "8711111000042", "replacement shown");
+            Assert.Equal("Uitlopend", t.Ui(() => t.Field<Entry>(page, "statusEntry").Text));
+        }
+
+        [Fact]
         public async Task ArtikelenBestellenOrdersTheListedArticlesScannedByCameraAndScanner()
         {
             var (t, page) = await TestApp.OpenScanPage<ArtikelBestellenPage>("Artikelen bestellen");
