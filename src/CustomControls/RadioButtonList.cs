@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using GaltaTia.ViewModels;
@@ -20,12 +19,11 @@ namespace GaltaTia.CustomControls
             set
             {
                 SetProperty(ref _isChecked, value);
-                SetProperty(ref _isNotChecked, !value, nameof(IsNotChecked));
+                OnPropertyChanged(nameof(IsNotChecked));
             }
         }
 
-        bool _isNotChecked = true;
-        public bool IsNotChecked => _isNotChecked;
+        public bool IsNotChecked => !IsChecked;
     }
 
     /// <summary>

@@ -15,6 +15,11 @@ namespace GaltaTia.ViewModels
         {
             if (EqualityComparer<T>.Default.Equals(field, value)) return;
             field = value;
+            OnPropertyChanged(propertyName);
+        }
+
+        protected void OnPropertyChanged(string propertyName)
+        {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
