@@ -235,19 +235,19 @@ namespace GaltaTia.Tests
             var (t, page) = await TestApp.OpenScanPage<StatistiekArtikelPage>("Statistiek artikel");
             await using var _ = t;
             var chart = t.Field<Microcharts.Forms.ChartView>(page, "chartView");
+            t.Services.Scanner.ClipboardChanged("123");
+            await t.UntilDialog("Statistiek artikel: Onbekend artikel");
+            Assert.Null(t.Ui(() => chart.Chart.Entries));
+            Assert.Equal("", t.Ui(() => t.Field<Entry>(page, "artikelEntry").Text));
+
             t.Services.Scanner.ClipboardChanged(Tulp);
             await t.Until(() => chart.Chart.Entries != null, "chart drawn");
-
             var expected = await t.App.dallatoApiService.GetKPIArticle(Tulp, "Afgelopen6WKHJ");
             var entries = t.Ui(() => chart.Chart.Entries.ToList());
             Assert.Equal(expected.Select(k => "Wk " + k.Week), entries.Select(e => e.Label));
             Assert.Equal(expected.Select(k => (float)k.SalesCount), entries.Select(e => e.Value));
-
-            t.Services.Scanner.ClipboardChanged("123");
-            await t.UntilDialog("Statistiek artikel: Onbekend artikel");
-            await t.Until(() => chart.Chart.Entries == null, "chart cleared");
         }
-    
+
         [Fact]
         public async Task MagazijnLocatiesRemovesAStockLocationOnCommuniceren()
         {
