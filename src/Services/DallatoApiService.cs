@@ -57,12 +57,14 @@ namespace GaltaTia.Services
 
         static Task<T> GetAsync<T>(string path) => SendAsync<T>(HttpMethod.Get, path);
 
-        /// <summary>A lookup whose caller does not guard it: any failure gives the fallback.</summary>
-        static async Task<T> GetOrDefaultAsync<T>(string path, T fallback)
+        static Task<T> GetOrDefaultAsync<T>(string path, T fallback) => SendOrDefaultAsync(HttpMethod.Get, path, null, fallback);
+
+        /// <summary>A call whose caller does not guard it: any failure gives the fallback.</summary>
+        static async Task<T> SendOrDefaultAsync<T>(HttpMethod method, string path, object body, T fallback)
         {
             try
             {
-                return await GetAsync<T>(path).ConfigureAwait(false) ?? fallback;
+                return await SendAsync<T>(method, path, body).ConfigureAwait(false) ?? fallback;
             }
             catch (Exception)
             {
@@ -225,29 +227,15 @@ namespace GaltaTia.Services
         /// Stores the picked quantities; the lines the server updated, empty when it took none or
         /// could not be reached. The flag changes nothing in the request.
         /// </summary>
-        public async Task<List<OrderLine>> UpdateCustomerOrderLine(List<OrderLine> lines, string shopCode, bool fromPage)
+        public Task<List<OrderLine>> UpdateCustomerOrderLine(List<OrderLine> lines, string shopCode, bool fromPage)
         {
-            try
-            {
-                return await SendAsync<List<OrderLine>>(HttpMethod.Post, $"api/customerorderlines?shop={Escape(shopCode)}", lines).ConfigureAwait(false) ?? new List<OrderLine>();
-            }
-            catch (Exception)
-            {
-                return new List<OrderLine>();
-            }
+            return SendOrDefaultAsync(HttpMethod.Post, $"api/customerorderlines?shop={Escape(shopCode)}", lines, new List<OrderLine>());
         }
 
         /// <summary>Location → status of the orders' lines ("Pickbaar", "locked" or "Geraapt").</summary>
-        public async Task<Dictionary<string, string>> GetAllOrderLocations(string shopCode, List<string> orderIds)
+        public Task<Dictionary<string, string>> GetAllOrderLocations(string shopCode, List<string> orderIds)
         {
-            try
-            {
-                return await SendAsync<Dictionary<string, string>>(HttpMethod.Post, $"api/orderlocations?shop={Escape(shopCode)}", orderIds).ConfigureAwait(false) ?? new Dictionary<string, string>();
-            }
-            catch (Exception)
-            {
-                return new Dictionary<string, string>();
-            }
+            return SendOrDefaultAsync(HttpMethod.Post, $"api/orderlocations?shop={Escape(shopCode)}", orderIds, new Dictionary<string, string>());
         }
 
         public Task LockLocation(string shopCode, string location, List<string> orderIds)
