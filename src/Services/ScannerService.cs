@@ -11,7 +11,7 @@ namespace GaltaTia.Services
 {
     /// <summary>
     /// Scans a barcode with the camera: pushes the camera scanner page and, after a read, pops it
-    /// and hands the text to the page that asked, on the UI thread.
+    /// and, once the page that asked has appeared again, hands it the text on the UI thread.
     /// </summary>
     public static class ScannerService
     {
@@ -36,7 +36,8 @@ namespace GaltaTia.Services
                     // scanned result.
                     UtilityService.scannedfromcamera = true;
                     await navigation.PopAsync(false);
-                    onScanned(result.Text, page, true);
+                    // Handed on after the page below has appeared again, as on a device.
+                    Device.BeginInvokeOnMainThread(() => onScanned(result.Text, page, true));
                 });
             };
             scannerPage.IsScanning = true;

@@ -79,14 +79,31 @@ namespace GaltaTia.Host
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(0, 0));
     }
 
-    /// <summary>Finishes every animation at once, on the UI thread.</summary>
+    /// <summary>
+    /// Finishes the running animations at once, on the UI thread, and keeps ticking while it is
+    /// enabled, as a device's ticker does, so that an animation started later also ends.
+    /// </summary>
     public class ImmediateTicker : Ticker
     {
-        protected override void EnableTimer() => Device.BeginInvokeOnMainThread(SendFinish);
+        bool enabled, pending;
 
-        protected override void DisableTimer()
+        protected override void EnableTimer()
         {
+            enabled = true;
+            if (pending) return;
+            pending = true;
+            Device.BeginInvokeOnMainThread(Tick);
         }
+
+        void Tick()
+        {
+            pending = false;
+            if (!enabled) return;
+            SendFinish();
+            if (enabled) EnableTimer();
+        }
+
+        protected override void DisableTimer() => enabled = false;
     }
 
     public class SystemResourcesProvider : ISystemResourcesProvider

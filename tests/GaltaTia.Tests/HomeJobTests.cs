@@ -30,6 +30,14 @@ namespace GaltaTia.Tests
             var today = t.Ui(() => shops.listView.ItemsSource.Cast<StatistiekShop>().Single());
             Assert.Equal(("Winkel Centrum", 34.90m, 2m, 13m), (today.Branch, today.TurnoverInclVAT, today.TransactionCount, today.SalesCount));
 
+            // ◀ shows yesterday's figures, ▶ today's again.
+            foreach (var (arrow, turnover) in new[] { ("dayNavigationButtonLeft", 29.80m), ("dayNavigationButtonRight", 34.90m) })
+            {
+                t.Tap(t.Field<Image>(shops, arrow));
+                await t.Until(() => (shops.listView.ItemsSource?.Cast<StatistiekShop>().Single().TurnoverInclVAT) == turnover, "figures of the day");
+            }
+            today = t.Ui(() => shops.listView.ItemsSource.Cast<StatistiekShop>().Single());
+
             t.Ui(() => shops.listView.SelectedItem = today);
             var shop = await t.UntilPage<StatistiekPage>();
             var chart = t.Field<Microcharts.Forms.ChartView>(shop, "chartView");

@@ -127,16 +127,23 @@ namespace GaltaTia.Tests
             var (t, page) = await TestApp.OpenScanPage<EtiketofSchaplabelPrintenPage>("Label printen");
             await using var _ = t;
             var print = t.Button(page, "Printlijst");
+            // A camera scan lists the article once the page has appeared again, so "+" raises it.
+            t.Ui(() => t.Button(page, "Scannen").SendClicked());
+            var camera = await t.UntilPage<ZXing.Net.Mobile.Forms.ZXingScannerPage>();
+            t.Ui(() => camera.Scan("8711111000028"));
+            var plus = t.Button(page, "+");
+            await t.Until(() => t.Top == page && plus.IsEnabled, "camera scan listed");
+            t.Ui(() => plus.SendClicked());
             t.Services.Scanner.ClipboardChanged(Tulp);
             await t.Until(() => print.IsEnabled, "first label listed");
             t.Services.Scanner.ClipboardChanged(Tulp);
             t.Ui(() => print.SendClicked());
             var list = await t.UntilPage<EtiketofSchaplabelListPage>();
             var rows = t.Field<ListView>(list, "listView");
-            Assert.Equal("2", t.Ui(() => rows.ItemsSource.Cast<ViewModels.EtiketofSchaplabelListRow>().Single().aantal));
+            Assert.Equal(new[] { "8711111000028:2", Tulp + ":2" }, t.Ui(() => rows.ItemsSource.Cast<ViewModels.EtiketofSchaplabelListRow>().Select(r => r.eancode + ":" + r.aantal)));
 
             // The row's pen opens the edit page, whose "+" changes the listed count.
-            t.TapIcon(rows, 0);
+            t.TapIcon(rows, 1);
             var edit = await t.UntilPage<Views.EtiketofSchaplabelListEditPage>();
             t.Ui(() => t.Button(edit, "+").SendClicked());
             await t.Ui(() => edit.Navigation.PopAsync(false));
@@ -145,6 +152,7 @@ namespace GaltaTia.Tests
             t.Ui(() => t.Button(list, "Communiceren").SendClicked());
             await t.UntilToast("Labels worden geprint");
             Assert.Contains(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == Tulp && r.Quantity == 3 && r.Shop == "W01");
+            Assert.Contains(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == "8711111000028" && r.Quantity == 2);
         }
     
         [Fact]
@@ -214,6 +222,11 @@ namespace GaltaTia.Tests
             Assert.Single(Helpers.CacheService.ToDeleteStockLocations);
             Helpers.CacheService.ToDeleteStockLocations.Clear();
             t.Ui(() => articles.ClosePopop());
+
+            // Switching off "Automatisch ophogen" shows the count to edit by hand.
+            t.Ui(() => articles.automatischOphogenSwitch.IsToggled = false);
+            var delivered = t.Ui(() => (View)t.Find<Label>(articles, l => l.Text == "Aantal geleverd").Parent);
+            await t.Until(() => delivered.IsVisible && delivered.Opacity == 1 && t.Field<Entry>(articles, "aantalgeteldEntry").Text == "3.0", "Aantal geleverd shown");
 
             t.Ui(() => t.Button(articles, "Artikellijst").SendClicked());
             var list = await t.UntilPage<OrderControleArtikelListPage>();
