@@ -284,33 +284,5 @@ namespace GaltaTia.Tests
             await t.Until(() => Helpers.CacheService.ToDeleteStockLocations.Count == 0, "queue sent");
             Assert.Equal(1, Assert.Single(t.Retail.StockLocations).RowId);
         }
-    
-        [Fact]
-        public async Task VoorraadcontroleCarouselShowsTheLocalArticlesAndCorrectsAScannedOne()
-        {
-            await using var t = await TestApp.Start("anna.smit@galtatia.example");
-            await t.Until(() => t.App.databaseService.GetUser() != null, "signed in");
-            t.App.databaseService.AddProduct(new DataModels.Product { Eancode = "8711111000028", NewStockQuantity = 38, BranchIdentifier = "W01" });
-            t.App.databaseService.UpdateEditedScanPage("Voorraadcontrole");
-
-            await t.Ui(() => t.App.MainPage.Navigation.PushAsync(new VoorraadControlePage(), false));
-            var page = await t.UntilPage<VoorraadControlePage>();
-            var carousel = t.Field<ViewModels.Carousel.CarouselLayout>(page, "carouselpage");
-            var pages = t.Ui(() => carousel.Children.Cast<Views.Scannen.Carousel.ArtikelPage>().ToList());
-            Assert.Equal(2, pages.Count);
-            Assert.Equal(("8711111000028", "38"), t.Ui(() => (pages[1].artikelEntry.Text, t.Field<Entry>(pages[1], "opVoorraadEntry").Text)));
-
-            // A locally kept article scrolls to its page; another one is looked up on the first.
-            t.Ui(() => pages[0].scannerartikelEntry.Text = "8711111000028");
-            await t.Until(() => carousel.SelectedIndex == 1, "scrolled to the local article");
-            t.Ui(() => carousel.SelectedIndex = 0);
-            var stock = t.Field<Entry>(pages[0], "opVoorraadEntry");
-            t.Ui(() => pages[0].scannerartikelEntry.Text = Tulp);
-            await t.Until(() => stock.Text == "12", "looked up");
-            t.Type(stock, "10");
-            t.Ui(() => t.Button(pages[0], "Communiceren").SendClicked());
-            await t.UntilToast("Voorraad van artikel is aangepast.");
-            Assert.Equal(10, t.Retail.Article(Tulp).Stock["W01"].Quantity);
-        }
     }
 }

@@ -144,9 +144,15 @@ namespace GaltaTia.Tests
             var home = t.Ui(() => (Views.HomePage)((NavigationPage)t.App.MainPage).RootPage);
             await t.Until(() => home.listView.IsVisible, "home list");
             t.Select(home.listView, r => ((ViewModels.HomePageListRow)r).description, "Scannen");
-            var scannen = await t.UntilPage<Views.Scannen.ScannenNavigationPage>();
-            t.Select(t.Field<ListView>(scannen, "listView"), r => ((ViewModels.ScannerListRow)r).text, row);
-            return (t, await t.UntilPage<T>());
+            return (t, await t.OpenScanRow<T>(row));
+        }
+
+        /// <summary>Selects a row of the scan menu, which is on top, and waits for its page.</summary>
+        public async Task<T> OpenScanRow<T>(string row) where T : Page
+        {
+            var scannen = await UntilPage<Views.Scannen.ScannenNavigationPage>();
+            Select(Field<ListView>(scannen, "listView"), r => ((ViewModels.ScannerListRow)r).text, row);
+            return await UntilPage<T>();
         }
 
         /// <summary>Waits until a page of type T is on top of the navigation stack.</summary>

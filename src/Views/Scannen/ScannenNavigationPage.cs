@@ -32,6 +32,10 @@ namespace GaltaTia.Views.Scannen
             scannerlist.Add(new ScannerListRow { text = "Label printen", hasSeperator = true });
             scannerlist.Add(new ScannerListRow { text = "Inventariseren", hasSeperator = true });
             scannerlist.Add(new ScannerListRow { text = "Artikelen rapen", hasSeperator = true });
+            scannerlist.Add(new ScannerListRow { text = "Voorraadcontrole", hasSeperator = true });
+            scannerlist.Add(new ScannerListRow { text = "Nieuwe voorraad", hasSeperator = true });
+            scannerlist.Add(new ScannerListRow { text = "Etiket scannen", hasSeperator = true });
+            scannerlist.Add(new ScannerListRow { text = "Communiceren", hasSeperator = true });
             scannerlist.Add(new ScannerListRow { text = "Magazijn locaties", hasSeperator = false });
 
 
@@ -93,7 +97,7 @@ namespace GaltaTia.Views.Scannen
                 // texts above exactly.
                 switch(((ScannerListRow)listView.SelectedItem).text) {
                     case "Voorraad":
-                        // Only the three pages that keep local scans check the cache; the other
+                        // Only these pages and the carousel pages check the cache; the other
                         // pages open even when unsent products exist.
                         if (HasOtherCachedItems("Voorraad") == false)
                             await Navigation.PushAsync(new VoorraadPage(), false);
@@ -127,6 +131,27 @@ namespace GaltaTia.Views.Scannen
 
                     case "Artikelen rapen":
                         await Navigation.PushAsync(new ArtikelRapenPage(), false);
+                        break;
+
+                    case "Voorraadcontrole":
+                        if (HasOtherCachedItems("Voorraadcontrole") == false)
+                            await Navigation.PushAsync(new VoorraadControlePage(), false);
+                        break;
+
+                    case "Nieuwe voorraad":
+                        if (HasOtherCachedItems("Nieuwe voorraad") == false)
+                            await Navigation.PushAsync(new NieuweVoorraadPage(), false);
+                        break;
+
+                    // Its articles are ArtikelPage items, kept under "Voorraadcontrole".
+                    case "Etiket scannen":
+                        if (HasOtherCachedItems("Voorraadcontrole") == false)
+                            await Navigation.PushAsync(new EtiketScannenPage(), false);
+                        break;
+
+                    // Not checked: this is where the kept items are sent or reset.
+                    case "Communiceren":
+                        await Navigation.PushAsync(new CommunicerenPage(), false);
                         break;
 
                     case "Magazijn locaties":

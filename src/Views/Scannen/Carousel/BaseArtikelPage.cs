@@ -44,6 +44,8 @@ namespace GaltaTia.Views.Scannen.Carousel
         {
             toevoegenButton.IsEnabled = false;
             schaplabelButton.IsEnabled = false;
+            // A product from an earlier lookup is never sent for this code.
+            product = null;
             //De gebruikte elementen worden op de achtergrond kleur gezet
             List<Entry> entries = new List<Entry> { opVoorraadEntry, scannerartikelEntry, artikelEntry, minVoorraadEntry, maxVoorraadEntry };
             List<Button> buttons = new List<Button> { scannenButton };
@@ -57,6 +59,7 @@ namespace GaltaTia.Views.Scannen.Carousel
             //Geeft allen de laatste voorraad van een ART.nr.
             if (DependencyService.Get<IConnectionManager>().IsConnected())
             {
+                hasInternet = true;
                 // The API calls run off the UI thread; every change to controls inside is sent
                 // back through BeginInvokeOnMainThread.
                 await Task.Run(async () =>
@@ -86,8 +89,7 @@ namespace GaltaTia.Views.Scannen.Carousel
                                 toevoegenButton.Text = "Communiceren";
                                 schaplabelButton.IsEnabled = true;
 
-                                // The product is only kept after a successful lookup; an unknown
-                                // code leaves the earlier product in place.
+                                // The product is only kept after a successful lookup.
                                 this.product = product;
                                 User user = ((App)Application.Current).databaseService.GetUser();
                                 this.product.Employee = user.Username;
@@ -112,6 +114,9 @@ namespace GaltaTia.Views.Scannen.Carousel
                     {
                         Device.BeginInvokeOnMainThread(async () =>
                         {
+                            // As for an unknown product: the code cannot be sent.
+                            artikelEntry.TextColor = Color.Red;
+                            scannerartikelEntry.TextColor = Color.Red;
                             FillMostRecentKPI();
                             await Application.Current.MainPage.DisplayAlert("Error", e.Message, "OK");
                         });
@@ -120,8 +125,7 @@ namespace GaltaTia.Views.Scannen.Carousel
             }
             else
             {
-                // Once cleared, hasInternet is never set back to true in this class, so later
-                // corrections on this view are saved locally.
+                // Until the next lookup online, corrections on this view are saved locally.
                 hasInternet = false;
 
                 artikelEntry.TextColor = Color.Black;
@@ -157,7 +161,8 @@ namespace GaltaTia.Views.Scannen.Carousel
             {
                 User usr = ((App)Application.Current).databaseService.GetUser();
 
-                product = new Product
+                // A kept item keeps its stored data.
+                product = ((App)Application.Current).databaseService.GetProductByEancode(artikelEntry.Text) ?? new Product
                 {
                     Eancode = artikelEntry.Text,
                     Employee = usr.Username,
@@ -225,14 +230,15 @@ namespace GaltaTia.Views.Scannen.Carousel
                 scannerartikelEntry.Text = string.Empty;
                 scannerartikelEntry.Unfocus();
 
-                // Index of the top page; the cast below yields null, and the call throws, when
-                // that page is not of the type matching the page name.
+                // Index of the top page; "Voorraadcontrole" items are shown by
+                // VoorraadControlePage or EtiketScannenPage.
                 var proper = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
 
                 // zoekt de juiste lijst die momenteel weergegeven wordt, en scrollt naar het juiste product
                 if (page == "Voorraadcontrole")
                 {
-                    (Application.Current.MainPage.Navigation.NavigationStack[proper] as VoorraadControlePage).ScrollToPageByEancode(eancode);
+                    (Application.Current.MainPage.Navigation.NavigationStack[proper] as VoorraadControlePage)?.ScrollToPageByEancode(eancode);
+                    (Application.Current.MainPage.Navigation.NavigationStack[proper] as EtiketScannenPage)?.ScrollToPageByEancode(eancode);
                 }
                 if (page == "Nieuwe voorraad")
                 {

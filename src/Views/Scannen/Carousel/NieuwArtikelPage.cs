@@ -78,7 +78,7 @@ namespace GaltaTia.Views.Scannen.Carousel
                 Scale = 1.5,
                 Margin = new Thickness(0, 0, 10, 0)
             };
-            stockproductSwitch.SetBinding(Switch.IsToggledProperty, "Stockproduct", mode: BindingMode.TwoWay);
+            stockproductSwitch.SetBinding(Switch.IsToggledProperty, "Stockproduct", mode: BindingMode.OneWay);
             stockproductSwitch.Toggled += (a, c) =>
             {
                 // Enables sending only for an article that is already loaded (barcode field
