@@ -57,6 +57,26 @@ namespace GaltaTia.Tests
             await t.Until(() => t.Retail.CustomerOrders.SelectMany(o => o.Lines).Sum(l => l.Delivered) == 1, "picked quantity stored");
             t.Services.Scanner.ClipboardChanged("8711111000028");
             await t.UntilToast("Hoeft niet geraapt worden");
+
+            // A pick that could not be sent is sent from the summary, step 4.
+            var page = t.Top;
+            string server = DallatoApiService.BaseAddress;
+            DallatoApiService.BaseAddress = "http://127.0.0.1:9/";
+            t.Services.Scanner.ClipboardChanged("8711111000011");
+            await t.UntilToast("Het is niet gelukt om de gescande producten te versturen naar de server.");
+            var summary = await Summary(t, page);
+            DallatoApiService.BaseAddress = server;
+            t.Ui(() => t.Button(summary, "Bevestigen").SendClicked());
+            await t.UntilToast("Geraapte bestellingen zijn verwerkt.");
+            await t.UntilPage<Views.HomePage>();
+            Assert.Equal(2, t.Retail.CustomerOrders.SelectMany(o => o.Lines).Sum(l => l.Delivered));
+        }
+
+        /// <summary>Presses the scan page's "Bevestigen" and waits for the summary, step 4.</summary>
+        static async Task<ArtikelRapenSamenvatten> Summary(TestApp t, Page page)
+        {
+            t.Ui(() => t.Button(page, "Bevestigen").SendClicked());
+            return await t.UntilPage<ArtikelRapenSamenvatten>();
         }
     
         [Fact]
@@ -68,13 +88,14 @@ namespace GaltaTia.Tests
             DallatoApiService.BaseAddress = "http://127.0.0.1:9/";
             t.Services.Scanner.ClipboardChanged("8711111000011");
             await t.UntilToast("Het is niet gelukt om de gescande producten te versturen naar de server.");
-            var saveLocal = t.Button(page, "Lokaal opslaan om later te synchroniseren");
-            Assert.True(t.Ui(() => saveLocal.IsVisible));
-            t.Ui(() => saveLocal.SendClicked());
-            await t.Until(() => t.Top != page, "page closed after saving");
+            var summary = await Summary(t, page);
+            t.Ui(() => t.Button(summary, "Bevestigen").SendClicked());
+            var saveLocal = t.Button(summary, "Lokaal opslaan om later te synchroniseren");
+            await t.Until(() => saveLocal.IsVisible, "send failed, saving offered");
 
             DallatoApiService.BaseAddress = server;
-            await t.Ui(() => t.App.MainPage.Navigation.PopToRootAsync(false));
+            t.Ui(() => saveLocal.SendClicked());
+            await t.UntilPage<Views.HomePage>();
             await t.UntilToast("Synchroniseren van 2 orderLines en 0 StockLocations");
             await t.UntilToast("Synchroniseren van lokaal opgeslagen data is gelukt.");
             Assert.Equal(1, t.Retail.CustomerOrders.SelectMany(o => o.Lines).Sum(l => l.Delivered));
@@ -95,6 +116,12 @@ namespace GaltaTia.Tests
             t.Ui(() => unlock.SendClicked());
             await t.UntilToast("Locatie is unlocked");
             Assert.Empty(t.Retail.Locks);
+
+            // No row is chosen after the unlock, so "Volgende" locks nothing.
+            t.Ui(() => t.Button(locations, "Volgende").SendClicked());
+            await t.UntilToast("Kon locatie niet niet reserveren voor rapen");
+            Assert.Empty(t.Retail.Locks);
+            Assert.Same(locations, t.Top);
         }
     }
 }

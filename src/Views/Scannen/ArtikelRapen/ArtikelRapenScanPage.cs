@@ -144,7 +144,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             {
                 await SyncOrderLinesToServer();
                 await Task.Delay(1000);
-                await ResetNavigationForOrder();
+                await Navigation.PushAsync(new ArtikelRapenSamenvatten(_selectedShop, _ordersDeliveryUpdateList, _ordersList), false);
             };
 
 

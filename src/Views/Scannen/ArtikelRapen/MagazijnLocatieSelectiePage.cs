@@ -110,6 +110,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                 var Orderslist = await _dallatoApiService.GetCustomersOrder(_ordersList.Select(x => x.Identifier), _selectedShop.ShopCode, "Pickbaar", location, false);
                 _ordersList = Orderslist;
                 _radioBtnListView.ItemsSource = shopAndOrdersTupleList;
+                _selectedLocation = null;
                 _radioBtnListView.EndRefresh();
                 CrossToastPopUp.Current.ShowToastMessage("Locatie is unlocked");
             });
@@ -153,8 +154,8 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
 
             _nextBtn.Clicked += (object sender, EventArgs e) =>
             {
-                // The selection stays null until the user taps a location, and "Volgende" does
-                // nothing else until then.
+                // The selection stays null until the user taps a location in the list shown, and
+                // "Volgende" does nothing else until then.
                 if (_selectedLocation == null)
                 {
                     CrossToastPopUp.Current.ShowToastMessage("Kon locatie niet niet reserveren voor rapen");
@@ -197,6 +198,8 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                  }
             };
             _radioBtnListView = new GenericRadioButton();
+            // A new list has no row chosen.
+            _selectedLocation = null;
             _radioBtnListView.BeginRefresh();
             _radioBtnListView.SelectedChanged += SelectedMagezijnChangedEvend;
             _radioBtnListView.UnlockLocation += UnlockLocation;
