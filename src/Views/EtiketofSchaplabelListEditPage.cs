@@ -37,6 +37,8 @@ namespace GaltaTia.Views
             // The plus/minus buttons call EditPrintList, so every change is written straight back
             // to the list.
             plusminusbuttonLayout = ((App)Xamarin.Forms.Application.Current).viewService.CreatePlusMinusButtonStack(aantalEntry, EditPrintList);
+            // A typed quantity is written back the same way.
+            aantalEntry.Unfocused += (a, c) => { if (!string.IsNullOrWhiteSpace(aantalEntry.Text)) EditPrintList(); };
             aantalLayout = new StackLayout() { Spacing = 0, Padding = 0 };
             aantalLayout.Children.Add(aantalLabel);
             aantalLayout.Children.Add(aantalEntry);

@@ -8,7 +8,7 @@ namespace GaltaTia.Tests
 {
     public class ScanJobTests
     {
-        const string Tulp = "8711111000011";
+        const string Tulp = "8711111000011", Vaas = "8711111000035";
 
         [Fact]
         public async Task VoorraadLooksUpAHardwareScanAndSendsTheCorrectedStock()
@@ -33,6 +33,27 @@ namespace GaltaTia.Tests
             await t.UntilToast("Voorraad van artikel is aangepast.");
             Assert.Equal(9, t.Retail.Article(Tulp).Stock["W01"].Quantity);
             Assert.Contains(t.Retail.Requests, r => r.Kind == "Voorraadcorrectie" && r.Detail == "Breuk" && r.Shop == "W01");
+
+            // A new maximum alone leaves a non-stock article one (its replacement is not shown).
+            t.Device.AlertAnswers.Enqueue(false);
+            t.Services.Scanner.ClipboardChanged(Vaas);
+            var max = t.Field<Entry>(page, "maxvoorraadEntry");
+            await t.Until(() => stock.Text == "3" && max.IsEnabled, "non-stock article looked up");
+            t.Type(max, "7");
+            await t.Until(() => send.IsEnabled, "Communiceren enabled");
+            t.Ui(() => send.SendClicked());
+            await t.Until(() => t.Retail.Article(Vaas).Stock["W01"].Maximum == 7, "maximum sent");
+            Assert.False(t.Retail.Article(Vaas).Stock["W01"].StockProduct);
+
+            // After an unknown code nothing can be sent, not even the article before it.
+            int requests = t.Retail.Requests.Count;
+            t.Services.Scanner.ClipboardChanged("8711111999998");
+            await t.UntilDialog("Error: Onbekend artikel");
+            var scan = t.Button(page, "Scannen");
+            await t.Until(() => scan.IsEnabled, "lookup ended");
+            t.Ui(() => send.SendClicked());
+            Assert.False(t.Ui(() => send.IsEnabled));
+            Assert.Equal(requests, t.Retail.Requests.Count);
         }
     
         [Fact]
@@ -107,6 +128,13 @@ namespace GaltaTia.Tests
 
             t.Ui(() => t.Button(page, "Artikellijst").SendClicked());
             var list = await t.UntilPage<ArtikelenInkopenListPage>();
+            // A count typed on the row's edit page is written back.
+            t.TapIcon(t.Field<ListView>(list, "listView"), 0);
+            await t.Until(() => t.Top.GetType().Name == "ArtikelenInkopenListEditPage", "edit page");
+            var edit = t.Top;
+            t.Type(t.Find<Entry>(edit), "5");
+            await t.Ui(() => edit.Navigation.PopAsync(false));
+            await t.Until(() => t.Top == list, "back on the list");
             t.Ui(() => t.Button(list, "Leverancier").SendClicked());
             var suppliers = await t.UntilPage<CommunicerenLeverancierPage>();
             var picker = t.Find<Picker>(suppliers);
@@ -117,8 +145,8 @@ namespace GaltaTia.Tests
 
             t.Ui(() => t.Button(list, "Communiceren").SendClicked());
             await t.UntilToast("Artikel is ingekocht, voorraad is aangepast.");
-            Assert.Equal(14, t.Retail.Article(Tulp).Stock["W01"].Quantity);
-            Assert.Contains(t.Retail.Requests, r => r.Kind == "Inkoop" && r.Quantity == 2 && r.Detail == "L02");
+            Assert.Equal(17, t.Retail.Article(Tulp).Stock["W01"].Quantity);
+            Assert.Contains(t.Retail.Requests, r => r.Kind == "Inkoop" && r.Quantity == 5 && r.Detail == "L02");
         }
 
         [Fact]
@@ -137,21 +165,26 @@ namespace GaltaTia.Tests
             t.Services.Scanner.ClipboardChanged(Tulp);
             await t.Until(() => print.IsEnabled, "first label listed");
             t.Services.Scanner.ClipboardChanged(Tulp);
+            // A typed quantity is stored as +/- stores it.
+            var count = t.Field<Entry>(page, "aantalEntry");
+            await t.Until(() => count.Text == "2", "second label counted");
+            t.Type(count, "7");
             t.Ui(() => print.SendClicked());
             var list = await t.UntilPage<EtiketofSchaplabelListPage>();
             var rows = t.Field<ListView>(list, "listView");
-            Assert.Equal(new[] { "8711111000028:2", Tulp + ":2" }, t.Ui(() => rows.ItemsSource.Cast<ViewModels.EtiketofSchaplabelListRow>().Select(r => r.eancode + ":" + r.aantal)));
+            Assert.Equal(new[] { "8711111000028:2", Tulp + ":7" }, t.Ui(() => rows.ItemsSource.Cast<ViewModels.EtiketofSchaplabelListRow>().Select(r => r.eancode + ":" + r.aantal)));
 
-            // The row's pen opens the edit page, whose "+" changes the listed count.
+            // The row's pen opens the edit page, where "+" and a typed count change the listed count.
             t.TapIcon(rows, 1);
             var edit = await t.UntilPage<Views.EtiketofSchaplabelListEditPage>();
             t.Ui(() => t.Button(edit, "+").SendClicked());
+            t.Type(t.Find<Entry>(edit), "9");
             await t.Ui(() => edit.Navigation.PopAsync(false));
             await t.Until(() => t.Top == list, "back on the list");
 
             t.Ui(() => t.Button(list, "Communiceren").SendClicked());
             await t.UntilToast("Labels worden geprint");
-            Assert.Contains(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == Tulp && r.Quantity == 3 && r.Shop == "W01");
+            Assert.Contains(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == Tulp && r.Quantity == 9 && r.Shop == "W01");
             Assert.Contains(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == "8711111000028" && r.Quantity == 2);
         }
     
@@ -259,6 +292,25 @@ namespace GaltaTia.Tests
             var entries = t.Ui(() => chart.Chart.Entries.ToList());
             Assert.Equal(expected.Select(k => "Wk " + k.Week), entries.Select(e => e.Label));
             Assert.Equal(expected.Select(k => (float)k.SalesCount), entries.Select(e => e.Value));
+
+            // A second scan looks up that code alone: one lookup, one connection check.
+            var connection = new CountingConnection();
+            DependencyService.RegisterSingleton<Interfaces.IConnectionManager>(connection);
+            t.Services.Scanner.ClipboardChanged("8711111000028");
+            var roos = await t.App.dallatoApiService.GetKPIArticle("8711111000028", "Afgelopen6WKHJ");
+            await t.Until(() => chart.Chart.Entries.Select(e => e.Value).SequenceEqual(roos.Select(k => (float)k.SalesCount)) && t.Field<Entry>(page, "artikelEntry").IsEnabled, "second article charted");
+            Assert.Equal(1, connection.Checks);
+        }
+
+        class CountingConnection : Interfaces.IConnectionManager
+        {
+            public int Checks;
+
+            public bool IsConnected()
+            {
+                Checks++;
+                return true;
+            }
         }
 
         [Fact]

@@ -250,7 +250,6 @@ namespace GaltaTia.Views.Scannen
                     aantalopvoorraadEntry.Text = currentstock.ToString();
                     inbestellingEntry.Text = Convert.ToInt32(product.Ordered).ToString();
                     volgendeButton.IsEnabled = true;
-                    volgendeButton.Text = "Toevoegen";
                 });
             }
             return advice != null;

@@ -44,6 +44,8 @@ namespace GaltaTia.Views.Scannen
             // The plus and minus buttons call EditArtikelList, so each change is passed back to
             // the list page right away.
             this.plusminusbuttonLayout = ((App)Current).viewService.CreatePlusMinusButtonStack(aantalEntry, EditArtikelList);
+            // A typed quantity is passed back the same way.
+            this.aantalEntry.Unfocused += (a, c) => { if (!string.IsNullOrWhiteSpace(this.aantalEntry.Text)) EditArtikelList(); };
 
             this.aantalLayout = new StackLayout()
             {

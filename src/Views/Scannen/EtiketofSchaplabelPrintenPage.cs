@@ -56,6 +56,8 @@ namespace GaltaTia.Views.Scannen
                 HorizontalOptions = LayoutOptions.FillAndExpand
             };
             plusminusbuttonLayout = ((App)Application.Current).viewService.CreatePlusMinusButtonStack(aantalEntry, PlusMinusEvent);
+            // A typed quantity is stored as the plus/minus buttons store it.
+            aantalEntry.Unfocused += (a, c) => { if (!string.IsNullOrWhiteSpace(aantalEntry.Text)) PlusMinusEvent(); };
 
             aantalLayout = new StackLayout
             {

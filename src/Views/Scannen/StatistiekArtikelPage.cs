@@ -616,7 +616,6 @@ namespace GaltaTia.Views.Scannen
         
         public async override void NewScanValue(object sender, EventArgs e)
         {
-            ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
             // This assumes the event args are always a ClipboardChangedEvent; any other type
             // throws here.
             var clipboardvalue = ((ClipboardChangedEvent)e).Value;
@@ -625,6 +624,9 @@ namespace GaltaTia.Views.Scannen
             {
                 ScanningComplete(clipboardvalue, "Statistiek artikel", false);
             }
+            // After the lookup has started and disabled the scanner entry, so the code it copies
+            // there starts no second lookup.
+            ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
         }
     }
 }

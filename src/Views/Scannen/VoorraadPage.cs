@@ -450,7 +450,6 @@ namespace GaltaTia.Views.Scannen
                 scannerartikelEntry.TextColor = Color.Black;
                 // Set the text to Connect
                 communiceerButton.Text = "Communiceren";
-                // AllFieldsFilledInCheck also forces the stock switch on.
                 AllFieldsFilledInCheck();
                 labelprintenButton.IsEnabled = false;
 
@@ -707,7 +706,8 @@ namespace GaltaTia.Views.Scannen
 
             // Get entries
             List<Entry> entries = new List<Entry>() { artikelEntry, scannerartikelEntry, aantalopvoorraadEntry };
-            List<Button> buttons = new List<Button>() { communiceerButton, scannenButton };
+            // Communiceren is left to the lookup, which enables it only for a found product.
+            List<Button> buttons = new List<Button>() { scannenButton };
 
             // Disable INPUT until we are done
             ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
@@ -765,10 +765,6 @@ namespace GaltaTia.Views.Scannen
                 if (String.IsNullOrWhiteSpace(minvoorraadEntry.Text) || String.IsNullOrWhiteSpace(maxvoorraadEntry.Text) || double.Parse(minvoorraadEntry.Text) > double.Parse(maxvoorraadEntry.Text))
                     valueschanged = false;
             }
-
-            // Every validation forces the stock-article switch on, which overwrites what the user
-            // chose. If the switch was set off by hand, this makes it true again before sending.
-            voorraadartikelSwitch.IsToggled = true;
 
             communiceerButton.IsEnabled = valueschanged;
         }
