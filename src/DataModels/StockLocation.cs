@@ -18,5 +18,8 @@ namespace GaltaTia.DataModels
         public string LocationCode { get; set; }
         public bool Primary { get; set; }
         public string ProductIdentifier { get; set; }
+        /// <summary>Queued locally as an add or update (true) or as a delete (false).</summary>
+        [JsonIgnore]
+        public bool ToUpdate { get; set; }
     }
 }

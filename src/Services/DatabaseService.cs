@@ -273,6 +273,8 @@ namespace GaltaTia.Services
             // Only the code is kept for later matching, because the sync looks the Location up
             // again from the server's list. stock.Location must not be null here.
             stock.LocationCode = stock.Location.Code;
+            // Both queues share one table; this keeps them apart.
+            stock.ToUpdate = toUpdate;
             if(toUpdate)
             {
                 ToUpdateStockLocations.Insert(stock);
@@ -291,8 +293,8 @@ namespace GaltaTia.Services
         public async Task ShopDataSyncen()
         {
             List<OrderLine> toSyncOrderLines = ToSyncOrderLines.GetAll();
-            List<StockLocation> toDeletStocklocations = ToDeleteStockLocations.GetAll();
-            List<StockLocation> toUpdateStockLocations = ToUpdateStockLocations.GetAll();
+            List<StockLocation> toDeletStocklocations = ToDeleteStockLocations.GetList(x => !x.ToUpdate);
+            List<StockLocation> toUpdateStockLocations = ToUpdateStockLocations.GetList(x => x.ToUpdate);
             // With nothing queued, the method returns without any toast.
             if (toSyncOrderLines.Any() ||
                 toDeletStocklocations.Any() || 

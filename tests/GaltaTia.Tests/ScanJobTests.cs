@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
+using GaltaTia.Services;
 using GaltaTia.Views.Scannen;
 using Xamarin.Forms;
 using Xunit;
@@ -313,28 +314,70 @@ namespace GaltaTia.Tests
             }
         }
 
-        [Fact]
-        public async Task MagazijnLocatiesRemovesAStockLocationOnCommuniceren()
+        static async Task<(TestApp, Views.Scannen.MagazijnLocatie.MagazijnLocatiesPage, Views.Scannen.MagazijnLocatie.MagazijnLocatiesTableLayout, ListView)> OpenMagazijnLocaties(string eancode)
         {
             var (t, page) = await TestApp.OpenScanPage<Views.Scannen.MagazijnLocatie.MagazijnLocatiesPage>("Magazijn locaties");
-            await using var _ = t;
             await t.Until(() => t.Field<Entry>(page, "scannerartikelEntry") != null, "page built");
             var table = t.Field<Views.Scannen.MagazijnLocatie.MagazijnLocatiesTableLayout>(page, "magazijnLocatiesTableLayout");
-            await t.Until(() => t.Field<ListView>(table, "_magezijnListView") != null, "table built");
+            await t.Until(() => t.Field<System.Collections.Generic.List<DataModels.Location>>(table, "_listAllLocations") != null, "table built");
             var rows = t.Field<ListView>(table, "_magezijnListView");
+            t.Ui(() => t.Field<Entry>(page, "scannerartikelEntry").Text = eancode);
+            await t.Until(() => rows.ItemsSource != null && t.Field<Image>(table, "_plusImage").IsEnabled, "locations of the article");
+            return (t, page, table, rows);
+        }
 
-            t.Ui(() => t.Field<Entry>(page, "scannerartikelEntry").Text = Tulp);
-            await t.Until(() => rows.ItemsSource != null && rows.ItemsSource.Cast<object>().Count() == 2, "locations of the article");
+        /// <summary>Adds a location of Winkel Centrum through the plus icon's popup.</summary>
+        static void AddLocation(TestApp t, Page page, Views.Scannen.MagazijnLocatie.MagazijnLocatiesTableLayout table, string code)
+        {
+            t.Tap(t.Field<Image>(table, "_plusImage"));
+            t.Ui(() => t.Find<CustomControls.DropDown.ScDropDown>(page, d => d.Items.Contains(code)).SelectedValue = code);
+            t.Ui(() => t.Button(page, "Bevestigen").SendClicked());
+        }
+
+        [Fact]
+        public async Task MagazijnLocatiesSendsTheChangesKeptOfflineWhenTheHomePageAppears()
+        {
+            var (t, page, table, rows) = await OpenMagazijnLocaties(Tulp);
+            await using var _ = t;
             var noord = t.Ui(() => rows.ItemsSource.Cast<DataModels.StockLocation>().Single(s => s.BranchName == "Winkel Noord"));
             Assert.Equal("C-01", noord.Location.Code);
-
             t.Ui(() => rows.SelectedItem = noord);
             t.Tap(t.Field<Image>(table, "_trashImage"));
+            AddLocation(t, page, table, "B-01");
             var send = t.Field<Button>(table, "_communicerenButton");
-            await t.Until(() => send.Text == "Communiceren (1 Update)" && send.IsEnabled, "delete queued");
+            await t.Until(() => send.Text == "Communiceren (2 Update)" && send.IsEnabled, "changes queued");
+
+            string server = DallatoApiService.BaseAddress;
+            DallatoApiService.BaseAddress = "http://127.0.0.1:9/";
             t.Ui(() => send.SendClicked());
-            await t.Until(() => Helpers.CacheService.ToDeleteStockLocations.Count == 0, "queue sent");
-            Assert.Equal(1, Assert.Single(t.Retail.StockLocations).RowId);
+            await t.Until(() => Helpers.CacheService.ToDeleteStockLocations.Count + Helpers.CacheService.ToUpdateStockLocations.Count == 0, "changes kept for the sync");
+            DallatoApiService.BaseAddress = server;
+            await t.Ui(() => page.Navigation.PopToRootAsync(false));
+            await t.UntilToast("Synchroniseren van 0 orderLines en 2 StockLocations");
+            await t.UntilToast("Synchroniseren van lokaal opgeslagen data is gelukt.");
+            Assert.Equal(new[] { "W01/A-01", "W01/B-01" }, t.Retail.StockLocations.Select(s => s.Shop + "/" + s.Location).OrderBy(s => s));
+            Assert.Empty(new Data.GenericRepository<DataModels.StockLocation>().GetAll());
+        }
+
+        [Fact]
+        public async Task MagazijnLocatiesSendsNothingForANewRowTrashedBeforeSending()
+        {
+            // Roos has no locations yet.
+            var (t, page, table, rows) = await OpenMagazijnLocaties("8711111000028");
+            await using var _ = t;
+            AddLocation(t, page, table, "B-01");
+            await t.Until(() => rows.ItemsSource.Cast<object>().Count() == 1, "new row listed");
+            t.Ui(() => rows.SelectedItem = rows.ItemsSource.Cast<object>().Single());
+            t.Tap(t.Field<Image>(table, "_trashImage"));
+            var send = t.Field<Button>(table, "_communicerenButton");
+            Assert.False(t.Ui(() => send.IsEnabled));
+
+            // With its only row gone, a location is still added for the scanned article.
+            AddLocation(t, page, table, "A-02");
+            await t.Until(() => send.Text == "Communiceren (1 Update)" && send.IsEnabled, "new row queued");
+            t.Ui(() => send.SendClicked());
+            await t.Until(() => Helpers.CacheService.ToUpdateStockLocations.Count == 0, "sent");
+            Assert.Equal("W01/A-02", t.Retail.StockLocations.Where(s => s.Article == "A1002").Select(s => s.Shop + "/" + s.Location).Single());
         }
     }
 }

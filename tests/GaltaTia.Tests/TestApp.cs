@@ -50,6 +50,9 @@ namespace GaltaTia.Tests
             test.Server = RetailServer.Build("http://127.0.0.1:0");
             await test.Server.StartAsync();
             DallatoApiService.BaseAddress = test.Server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/";
+            // A new run of the app starts with empty in-memory queues.
+            Helpers.CacheService.ToUpdateStockLocations.Clear();
+            Helpers.CacheService.ToDeleteStockLocations.Clear();
             while (device.AlertAnswers.TryDequeue(out _)) { }
             while (device.Dialogs.TryDequeue(out _)) { }
             return test;

@@ -400,8 +400,10 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             }
 
             // A delete is only queued here. The row disappears from the list at once but stays in
-            // the cache until SyncListWithAPI succeeds for it.
-            CacheService.ToDeleteStockLocations.Add(item);
+            // the cache until SyncListWithAPI succeeds for it. A row the server never had (RowId
+            // 0) only leaves the add queue.
+            CacheService.ToUpdateStockLocations.Remove(item);
+            if (item.RowId != 0) CacheService.ToDeleteStockLocations.Add(item);
             _listStockLocations.Remove(item);
             ReapplyListViewSource();
             ClosePopop();
@@ -698,14 +700,17 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 {
                     var deleteResult = await _dallatoApiService.RemoveStockLocations(toDeletItem, true);
 
-                    // Only a true result clears the entry. A false result or an exception keeps it
-                    // queued for the next sync, and the count below reports it.
+                    // Only a true result clears the entry. A false result keeps it queued for the
+                    // next sync, and the count below reports it.
                     if (deleteResult == true)
                         CacheService.ToDeleteStockLocations.Remove(toDeletItem);
                 }
                 catch (Exception)
                 {
+                    // The server cannot be reached: the delete waits for the home page's sync.
                     CrossToastPopUp.Current.ShowToastMessage("Failed to Remove item");
+                    ((App)Application.Current).databaseService.SaveStockLocationsLocally(toDeletItem, false);
+                    CacheService.ToDeleteStockLocations.Remove(toDeletItem);
                 }
             }
 
@@ -716,14 +721,17 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 {
                     var insertResult = await _dallatoApiService.AddOrUpdateStockLocations(toDeletItem, true);
 
-                    // Any non-null result counts as success. Failed entries stay in the cache and
-                    // are counted in the message below.
+                    // Any non-null result counts as success. A null result stays in the cache and
+                    // is counted in the message below.
                     if (insertResult != null)
                         CacheService.ToUpdateStockLocations.Remove(toDeletItem);
                 }
                 catch (Exception)
                 {
+                    // As above: the change waits for the home page's sync.
                     CrossToastPopUp.Current.ShowToastMessage("Failed to Update item");
+                    ((App)Application.Current).databaseService.SaveStockLocationsLocally(toDeletItem, true);
+                    CacheService.ToUpdateStockLocations.Remove(toDeletItem);
                 }
             }
 
@@ -749,9 +757,6 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
         public void ClosePopop()
         {
-            // Clearing the scanned code means a later add falls back to the code held in this
-            // field. It is set again only by ScanningComplete.
-            _eanCode = "";
             _magezijnListView.SelectedItem = null;
             magazijnLocatiesPage.layout.Opacity = 1;
             magazijnLocatiesPage.layout.IsEnabled = true;
