@@ -48,12 +48,24 @@ namespace GaltaTia.Tests
             Assert.Equal(12.50f, hours.Single(e => e.Label == "14:00").Value, 2);
             Assert.Equal(2, t.App.databaseService.GetStatistiekenFromShopPerHour(DateTime.Today, "Winkel Centrum").Count);
 
+            // ◀ shows yesterday's hours, the week view yesterday's week, and ▶ today's week, whose
+            // last day is fetched.
+            await Arrow(t, shop, "dayNavigationButtonLeft");
+            await t.Until(() => chart.Chart.Entries.Any(e => e.Label == "10:00" && Math.Abs(e.Value - 14.85f) < 0.001f), "yesterday's hours");
             t.Ui(() => t.Field<Picker>(shop, "typePicker").SelectedIndex = 1);
-            await t.Until(() => chart.Chart.Entries.Count() == 7, "week charted");
+            await t.Until(() => chart.Chart.Entries.Count() == 7 && chart.Chart.Entries.Last().Label == DateTime.Today.AddDays(-1).ToString("dd-MM-yy"), "yesterday's week");
+            await Arrow(t, shop, "dayNavigationButtonRight");
+            await t.Until(() => chart.Chart.Entries.Last().Label == DateTime.Today.ToString("dd-MM-yy"), "week charted");
             var week = t.Ui(() => chart.Chart.Entries.ToList());
-            Assert.Equal(DateTime.Today.ToString("dd-MM-yy"), week.Last().Label);
             Assert.Equal(34.90f, week.Last().Value, 2);
             Assert.Equal(29.80f, week[5].Value, 2);
+        }
+
+        /// <summary>Taps a day arrow of the shop page once it takes taps again.</summary>
+        static async Task Arrow(TestApp t, StatistiekPage shop, string arrow)
+        {
+            await t.Until(() => t.Field<bool>(shop, "listViewDoneLoading"), "arrows free");
+            t.Tap(t.Field<Image>(shop, arrow));
         }
 
         [Fact]
@@ -77,6 +89,20 @@ namespace GaltaTia.Tests
             t.Ui(() => t.Button(settings, "Winkels opnieuw ophalen").SendClicked());
             await t.Until(() => picker.ItemsSource.Count == 3, "shops fetched again");
             Assert.Equal(3, t.App.databaseService.GetShops().Count);
+
+            // With no shops on the server, a fetch loads once and not again until asked.
+            var connection = new TestApp.CountingConnection();
+            DependencyService.RegisterSingleton<Interfaces.IConnectionManager>(connection);
+            var refresh = t.Button(settings, "Winkels opnieuw ophalen");
+            var shops = t.Retail.Users.Single(u => u.Name == "JDEVRIES").Shops;
+            var stored = shops.ToList();
+            shops.Clear();
+            t.Ui(() => refresh.SendClicked());
+            await t.Until(() => t.App.databaseService.GetShops().Count == 0 && refresh.IsEnabled, "no shops fetched");
+            shops.AddRange(stored);
+            t.Ui(() => refresh.SendClicked());
+            await t.Until(() => t.App.databaseService.GetShops().Count == 3 && refresh.IsEnabled, "shops fetched again");
+            Assert.Equal(2, connection.Checks);
         }
     }
 }

@@ -295,7 +295,7 @@ namespace GaltaTia.Tests
             Assert.Equal(expected.Select(k => (float)k.SalesCount), entries.Select(e => e.Value));
 
             // A second scan looks up that code alone: one lookup, one connection check.
-            var connection = new CountingConnection();
+            var connection = new TestApp.CountingConnection();
             DependencyService.RegisterSingleton<Interfaces.IConnectionManager>(connection);
             t.Services.Scanner.ClipboardChanged("8711111000028");
             var roos = await t.App.dallatoApiService.GetKPIArticle("8711111000028", "Afgelopen6WKHJ");
@@ -303,16 +303,6 @@ namespace GaltaTia.Tests
             Assert.Equal(1, connection.Checks);
         }
 
-        class CountingConnection : Interfaces.IConnectionManager
-        {
-            public int Checks;
-
-            public bool IsConnected()
-            {
-                Checks++;
-                return true;
-            }
-        }
 
         static async Task<(TestApp, Views.Scannen.MagazijnLocatie.MagazijnLocatiesPage, Views.Scannen.MagazijnLocatie.MagazijnLocatiesTableLayout, ListView)> OpenMagazijnLocaties(string eancode)
         {

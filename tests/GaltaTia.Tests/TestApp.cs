@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using GaltaTia.Host;
 using GaltaTia.RetailApi;
@@ -163,6 +164,18 @@ namespace GaltaTia.Tests
         {
             await Until(() => App.MainPage.Navigation.NavigationStack.Last() is T, "page " + typeof(T).Name);
             return (T)Top;
+        }
+
+        /// <summary>A connected network that counts the app's checks: one per load.</summary>
+        public class CountingConnection : Interfaces.IConnectionManager
+        {
+            public int Checks;
+
+            public bool IsConnected()
+            {
+                Interlocked.Increment(ref Checks);
+                return true;
+            }
         }
 
         public async ValueTask DisposeAsync()

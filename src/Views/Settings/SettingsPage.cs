@@ -139,7 +139,7 @@ namespace GaltaTia.Views.Settings
 
                          // Reloads from the database rather than from the server result, so the
                          // picker always shows what RegisterShops stored.
-                         FillPickerWithShopData();
+                         FillPickerWithShopData( false );
                      }
                      catch
                      {
@@ -165,7 +165,7 @@ namespace GaltaTia.Views.Settings
              } );
         }
 
-        private void FillPickerWithShopData()
+        private void FillPickerWithShopData( bool refreshWhenEmpty = true )
         {
             // The database read runs off the main thread; the picker is only touched in the
             // BeginInvokeOnMainThread callback below.
@@ -199,10 +199,10 @@ namespace GaltaTia.Views.Settings
                       else
                       {
                           // With no shops stored, or a first entry with no description, a server
-                          // reload is started; RefreshShopNames ends by calling this method again,
-                          // so an empty or failing reload keeps the list unfilled without looping
-                          // further.
-                          RefreshShopNames();
+                          // reload is started; RefreshShopNames ends by calling this method again
+                          // without a reload, so an empty or failing reload keeps the list unfilled
+                          // without looping further.
+                          if ( refreshWhenEmpty ) RefreshShopNames();
                       }
                   } );
               } );

@@ -248,8 +248,9 @@ namespace GaltaTia.Views.Statistiek
             var statistiekupdated = (App.Current as App).databaseService.GetLastUpdated(datepicker.Date.ToShortDateString(), dropdowndataType[typePicker.SelectedIndex].Value);
 
             // Only for day value.
-            // Only use last day (today) for "last updated".
-            if (dropdowndataType[typePicker.SelectedIndex].Value == "Day")
+            // Only use last day (today) for "last updated". A selected day without a record is
+            // fetched.
+            if (statistiekupdated != null && dropdowndataType[typePicker.SelectedIndex].Value == "Day")
             {
                 var oldstatistiekupdated = statistiekupdated;
 
@@ -270,8 +271,7 @@ namespace GaltaTia.Views.Statistiek
 
                     // The result is the oldest LastUpdated across the seven days; if any of days
                     // 1–6 has no record the loop breaks and statistiekupdated stays null, which
-                    // forces GatherData. A missing record for the selected day itself can be
-                    // replaced by an older day's record, so the cache is still used.
+                    // forces GatherData.
                     statistiekupdated = oldstatistiekupdated;
                 }
             }
