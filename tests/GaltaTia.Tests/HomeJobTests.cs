@@ -98,10 +98,13 @@ namespace GaltaTia.Tests
             var stored = shops.ToList();
             shops.Clear();
             t.Ui(() => refresh.SendClicked());
-            await t.Until(() => t.App.databaseService.GetShops().Count == 0 && refresh.IsEnabled, "no shops fetched");
+            // Once none are stored, the fetch's end comes after its start on the UI thread.
+            await t.Until(() => t.App.databaseService.GetShops().Count == 0, "no shops stored");
+            await t.Until(() => refresh.IsEnabled, "fetch ended");
             shops.AddRange(stored);
             t.Ui(() => refresh.SendClicked());
-            await t.Until(() => t.App.databaseService.GetShops().Count == 3 && refresh.IsEnabled, "shops fetched again");
+            await t.Until(() => t.App.databaseService.GetShops().Count == 3, "shops stored again");
+            await t.Until(() => refresh.IsEnabled, "second fetch ended");
             Assert.Equal(2, connection.Checks);
         }
     }

@@ -43,7 +43,8 @@ namespace GaltaTia.Tests
             t.Ui(() => list.NotifyRowTapped(rows.FindIndex(r => r.Object == "A-01"), null));
             t.Ui(() => t.Button(locations, "Volgende").SendClicked());
 
-            await t.UntilPage<ArtikelRapenScanPage>();
+            var scan = await t.UntilPage<ArtikelRapenScanPage>();
+            await t.Until(() => t.Field<bool>(scan, "onScanChangeSubscribed") && t.Field<Button>(scan, "_bevestigenButton") != null, "articles to pick shown");
             Assert.Contains("W01/A-01", t.Retail.Locks);
             return t;
         }
