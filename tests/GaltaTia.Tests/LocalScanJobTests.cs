@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
 using GaltaTia.DataModels;
-using GaltaTia.Services;
 using GaltaTia.ViewModels.Carousel;
 using GaltaTia.Views.Scannen;
 using GaltaTia.Views.Scannen.Carousel;
@@ -89,11 +88,10 @@ namespace GaltaTia.Tests
             // and a change of "Voorraad artikel" alone can be saved.
             t.Ui(() => first.scannerartikelEntry.Text = VaasHoog);
             await t.Until(() => stock.Text == "6" && stock.IsEnabled, "looked up");
-            string server = DallatoApiService.BaseAddress;
-            DallatoApiService.BaseAddress = "http://127.0.0.1:9/";
+            t.Reachable(false);
             t.Ui(() => send.SendClicked());
             await t.UntilToast("Het artikel is lokaal opgeslagen");
-            DallatoApiService.BaseAddress = server;
+            t.Reachable(true);
             await t.Until(() => t.Top is NieuweVoorraadPage kept && kept != page, "list of kept articles");
             var kept = Item<NieuwArtikelPage>(t, t.Top, 1);
             var save = t.Field<Button>(kept, "toevoegenButton");

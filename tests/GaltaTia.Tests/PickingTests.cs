@@ -6,7 +6,6 @@ using GaltaTia.CustomControls.RadioButton;
 using GaltaTia.DataModels;
 using GaltaTia.Views.Scannen;
 using GaltaTia.Views.Scannen.ArtikelRapen;
-using GaltaTia.Services;
 using Xamarin.Forms;
 using Xunit;
 
@@ -60,22 +59,24 @@ namespace GaltaTia.Tests
             await t.UntilToast("Hoeft niet geraapt worden");
 
             // A pick that could not be sent is sent from the summary, step 4.
-            var page = t.Top;
-            string server = DallatoApiService.BaseAddress;
-            DallatoApiService.BaseAddress = "http://127.0.0.1:9/";
-            t.Services.Scanner.ClipboardChanged("8711111000011");
-            await t.UntilToast("Het is niet gelukt om de gescande producten te versturen naar de server.");
-            var summary = await Summary(t, page);
-            DallatoApiService.BaseAddress = server;
+            var summary = await SummaryOfAnUnsentPick(t);
+            t.Reachable(true);
             t.Ui(() => t.Button(summary, "Bevestigen").SendClicked());
             await t.UntilToast("Geraapte bestellingen zijn verwerkt.");
             await t.UntilPage<Views.HomePage>();
             Assert.Equal(2, t.Retail.CustomerOrders.SelectMany(o => o.Lines).Sum(l => l.Delivered));
         }
 
-        /// <summary>Presses the scan page's "Bevestigen" and waits for the summary, step 4.</summary>
-        static async Task<ArtikelRapenSamenvatten> Summary(TestApp t, Page page)
+        /// <summary>
+        /// With the server unreachable, picks a tulip, then presses the scan page's "Bevestigen"
+        /// and waits for the summary, step 4.
+        /// </summary>
+        static async Task<ArtikelRapenSamenvatten> SummaryOfAnUnsentPick(TestApp t)
         {
+            var page = t.Top;
+            t.Reachable(false);
+            t.Services.Scanner.ClipboardChanged("8711111000011");
+            await t.UntilToast("Het is niet gelukt om de gescande producten te versturen naar de server.");
             t.Ui(() => t.Button(page, "Bevestigen").SendClicked());
             return await t.UntilPage<ArtikelRapenSamenvatten>();
         }
@@ -84,17 +85,12 @@ namespace GaltaTia.Tests
         public async Task PickedLinesSavedLocallyAreSentWhenTheHomePageAppears()
         {
             await using var t = await OpenScanPage();
-            var page = t.Top;
-            string server = DallatoApiService.BaseAddress;
-            DallatoApiService.BaseAddress = "http://127.0.0.1:9/";
-            t.Services.Scanner.ClipboardChanged("8711111000011");
-            await t.UntilToast("Het is niet gelukt om de gescande producten te versturen naar de server.");
-            var summary = await Summary(t, page);
+            var summary = await SummaryOfAnUnsentPick(t);
             t.Ui(() => t.Button(summary, "Bevestigen").SendClicked());
             var saveLocal = t.Button(summary, "Lokaal opslaan om later te synchroniseren");
             await t.Until(() => saveLocal.IsVisible, "send failed, saving offered");
 
-            DallatoApiService.BaseAddress = server;
+            t.Reachable(true);
             t.Ui(() => saveLocal.SendClicked());
             await t.UntilPage<Views.HomePage>();
             await t.UntilToast("Synchroniseren van 2 orderLines en 0 StockLocations");

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using GaltaTia.Services;
 using GaltaTia.Views.Scannen;
 using Xamarin.Forms;
 using Xunit;
@@ -337,11 +336,10 @@ namespace GaltaTia.Tests
             var send = t.Field<Button>(table, "_communicerenButton");
             await t.Until(() => send.Text == "Communiceren (2 Update)" && send.IsEnabled, "changes queued");
 
-            string server = DallatoApiService.BaseAddress;
-            DallatoApiService.BaseAddress = "http://127.0.0.1:9/";
+            t.Reachable(false);
             t.Ui(() => send.SendClicked());
             await t.Until(() => Helpers.CacheService.ToDeleteStockLocations.Count + Helpers.CacheService.ToUpdateStockLocations.Count == 0, "changes kept for the sync");
-            DallatoApiService.BaseAddress = server;
+            t.Reachable(true);
             await t.Ui(() => page.Navigation.PopToRootAsync(false));
             await t.UntilToast("Synchroniseren van 0 orderLines en 2 StockLocations");
             await t.UntilToast("Synchroniseren van lokaal opgeslagen data is gelukt.");

@@ -36,6 +36,7 @@ namespace GaltaTia.Tests
         public HostSettings Settings { get; } = new HostSettings { DataFolder = Path.Combine(Path.GetTempPath(), "galtatia-" + Guid.NewGuid().ToString("N")) };
         public App App { get; private set; }
         int crashes, toasts;
+        string address;
         public AppServices Services { get; private set; }
 
         /// <summary>The app's DatabaseService on a new database file, without the app.</summary>
@@ -50,7 +51,8 @@ namespace GaltaTia.Tests
             var test = new TestApp { crashes = device.Ui.Crashes.Count, toasts = Plugin.Toast.CrossToastPopUp.Current.Messages.Count };
             test.Server = RetailServer.Build("http://127.0.0.1:0");
             await test.Server.StartAsync();
-            DallatoApiService.BaseAddress = test.Server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/";
+            test.address = test.Server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/";
+            test.Reachable(true);
             // A new run of the app starts with empty in-memory queues.
             Helpers.CacheService.ToUpdateStockLocations.Clear();
             Helpers.CacheService.ToDeleteStockLocations.Clear();
@@ -70,6 +72,9 @@ namespace GaltaTia.Tests
             test.Services = services;
             return test;
         }
+
+        /// <summary>Points the app at the retail stand-in, or at a closed port on this machine.</summary>
+        public void Reachable(bool reachable) => DallatoApiService.BaseAddress = reachable ? address : "http://127.0.0.1:9/";
 
         public T Ui<T>(Func<T> func) => device.Ui.Invoke(func);
 
