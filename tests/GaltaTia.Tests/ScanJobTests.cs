@@ -125,9 +125,14 @@ namespace GaltaTia.Tests
             await t.Until(() => count.Text == "1" && scanner.Text == "", "first scan counted");
             t.Ui(() => scanner.Text = Tulp);
             await t.Until(() => count.Text == "2", "second scan counted");
+            // With "Automatisch ophogen" off, a typed count is stored as +/- stores it.
+            t.Ui(() => page.automatischOphogenSwitch.IsToggled = false);
+            await t.Until(() => ((View)count.Parent).IsVisible && count.Text == "2", "Aantal geleverd shown");
+            t.Type(count, "3");
 
             t.Ui(() => t.Button(page, "Artikellijst").SendClicked());
             var list = await t.UntilPage<ArtikelenInkopenListPage>();
+            Assert.Equal("3", t.Ui(() => t.Field<ListView>(list, "listView").ItemsSource.Cast<ViewModels.ArtikelInkopenListRow>().Single().aantal));
             // A count typed on the row's edit page is written back.
             t.TapIcon(t.Field<ListView>(list, "listView"), 0);
             await t.Until(() => t.Top.GetType().Name == "ArtikelenInkopenListEditPage", "edit page");

@@ -95,6 +95,8 @@ namespace GaltaTia.Views.Scannen
             // Starts at "1", matching the quantity a newly scanned article gets.
             aantalgeteldEntry = new FocusedEntry(true) { Keyboard = Keyboard.Numeric, Text = "1", HorizontalOptions = LayoutOptions.FillAndExpand };
             plusminusbuttonsstack = ((App)Application.Current).viewService.CreatePlusMinusButtonStack(aantalgeteldEntry, CheckIfFormIsFilledIn);
+            // A typed quantity is stored as the plus/minus buttons store it.
+            aantalgeteldEntry.Unfocused += (a, c) => { if (!string.IsNullOrWhiteSpace(aantalgeteldEntry.Text)) CheckIfFormIsFilledIn(); };
             // Hidden at the start because automatic raising starts switched on.
             aantalGeteldStack = new StackLayout { Spacing = 0, Padding = 0, Children = { aantalGeteldLabel, aantalgeteldEntry, plusminusbuttonsstack }, IsVisible = false, Opacity = 0 };
 
