@@ -181,7 +181,7 @@ namespace GaltaTia.RetailApi
                     stock.Quantity = p.NewStockQuantity;
                     if (p.Minimum != null) stock.Minimum = p.Minimum;
                     if (p.Maximum != null) stock.Maximum = p.Maximum;
-                    stock.StockProduct = p.StockProduct;
+                    if (p.Minimum != null || p.Maximum != null) stock.StockProduct = p.StockProduct;
                     state.Requests.Add(new Request("Voorraadcorrectie", p.BranchIdentifier, p.Eancode, p.NewStockQuantity, p.Reason));
                 }
                 return Results.Ok();

@@ -62,6 +62,8 @@ namespace GaltaTia.Tests
             await t.UntilToast("Communicatie is geslaagd.");
             await t.Until(() => t.App.databaseService.GetProducts().Count == 0, "kept articles sent");
             Assert.Equal(9, t.Retail.Article(Tulp).Stock["W01"].Quantity);
+            // A count without the stock fields leaves the article's "Voorraad artikel" flag alone.
+            Assert.True(t.Retail.Article(Tulp).Stock["W01"].StockProduct);
             Assert.Equal(38, t.Retail.Article(Roos).Stock["W01"].Quantity);
         }
 
