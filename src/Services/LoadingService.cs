@@ -40,12 +40,17 @@ namespace GaltaTia.Services
 
         /// <summary>
         /// This is async void, so callers cannot await it, and exceptions from the animation are
-        /// swallowed here. The image should already be visible, or nothing runs.
+        /// swallowed here. The image should already be visible, or nothing runs. It spins until the
+        /// image is hidden; while it spins, a second call leaves it to the running one.
         /// </summary>
         public async void ShowLoading(Image loadingimage)
         {
             try
             {
+                if (loadingimage.AnimationIsRunning("RotateTo"))
+                {
+                    return;
+                }
                 while (loadingimage.IsVisible)
                 {
 
@@ -54,7 +59,6 @@ namespace GaltaTia.Services
 
                     // rotate clock-wise about our center
                     await loadingimage.RotateTo(360, 1000, Easing.Linear);
-                    break;
                 }
             }
             catch(Exception e)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GaltaTia.ViewModels;
@@ -84,6 +85,22 @@ namespace GaltaTia.Tests
 
             app.Ui(() => update.SendClicked());
             await app.Until(() => app.Device.Services.OpenedUris.Any(u => u.Host == "updates.example"), "update address opened");
+        }
+
+        [Fact]
+        public async Task TheLoadingImageSpinsUntilItIsHidden()
+        {
+            await using var t = await TestApp.Start("anna.smit@galtatia.example");
+            await t.Until(() => Home(t).listView.IsVisible, "home list");
+            var image = t.Field<Image>(Home(t), "loadingimage");
+            int turns = 0;
+            image.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Image.Rotation) && image.Rotation == 360) turns++; };
+            t.Ui(() => t.App.loadingService.EnableDisableButtonsEntries(true, image, new List<Button>(), new List<Entry>()));
+            t.Ui(() => t.App.loadingService.ShowLoading(image));
+            await t.Until(() => turns >= 3, "three turns");
+
+            t.Ui(() => t.App.loadingService.EnableDisableButtonsEntries(false, image, new List<Button>(), new List<Entry>()));
+            Assert.False(t.Ui(() => image.AnimationIsRunning("RotateTo")));
         }
     }
 }
