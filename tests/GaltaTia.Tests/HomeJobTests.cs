@@ -52,6 +52,16 @@ namespace GaltaTia.Tests
             // last day is fetched.
             await Arrow(t, shop, "dayNavigationButtonLeft");
             await t.Until(() => chart.Chart.Entries.Any(e => e.Label == "10:00" && Math.Abs(e.Value - 14.85f) < 0.001f), "yesterday's hours");
+            await t.Until(() => t.Field<bool>(shop, "listViewDoneLoading"), "hours loaded");
+            Assert.Equal(Microcharts.Orientation.Vertical, t.Ui(() => ((Microcharts.BarChart)chart.Chart).ValueLabelOrientation));
+
+            // Offline, a day never fetched shows the error, and the arrows take taps again.
+            t.Services.Connection.Online = false;
+            await Arrow(t, shop, "dayNavigationButtonLeft");
+            await t.UntilDialog("Statistiek winkel: Geen internet");
+            t.Services.Connection.Online = true;
+            await Arrow(t, shop, "dayNavigationButtonRight");
+            await t.Until(() => t.Field<bool>(shop, "listViewDoneLoading") && t.Field<DatePicker>(shop, "datepicker").Date == DateTime.Today.AddDays(-1), "back to yesterday");
             t.Ui(() => t.Field<Picker>(shop, "typePicker").SelectedIndex = 1);
             await t.Until(() => chart.Chart.Entries.Count() == 7 && chart.Chart.Entries.Last().Label == DateTime.Today.AddDays(-1).ToString("dd-MM-yy"), "yesterday's week");
             await Arrow(t, shop, "dayNavigationButtonRight");

@@ -353,7 +353,7 @@ namespace GaltaTia.Views.Statistiek
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            (chartView.Chart as BarChart).ValueLabelOrientation = verticalLabels ? Orientation.Horizontal : Orientation.Vertical;
+                            (chartView.Chart as BarChart).ValueLabelOrientation = verticalLabels ? Orientation.Vertical : Orientation.Horizontal;
 
                             if (chartView.Height < 200)
                             {
@@ -563,6 +563,8 @@ namespace GaltaTia.Views.Statistiek
             }
             catch (Exception e)
             {
+                // No chart is loading, so the day arrows take taps again.
+                listViewDoneLoading = true;
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     await Application.Current.MainPage.DisplayAlert("Statistiek winkel", e.Message, "OK");
