@@ -112,7 +112,7 @@ namespace GaltaTia.Services
             {
                 // The first tap waits 300 ms. A second tap in that window sets the counter to -1
                 // and then to 0, so this check finds 0 and skips the single-tap action. The
-                // continuation does not necessarily run on the main thread.
+                // continuation runs on the main thread, as the taps do.
                 Task.Delay(300).ContinueWith((t) =>
                 {
                     if (tapped == 1)
@@ -120,7 +120,7 @@ namespace GaltaTia.Services
                         singleTapped(args);
                         tapped = 0;
                     }
-                });
+                }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             else
             {
