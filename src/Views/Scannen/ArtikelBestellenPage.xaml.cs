@@ -439,7 +439,7 @@ namespace GaltaTia.Views.Scannen
                     {
                         MostRecentKPI = kpi;
                     }
-                    else if (kpi.Week < MostRecentKPI.Week && kpi.Year > MostRecentKPI.Year)
+                    else if (kpi.Year > MostRecentKPI.Year)
                     {
                         MostRecentKPI = kpi;
                     }

@@ -445,10 +445,10 @@ namespace GaltaTia.Views.Scannen
                 foreach (DataModels.ProductKPI k in kpis)
                 {
                     // Chooses which record is treated as most recent. A record replaces the
-                    // current choice when its year is greater and its week smaller, or when the
-                    // year matches and its week is greater.
+                    // current choice when its year is greater, or when the year matches and its
+                    // week is greater.
                     if (MostRecentKPI == null ||
-                     ((k.Week < MostRecentKPI.Week && k.Year > MostRecentKPI.Year) ||
+                     (k.Year > MostRecentKPI.Year ||
                      ((k.Week > MostRecentKPI.Week) && (k.Year == MostRecentKPI.Year))))
                     {
                         MostRecentKPI = k;

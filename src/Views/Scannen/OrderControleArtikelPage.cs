@@ -847,7 +847,7 @@ namespace GaltaTia.Views.Scannen
             {
                 foreach (var kpi in kpis)
                 {
-                    if (MostRecentKPI == null || (kpi.Week < MostRecentKPI.Week && kpi.Year > MostRecentKPI.Year) || (kpi.Week > MostRecentKPI.Week && kpi.Year == MostRecentKPI.Year))
+                    if (MostRecentKPI == null || kpi.Year > MostRecentKPI.Year || (kpi.Week > MostRecentKPI.Week && kpi.Year == MostRecentKPI.Year))
                     {
                         MostRecentKPI = kpi;
                     }

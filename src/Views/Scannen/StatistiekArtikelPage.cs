@@ -483,9 +483,8 @@ namespace GaltaTia.Views.Scannen
                 foreach (var item in kpis)
                 {
                     // An item replaces the current pick when it is a later week of the same year,
-                    // or a lower week number in a later year. Items are compared one at a time in
-                    // list order.
-                    if (MostRecentKPI == null ||   (item.Week > MostRecentKPI.Week && item.Year == MostRecentKPI.Year)  || (item.Week < MostRecentKPI.Week && item.Year > MostRecentKPI.Year))
+                    // or any week of a later year. Items are compared one at a time in list order.
+                    if (MostRecentKPI == null ||   (item.Week > MostRecentKPI.Week && item.Year == MostRecentKPI.Year)  || item.Year > MostRecentKPI.Year)
                     {
                         MostRecentKPI = item;
                     }

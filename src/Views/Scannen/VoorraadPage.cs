@@ -682,9 +682,9 @@ namespace GaltaTia.Views.Scannen
             if (kpis != null)
                 foreach (var k in kpis)
                 {
-                   // A later year only wins when its week number is lower. Example: with 2023 week
-                   // 40 held, 2024 week 10 replaces it but 2024 week 45 does not.
-                   if(MostRecentKPI == null || (k.Week < MostRecentKPI.Week && k.Year > MostRecentKPI.Year) || (k.Week > MostRecentKPI.Week && k.Year == MostRecentKPI.Year))
+                   // A later year wins whatever its week. Example: with 2023 week 40 held, 2024
+                   // week 10 and 2024 week 45 both replace it.
+                   if(MostRecentKPI == null || k.Year > MostRecentKPI.Year || (k.Week > MostRecentKPI.Week && k.Year == MostRecentKPI.Year))
                         MostRecentKPI = k;
                 }
 

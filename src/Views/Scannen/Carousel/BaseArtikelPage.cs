@@ -375,10 +375,9 @@ namespace GaltaTia.Views.Scannen.Carousel
                 foreach (ProductKPI kpi in kpis)
                 {
                     // A KPI replaces the current pick when it is from the same year with a later
-                    // week, or from a later year with an earlier week; a later year with an equal
-                    // or later week does not replace it. Example: starting from week 10 of one
-                    // year, week 3 of the next year is taken, but week 12 of the next year is not.
-                    if (MostRecentKPI == null || ((kpi.Week < MostRecentKPI.Week && kpi.Year > MostRecentKPI.Year) || (kpi.Week > MostRecentKPI.Week && kpi.Year == MostRecentKPI.Year)))
+                    // week, or from a later year whatever its week. Example: starting from week 10
+                    // of one year, week 3 and week 12 of the next year are both taken.
+                    if (MostRecentKPI == null || (kpi.Year > MostRecentKPI.Year || (kpi.Week > MostRecentKPI.Week && kpi.Year == MostRecentKPI.Year)))
                     {
                         MostRecentKPI = kpi;
                     }
