@@ -128,6 +128,12 @@ namespace GaltaTia.Tests
             // With "Automatisch ophogen" off, a typed count is stored as +/- stores it.
             t.Ui(() => page.automatischOphogenSwitch.IsToggled = false);
             await t.Until(() => ((View)count.Parent).IsVisible && count.Text == "2", "Aantal geleverd shown");
+            // Set to 0, + and − keep the article one line.
+            t.Type(count, "0");
+            t.Ui(() => t.Button(page, "+").SendClicked());
+            t.Ui(() => t.Button(page, "−").SendClicked());
+            t.Ui(() => t.Button(page, "−").SendClicked());
+            Assert.Equal(0, t.Field<System.Collections.Generic.List<DataModels.Product>>(page, "ArtikelInkopen").Single().NewStockQuantity);
             t.Type(count, "3");
 
             t.Ui(() => t.Button(page, "Artikellijst").SendClicked());
@@ -148,7 +154,7 @@ namespace GaltaTia.Tests
             t.Ui(() => t.Button(suppliers, "Selecteren").SendClicked());
             await t.Until(() => t.Top == list, "back on the list");
 
-            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            t.TapTwice(t.Button(list, "Communiceren"));
             await t.UntilToast("Artikel is ingekocht, voorraad is aangepast.");
             Assert.Equal(17, t.Retail.Article(Tulp).Stock["W01"].Quantity);
             Assert.Contains(t.Retail.Requests, r => r.Kind == "Inkoop" && r.Quantity == 5 && r.Detail == "L02");

@@ -135,6 +135,13 @@ namespace GaltaTia.Tests
             Tap(Descendants(cell.View).OfType<Image>().First(i => i.GestureRecognizers.Count > 0));
         });
 
+        /// <summary>A quick double tap: the second tap comes before the work the first one queued.</summary>
+        public void TapTwice(Button button) => Ui(() =>
+        {
+            button.SendClicked();
+            button.SendClicked();
+        });
+
         /// <summary>Taps a view that reacts to a tap.</summary>
         public void Tap(View view) => Ui(() => ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view));
 

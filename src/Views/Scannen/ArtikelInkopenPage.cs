@@ -275,7 +275,10 @@ namespace GaltaTia.Views.Scannen
                 {
                     if (Artikel.NewStockQuantity == 0)
                     {
-                        this.ArtikelInkopen.Add(Artikel);
+                        // An article set to 0 stays one line: a given amount replaces the 0, and
+                        // a rescan counts it as the switch allows.
+                        Artikel.NewStockQuantity = amount != -1 ? amount : automatischOphogenSwitch.IsToggled ? 1 : 0;
+                        aantalgeteldEntry.Text = Artikel.NewStockQuantity.ToString();
                     }
                     else
                     {

@@ -310,7 +310,7 @@ namespace GaltaTia.Views.Scannen
 
             listrow.aantal = amount;
             inkoop.NewStockQuantity = Decimal.Parse(amount, System.Globalization.CultureInfo.InvariantCulture);
-            aantalArtikelen.Text = "Aantal regels: " + ArtikelListRow.Count;
+            aantalArtikelen.Text = "Aantal regels: " + ArtikelInkopen.Count;
 
             // Clearing ItemsSource before setting it again makes the list redraw rows whose
             // quantity text changed in place.
@@ -369,6 +369,8 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         private void SendDataToServer(object sender, EventArgs e)
         {
+            // Disabled at once, so a second tap cannot start a second send.
+            communiceerbutton.IsEnabled = false;
             Task.Run(async () =>
             {
                 if (DependencyService.Get<IConnectionManager>().IsConnected())
@@ -418,6 +420,7 @@ namespace GaltaTia.Views.Scannen
                 {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
+                        communiceerbutton.IsEnabled = true;
                         await Application.Current.MainPage.DisplayAlert("Error", "U bent niet verbonden met het internet", "OK");
                     });
                 }
