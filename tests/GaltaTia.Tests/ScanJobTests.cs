@@ -94,6 +94,7 @@ namespace GaltaTia.Tests
 
             t.Services.Scanner.ClipboardChanged("8711111000028");
             await t.Until(() => stock.Text == "40" && add.IsEnabled, "hardware scan looked up");
+            t.Type(t.Field<Entry>(page, "aantalbestellenEntry"), "1.5");
             t.Ui(() => add.SendClicked());
 
             t.Ui(() => t.Button(page, "Artikellijst").SendClicked());
@@ -106,7 +107,7 @@ namespace GaltaTia.Tests
             await t.UntilDialog("niet wilt bestellen?");
             await t.Until(() => rows.ItemsSource.Cast<object>().Count() == 1, "row removed");
 
-            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            t.TapTwice(t.Button(list, "Communiceren"));
             await t.UntilToast("Artikelen zijn besteld.");
             Assert.Equal(3, t.Retail.Article(Tulp).Stock["W01"].Ordered);
             Assert.DoesNotContain(t.Retail.Requests, r => r.Eancode == "8711111000028");

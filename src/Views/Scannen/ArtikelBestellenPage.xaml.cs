@@ -237,9 +237,10 @@ namespace GaltaTia.Views.Scannen
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    // Stock is fetched separately from the advice; its result is not null-checked
-                    // before use.
+                    // Stock is fetched separately from the advice; without an answer the stock
+                    // fields are left as they are.
                     Product product = await ((App)Application.Current).dallatoApiService.GetStockByEAN(eancode);
+                    if (product == null) return;
                     // Quantities are shown as whole numbers; Convert.ToInt32 on a decimal rounds
                     // to even, e.g. 2.5 becomes 2 and 3.5 becomes 4.
                     int currentstock = Convert.ToInt32(product.NewStockQuantity);
@@ -272,7 +273,7 @@ namespace GaltaTia.Views.Scannen
                     ArtikelBestellen.Remove(previousproduct);
                 }
             }
-            else if (Convert.ToInt32(aantalbestellenEntry.Text) > 0)
+            else if (decimal.Parse(aantalbestellenEntry.Text, CultureInfo.InvariantCulture) > 0)
             {
                 Product Product = new Product()
                 {

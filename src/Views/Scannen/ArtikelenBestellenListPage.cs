@@ -253,6 +253,8 @@ namespace GaltaTia.Views.Scannen
 
         private void SendDataToServer(object sender, EventArgs e)
         {
+            // Disabled at once, so a second tap cannot start a second send.
+            communiceerbutton.IsEnabled = false;
             // The send runs off the UI thread, so every view change inside it is marshalled back
             // with BeginInvokeOnMainThread.
             Task.Run(async () =>
@@ -307,10 +309,11 @@ namespace GaltaTia.Views.Scannen
                 }
                 else
                 {
-                    // Without a connection nothing is disabled and no request is made, only an
+                    // Without a connection no request is made: the button is enabled again and an
                     // alert is shown.
                     Device.BeginInvokeOnMainThread(async () =>
                     {
+                        communiceerbutton.IsEnabled = true;
                         await Current.MainPage.DisplayAlert("Error", "U bent niet verbonden met het internet", "OK");
                     });
                 }
