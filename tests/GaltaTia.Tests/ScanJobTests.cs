@@ -181,6 +181,12 @@ namespace GaltaTia.Tests
             var count = t.Field<Entry>(page, "aantalEntry");
             await t.Until(() => count.Text == "2", "second label counted");
             t.Type(count, "7");
+            // − to 0 takes a row off the list, and a further − leaves it off.
+            t.Services.Scanner.ClipboardChanged("8711111000035");
+            await t.Until(() => count.Text == "1", "third label listed");
+            t.Ui(() => t.Button(page, "−").SendClicked());
+            t.Ui(() => t.Button(page, "−").SendClicked());
+            Assert.Equal("0", t.Ui(() => count.Text));
             t.Ui(() => print.SendClicked());
             var list = await t.UntilPage<EtiketofSchaplabelListPage>();
             var rows = t.Field<ListView>(list, "listView");
@@ -194,9 +200,9 @@ namespace GaltaTia.Tests
             await t.Ui(() => edit.Navigation.PopAsync(false));
             await t.Until(() => t.Top == list, "back on the list");
 
-            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            t.TapTwice(t.Button(list, "Communiceren"));
             await t.UntilToast("Labels worden geprint");
-            Assert.Contains(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == Tulp && r.Quantity == 9 && r.Shop == "W01");
+            Assert.Single(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == Tulp && r.Quantity == 9 && r.Shop == "W01");
             Assert.Contains(t.Retail.Requests, r => r.Kind == "Etiket" && r.Eancode == "8711111000028" && r.Quantity == 2);
         }
     

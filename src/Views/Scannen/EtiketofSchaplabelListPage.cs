@@ -279,6 +279,8 @@ namespace GaltaTia.Views.Scannen
         }
         private void SendDataToServer(object sender, EventArgs e)
         {
+            // Disabled at once, so a second tap cannot start a second send.
+            communiceerButton.IsEnabled = false;
             // Runs the connectivity check and the upload off the UI thread. Every UI change inside
             // is marshalled back with BeginInvokeOnMainThread.
             Task.Run(async () =>
@@ -308,7 +310,7 @@ namespace GaltaTia.Views.Scannen
                             {
                                 Eancode = row.eancode,
                                 Etiket = true,
-                                EtiketQuantity = int.Parse(row.aantal),
+                                EtiketQuantity = (int)decimal.Parse(row.aantal, CultureInfo.InvariantCulture),
                                 BranchIdentifier = user.DefaultShop
                             };
                             productList.Add(product);
@@ -343,10 +345,11 @@ namespace GaltaTia.Views.Scannen
                 }
                 else
                 {
-                    // With no connection nothing is sent, and the button and loading state are
-                    // left as they were.
+                    // With no connection nothing is sent: the button is enabled again and the
+                    // loading state is left as it was.
                     Device.BeginInvokeOnMainThread(async () =>
                     {
+                        communiceerButton.IsEnabled = true;
                         await Application.Current.MainPage.DisplayAlert("Error", "U bent niet verbonden met het internet", "OK");
                     });
                 }

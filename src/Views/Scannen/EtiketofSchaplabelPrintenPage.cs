@@ -289,9 +289,9 @@ namespace GaltaTia.Views.Scannen
             else
             {
                 // An unknown code is only added as a new row with quantity 1 when it comes from a
-                // scan (-1) or from plus/minus with a value of 1 or less. A larger value for a
-                // code not in the list resets the entry to 0 and adds nothing.
-                if (amount <= 1)
+                // scan (-1) or from plus/minus with a value of 1 or less, but not 0. Any other
+                // value for a code not in the list resets the entry to 0 and adds nothing.
+                if (amount != 0 && amount <= 1)
                 {
                     aantalEntry.Text = "1";
                     EtiketofSchaplabelListRow newline = new EtiketofSchaplabelListRow
