@@ -147,6 +147,25 @@ namespace GaltaTia.Tests
             t.Type(t.Find<Entry>(edit), "5");
             await t.Ui(() => edit.Navigation.PopAsync(false));
             await t.Until(() => t.Top == list, "back on the list");
+
+            // Offline, or with two suppliers under one identifier, the supplier page says so and
+            // can be left.
+            t.Services.Connection.Online = false;
+            t.Ui(() => t.Button(list, "Leverancier").SendClicked());
+            var offline = await t.UntilPage<CommunicerenLeverancierPage>();
+            await t.UntilDialog("Error: U bent niet verbonden met het internet");
+            t.Ui(() => offline.SendBackButtonPressed());
+            await t.Until(() => t.Top == list, "offline supplier page left");
+            t.Services.Connection.Online = true;
+            var twin = new RetailApi.SupplierInfo { Identifier = "L02", Name = "Glas en Co Noord" };
+            t.Retail.Suppliers.Add(twin);
+            t.Ui(() => t.Button(list, "Leverancier").SendClicked());
+            var twins = await t.UntilPage<CommunicerenLeverancierPage>();
+            await t.UntilDialog("Error: An item with the same key");
+            t.Ui(() => twins.SendBackButtonPressed());
+            await t.Until(() => t.Top == list, "supplier page with twins left");
+            t.Retail.Suppliers.Remove(twin);
+
             t.Ui(() => t.Button(list, "Leverancier").SendClicked());
             var suppliers = await t.UntilPage<CommunicerenLeverancierPage>();
             var picker = t.Find<Picker>(suppliers);

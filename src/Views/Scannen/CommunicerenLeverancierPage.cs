@@ -144,7 +144,8 @@ namespace GaltaTia.Views.Scannen
                     {
                         var suppliers = await ((App)Application.Current).dallatoApiService.GetSupplier(leverancier);
 
-                        Device.BeginInvokeOnMainThread(() =>
+                        // Awaited, so a failure to fill the list goes to the error path below.
+                        await Device.InvokeOnMainThreadAsync(() =>
                         {
                             loadingimage.IsVisible = false;
                             FillSuppliers(suppliers);
@@ -168,8 +169,9 @@ namespace GaltaTia.Views.Scannen
             }
             else
             {
-                // When offline the loading image stays visible, so the back button keeps asking
-                // the user to wait.
+                // When offline nothing loads, so the loading image is hidden and the page can be
+                // left.
+                loadingimage.IsVisible = false;
                 await Application.Current.MainPage.DisplayAlert("Error", "U bent niet verbonden met het internet", "OK");
             }
         }
