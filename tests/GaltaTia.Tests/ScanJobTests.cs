@@ -252,10 +252,31 @@ namespace GaltaTia.Tests
 
             t.Ui(() => t.Button(page, "Artikellijst").SendClicked());
             var list = await t.UntilPage<InventariserenListPage>();
-            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            t.TapTwice(t.Button(list, "Communiceren"));
             await t.UntilToast("Voorraad Geinventariseerd.");
             Assert.Equal("1006", count.Lines.Last().GetProperty("Eancode").GetString());
             Assert.Equal(6, count.Lines.Count);
+
+            // A batch that could not be sent stays in the list, and is sent from there.
+            await t.UntilPage<InventariserenPage>();
+            t.Reachable(false);
+            foreach (string code in new[] { "2001", "2002", "2003", "2004", "2005", "2006" })
+            {
+                t.Ui(() => scanner.Text = code);
+            }
+            await t.UntilDialog("Error: Er is iets fout gegaan bij het inventariseren");
+            t.Reachable(true);
+            t.Ui(() => t.Button(page, "Artikellijst").SendClicked());
+            list = await t.UntilPage<InventariserenListPage>();
+            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            await t.Until(() => count.Lines.Count == 12, "the kept batch sent from the list");
+
+            // In manual mode a count of only "-" leaves Toevoegen disabled.
+            await t.UntilPage<InventariserenPage>();
+            t.Ui(() => page.automatischOphogenSwitch.IsToggled = false);
+            t.Ui(() => t.Field<Entry>(page, "artikelEntry").Text = "3001");
+            t.Type(t.Field<Entry>(page, "aantalopvoorraadEntry"), "-");
+            Assert.False(t.Ui(() => t.Button(page, "Toevoegen").IsEnabled));
         }
     
         [Fact]

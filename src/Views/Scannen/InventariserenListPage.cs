@@ -320,6 +320,8 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         private void SendDataToServer(Object sender, EventArgs e)
         {
+            // Disabled at once, so a second tap cannot start a second send.
+            communiceerButton.IsEnabled = false;
             Task.Run(async () =>
             {
                 if (DependencyService.Get<IConnectionManager>(DependencyFetchTarget.GlobalInstance).IsConnected())
@@ -388,6 +390,7 @@ namespace GaltaTia.Views.Scannen
                 {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
+                        communiceerButton.IsEnabled = true;
                         await Xamarin.Forms.Application.Current.MainPage.DisplayAlert("Error", "U bent niet verbonden met het internet", "OK");
                     });
                 }

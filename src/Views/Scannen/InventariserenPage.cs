@@ -309,21 +309,16 @@ namespace GaltaTia.Views.Scannen
                 {
                     // Send the full batch before this new line goes in, so the batch holds exactly
                     // the previous five. ToList passes a copy, because the list is cleared
-                    // straight away while the send is still running.
+                    // straight away while the send is still running. The send marks its rows as
+                    // sent once the server took them; until then they stay in the list page's
+                    // list, so a failed batch can be sent from there.
                     if (eancodeChanged == 5)
                     {
                         SendDataToServer(articleLines.ToList());
-                        foreach (InventariserenListRow line in articleLines)
-                        {
-                            // Marks the rows as sent as soon as the send starts. The send's own
-                            // result is not waited for here.
-                            line.status = true;
-                        }
                         eancodeChanged = 0;
-                        articleLines.Clear();
-                        // Both lists are cleared, so a code from an earlier batch is not found
+                        // The batch list is cleared, so a code from an earlier batch is not found
                         // again. Scanning it again starts a new line at 1.
-                        articlelistpageLines.Clear();
+                        articleLines.Clear();
                     }
 
                     // if product doesnt exist
@@ -419,10 +414,12 @@ namespace GaltaTia.Views.Scannen
 
         public void RemoveDeletedArticle(string eancode)
         {
-            // First() throws when the code is not in the current batch, for example a row from a
-            // batch already sent.
-            articleLines.Remove(articleLines.Where(x => x.eancode == eancode).First());
-            eancodeChanged--;
+            // A row of a batch whose send failed, or one set to 0, is no longer in the current
+            // batch: then only the list page held it.
+            if (articleLines.Remove(articleLines.Where(x => x.eancode == eancode).FirstOrDefault()))
+            {
+                eancodeChanged--;
+            }
         }
 
         public void ClearArticleLines()
@@ -461,13 +458,8 @@ namespace GaltaTia.Views.Scannen
                     if (eancodeChanged == 5)
                     {
                         SendDataToServer(articleLines.ToList());
-                        foreach (InventariserenListRow line in articleLines)
-                        {
-                            line.status = true;
-                        }
                         eancodeChanged = 0;
                         articleLines.Clear();
-                        articlelistpageLines.Clear();
                     }
 
                     var row = new InventariserenListRow()
@@ -834,13 +826,13 @@ namespace GaltaTia.Views.Scannen
 
         /// <summary>
         /// The button is enabled only in manual mode, with a code entered and a quantity of at
-        /// least zero. Text that is not a number makes Parse throw.
+        /// least zero. Text that is not a number leaves it disabled.
         /// </summary>
         void CheckIfFormIsFilledIn()
         {
             if (!string.IsNullOrEmpty(artikelEntry.Text)
                 && !string.IsNullOrEmpty(aantalopvoorraadEntry.Text)
-                && decimal.Parse(aantalopvoorraadEntry.Text, System.Globalization.CultureInfo.InvariantCulture) >= 0
+                && decimal.TryParse(aantalopvoorraadEntry.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal aantal) && aantal >= 0
                 && automatischOphogenSwitch.IsToggled == false)
             {
                 toevoegenButton.IsEnabled = true;
