@@ -325,10 +325,22 @@ namespace GaltaTia.Tests
             Assert.Equal("3.0", rows.Single(r => r.Eancode == Tulp).Delivered);
             Assert.Equal(Color.Red, rows.Single(r => r.Eancode == Tulp).DefaultColor);
 
+            // A dismissed choice sends nothing.
+            var send = t.Button(list, "Communiceren");
+            t.Device.ActionSheetAnswers.Enqueue(null);
+            t.Ui(() => send.SendClicked());
+            await t.UntilDialog("Wil u dit order gedeeltelijk of volledig verwerken?");
+            await t.Until(() => send.IsEnabled && !t.Field<Image>(list, "loadingimage").IsVisible, "choice dismissed");
+            Assert.Equal("Open", t.Retail.PurchaseOrders.Single().Status);
+
+            // Communiceren is enabled again only once the send has ended.
+            bool enabledWhileSending = false;
+            t.Ui(() => send.PropertyChanged += (s, e) => enabledWhileSending |= e.PropertyName == nameof(Button.IsEnabled) && send.IsEnabled && !Plugin.Toast.CrossToastPopUp.Current.Messages.Contains("Order controle is verwerkt."));
             t.Device.ActionSheetAnswers.Enqueue("Gedeeltelijk");
-            t.Ui(() => t.Button(list, "Communiceren").SendClicked());
+            t.Ui(() => send.SendClicked());
             await t.UntilToast("Order controle is verwerkt.");
             await t.Until(() => t.Top == page, "back on the order page");
+            Assert.False(enabledWhileSending);
             Assert.Equal(15, t.Retail.Article(Tulp).Stock["W01"].Quantity);
             Assert.Equal("Gedeeltelijk verwerkt", t.Retail.PurchaseOrders.Single().Status);
         }

@@ -151,14 +151,17 @@ namespace GaltaTia.Views.Scannen
                         ((App)Application.Current).loadingService.ShowLoading(loadingimage);
                     });
 
-                    Device.BeginInvokeOnMainThread(async () =>
+                    // Awaited, so the buttons are restored below only once the choice and the send
+                    // have ended.
+                    await Device.InvokeOnMainThreadAsync(async () =>
                     {
                         try
                         {
                             var result = await Application.Current.MainPage.DisplayActionSheet("Wil u dit order gedeeltelijk of volledig verwerken?","Annuleeren", null,"Volledig","Gedeeltelijk");
-                            // Cancel stops before anything is sent. Any other answer sends, and
-                            // only "Volledig" marks the order as fully processed.
-                            if (result == "Annuleeren")
+                            // Cancel, or a dismissed sheet, stops before anything is sent. Any
+                            // other answer sends, and only "Volledig" marks the order as fully
+                            // processed.
+                            if (result == "Annuleeren" || result == null)
                             {
                                 return;
                             }
