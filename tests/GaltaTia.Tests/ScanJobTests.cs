@@ -415,6 +415,13 @@ namespace GaltaTia.Tests
             await t.UntilToast("Synchroniseren van lokaal opgeslagen data is gelukt.");
             Assert.Equal(new[] { "W01/A-01", "W01/B-01" }, t.Retail.StockLocations.Select(s => s.Shop + "/" + s.Location).OrderBy(s => s));
             Assert.Empty(new Data.GenericRepository<DataModels.StockLocation>().GetAll());
+
+            // Opened while the server cannot be reached, the page says why.
+            t.Reachable(false);
+            var home = await t.UntilPage<Views.HomePage>();
+            t.Select(home.listView, r => ((ViewModels.HomePageListRow)r).description, "Scannen");
+            await t.OpenScanRow<Views.Scannen.MagazijnLocatie.MagazijnLocatiesPage>("Magazijn locaties");
+            await t.UntilToast("127.0.0.1:9");
         }
 
         [Fact]

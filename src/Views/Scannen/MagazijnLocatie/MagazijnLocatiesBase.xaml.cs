@@ -59,11 +59,10 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                     _listAllLocations = await _dallatoApiService.GetAllLocations("");
 
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // Rethrowing inside the async lambda leaves the exception to the
-                    // BeginInvokeOnMainThread caller. The constructor itself never sees it.
-                    throw;
+                    // Shown as the page's other lookups show their failures.
+                    CrossToastPopUp.Current.ShowToastMessage(e.Message);
                 }
 
 
