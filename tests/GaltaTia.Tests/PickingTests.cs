@@ -91,7 +91,7 @@ namespace GaltaTia.Tests
             await t.Until(() => saveLocal.IsVisible, "send failed, saving offered");
 
             t.Reachable(true);
-            t.Ui(() => saveLocal.SendClicked());
+            t.TapTwice(saveLocal);
             await t.UntilPage<Views.HomePage>();
             await t.UntilToast("Synchroniseren van 2 orderLines en 0 StockLocations");
             await t.UntilToast("Synchroniseren van lokaal opgeslagen data is gelukt.");
@@ -110,6 +110,13 @@ namespace GaltaTia.Tests
             int row = t.Ui(() => ((ListView)list).ItemsSource.Cast<GenericRadioButtonModel>().ToList().FindIndex(r => r.Object == "A-01"));
 
             var unlock = t.Ui(() => ((GenericRadioButtonCell)list.TemplatedItems[row]).FindByName<Button>("unlockButton"));
+            // An unlock the server cannot take says why and keeps the lock.
+            t.Reachable(false);
+            t.Ui(() => unlock.SendClicked());
+            await t.UntilToast("127.0.0.1:9");
+            Assert.False(t.Ui(() => ((ListView)list).IsRefreshing));
+            Assert.NotEmpty(t.Retail.Locks);
+            t.Reachable(true);
             t.Ui(() => unlock.SendClicked());
             await t.UntilToast("Locatie is unlocked");
             Assert.Empty(t.Retail.Locks);

@@ -119,6 +119,10 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
         {
             DatabaseService db = ((App)Application.Current).databaseService;
 
+            // Disabled at once, so the lines are neither saved twice nor also sent.
+            _saveLocalButton.IsEnabled = false;
+            _bevestigenButton.IsEnabled = false;
+            _wijzigenButton.IsEnabled = false;
             CrossToastPopUp.Current.ShowToastMessage("Data wordt lokaal opgeslagen.");
 
             // Gives the toast time to show before the page stack is popped.

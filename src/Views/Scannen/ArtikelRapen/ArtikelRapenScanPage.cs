@@ -657,7 +657,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     stockLayout.Children.RemoveAt(stockLayout.Children.Count - 1);
-                    stockLayout.Children.Add(new Label { Text = stock.NewStockQuantity.ToString(), TextColor = Color.Black });
+                    stockLayout.Children.Add(new Label { Text = stock == null ? "-" : stock.NewStockQuantity.ToString(), TextColor = Color.Black });
                 });
             });
 

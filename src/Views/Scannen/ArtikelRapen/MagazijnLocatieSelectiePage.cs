@@ -101,18 +101,26 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                 // The list shows as refreshing while the unlock and the reload are running.
                 _radioBtnListView.BeginRefresh();
 
-                await _dallatoApiService.UnlockLocation(_selectedShop.ShopCode, location, _ordersList.Select(x => x.Identifier).ToList());
-                var listOrders = await _dallatoApiService.GetAllOrderLocations(_selectedShop.ShopCode, _ordersList.Select(x => x.Identifier).ToList());
-                var shopAndOrdersTupleList = listOrders.Keys.Select(shop => Tuple.Create(shop, listOrders[shop])).ToList();
-                // After an unlock, the working order list is narrowed to orders still "Pickbaar"
-                // at the unlocked location. Later locks and the scan page use this narrowed list,
-                // not the list the page was opened with.
-                var Orderslist = await _dallatoApiService.GetCustomersOrder(_ordersList.Select(x => x.Identifier), _selectedShop.ShopCode, "Pickbaar", location, false);
-                _ordersList = Orderslist;
-                _radioBtnListView.ItemsSource = shopAndOrdersTupleList;
-                _selectedLocation = null;
+                try
+                {
+                    await _dallatoApiService.UnlockLocation(_selectedShop.ShopCode, location, _ordersList.Select(x => x.Identifier).ToList());
+                    var listOrders = await _dallatoApiService.GetAllOrderLocations(_selectedShop.ShopCode, _ordersList.Select(x => x.Identifier).ToList());
+                    var shopAndOrdersTupleList = listOrders.Keys.Select(shop => Tuple.Create(shop, listOrders[shop])).ToList();
+                    // After an unlock, the working order list is narrowed to orders still "Pickbaar"
+                    // at the unlocked location. Later locks and the scan page use this narrowed list,
+                    // not the list the page was opened with.
+                    var Orderslist = await _dallatoApiService.GetCustomersOrder(_ordersList.Select(x => x.Identifier), _selectedShop.ShopCode, "Pickbaar", location, false);
+                    _ordersList = Orderslist;
+                    _radioBtnListView.ItemsSource = shopAndOrdersTupleList;
+                    _selectedLocation = null;
+                    CrossToastPopUp.Current.ShowToastMessage("Locatie is unlocked");
+                }
+                catch (Exception exp)
+                {
+                    // A failed unlock leaves the list as it was and shows why.
+                    CrossToastPopUp.Current.ShowToastMessage(exp.Message);
+                }
                 _radioBtnListView.EndRefresh();
-                CrossToastPopUp.Current.ShowToastMessage("Locatie is unlocked");
             });
 
         }
