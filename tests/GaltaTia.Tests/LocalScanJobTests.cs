@@ -58,10 +58,10 @@ namespace GaltaTia.Tests
             t.Services.Connection.Online = true;
             await t.Ui(() => t.Top.Navigation.PopAsync(false));
             var communiceren = await t.OpenScanRow<CommunicerenPage>("Communiceren");
-            t.Ui(() => t.Button(communiceren, "Communiceren").SendClicked());
+            t.TapTwice(t.Button(communiceren, "Communiceren"));
             await t.UntilToast("Communicatie is geslaagd.");
             await t.Until(() => t.App.databaseService.GetProducts().Count == 0, "kept articles sent");
-            Assert.Equal(9, t.Retail.Article(Tulp).Stock["W01"].Quantity);
+            Assert.Equal(9, Assert.Single(t.Retail.Requests, r => r.Kind == "Voorraadcorrectie" && r.Eancode == Tulp).Quantity);
             // A count without the stock fields leaves the article's "Voorraad artikel" flag alone.
             Assert.True(t.Retail.Article(Tulp).Stock["W01"].StockProduct);
             Assert.Equal(38, t.Retail.Article(Roos).Stock["W01"].Quantity);

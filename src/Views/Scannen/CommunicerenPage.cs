@@ -217,7 +217,8 @@ namespace GaltaTia.Views.Scannen
 
         private void SendDataToServer(object sender, EventArgs e)
         {
-
+            // Disabled at once, so a second tap cannot start a second send.
+            communiceerButton.IsEnabled = false;
             // Runs the whole send on a worker thread so the page stays responsive; every UI change
             // inside is therefore marshalled back with BeginInvokeOnMainThread.
             Task.Run(async () =>
@@ -311,6 +312,7 @@ namespace GaltaTia.Views.Scannen
                 {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
+                        communiceerButton.IsEnabled = true;
                         await Xamarin.Forms.Application.Current.MainPage.DisplayAlert("Error", "U bent niet verbonden met het internet.", "OK");
                     });
                 }
