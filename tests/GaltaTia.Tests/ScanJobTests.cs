@@ -22,6 +22,11 @@ namespace GaltaTia.Tests
             Assert.Equal(("5", "30", "Actief", "0"), t.Ui(() => (t.Field<Entry>(page, "minvoorraadEntry").Text, t.Field<Entry>(page, "maxvoorraadEntry").Text,
                 t.Field<Entry>(page, "statusEntry").Text, t.Field<Entry>(page, "inbestellingEntry").Text)));
 
+            // A minimum of only "-" is no number: Communiceren stays off until it is one again.
+            var min = t.Field<Entry>(page, "minvoorraadEntry");
+            t.Type(min, "-");
+            Assert.False(t.Ui(() => t.Button(page, "Communiceren").IsEnabled));
+            t.Type(min, "5");
             t.Type(stock, "9");
             var reason = t.Field<Picker>(page, "dervingredenPicker");
             Assert.True(t.Ui(() => ((View)reason.Parent).IsVisible));
@@ -39,7 +44,8 @@ namespace GaltaTia.Tests
             t.Services.Scanner.ClipboardChanged(Vaas);
             var max = t.Field<Entry>(page, "maxvoorraadEntry");
             await t.Until(() => stock.Text == "3" && max.IsEnabled, "non-stock article looked up");
-            t.Type(max, "7");
+            // A comma is the decimal separator.
+            t.Type(max, "7,0");
             await t.Until(() => send.IsEnabled, "Communiceren enabled");
             t.Ui(() => send.SendClicked());
             await t.Until(() => t.Retail.Article(Vaas).Stock["W01"].Maximum == 7, "maximum sent");
@@ -63,8 +69,20 @@ namespace GaltaTia.Tests
             await using var _ = t;
             var stock = t.Field<Entry>(page, "aantalopvoorraadEntry");
 
+            // Offline nothing is looked up; leaving then asks first.
+            t.Services.Connection.Online = false;
+            t.Services.Scanner.ClipboardChanged(Tulp);
+            await t.UntilDialog("Error: U bent niet verbonden met het internet.");
+            t.Services.Connection.Online = true;
+            t.Device.AlertAnswers.Enqueue(false);
+            t.Tap(t.Find<Image>(page, i => (i.Source as FileImageSource)?.File == "backbutton.png"));
+            await t.UntilDialog("Waarschuwing: Weet u zeker dat u terug wilt gaan?");
+
             t.Services.Scanner.ClipboardChanged("123");
             await t.UntilDialog("Error: Onbekend artikel");
+            // With no article loaded, a count can still be typed.
+            await t.Until(() => stock.IsEnabled, "lookup ended");
+            t.Type(stock, "5");
 
             t.Services.Scanner.ClipboardChanged("8711111000059");
             await t.UntilDialog("Let op: Dit artikel is niet meer leverbaar.");
@@ -75,6 +93,18 @@ namespace GaltaTia.Tests
             await t.UntilDialog("Dit product heeft een vervanger. Wilt u de vervanger zien?");
             await t.Until(() => stock.Text == "6" && t.Field<Entry>(page, "artikelEntry").Text == "8711111000042", "replacement shown");
             Assert.Equal("Uitlopend", t.Ui(() => t.Field<Entry>(page, "statusEntry").Text));
+
+            // Its shelf label is for the replacement shown.
+            t.Ui(() => t.Button(page, "Label printen").SendClicked());
+            var labels = await t.UntilPage<EtiketofSchaplabelListPage>();
+            Assert.Equal("8711111000042", t.Ui(() => t.Field<ListView>(labels, "listView").ItemsSource.Cast<ViewModels.EtiketofSchaplabelListRow>().Single().eancode));
+            await t.Ui(() => labels.Navigation.PopAsync(false));
+
+            // A replacement the server does not know is reported.
+            t.Retail.Article(Vaas).Replacement = "8719999999999";
+            t.Device.AlertAnswers.Enqueue(true);
+            t.Services.Scanner.ClipboardChanged(Vaas);
+            await t.UntilDialog("Error: Product niet bekend");
         }
 
         [Fact]

@@ -105,9 +105,6 @@ namespace GaltaTia.Views.Scannen
                 AllFieldsFilledInCheck();
             };
             aantalopvoorraadEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
-            // StockChanged reads product.NewStockQuantity. If this fires while product is still
-            // null, for example when the constructor's SetPageToDefault sets "0", it throws a
-            // NullReferenceException.
             aantalopvoorraadEntry.TextChanged += (a, c) =>
             {
                 StockChanged();
@@ -285,7 +282,8 @@ namespace GaltaTia.Views.Scannen
             labelprintenButton = ((App)Application.Current).viewService.CreateDefaultButton("Label printen");
             labelprintenButton.IsEnabled = false;
             labelprintenButton.Clicked += (a, c) => {
-                PrintSchaplabel(eanCode);
+                // The label is for the article shown, which may be the replacement of the scanned one.
+                PrintSchaplabel(product.Eancode);
             };
             communiceerButton = ((App)Application.Current).viewService.CreateDefaultButton("Communiceren");
             communiceerButton.IsEnabled = false;
@@ -411,13 +409,23 @@ namespace GaltaTia.Views.Scannen
                                     {
                                         ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
                                         ((App)Application.Current).loadingService.ShowLoading(loadingImage);
-                                        // No null check is made here. An unknown replacement code
-                                        // throws inside a main-thread lambda, and that exception
-                                        // is outside the try/catch.
-                                        Product replacementproduct = await ((App)Application.Current).dallatoApiService.GetStockByEAN(replacement.ReplacementEancode);
-                                        List<ProductKPI> kpis = await ((App)Application.Current).dallatoApiService.GetKPIArticle(replacementproduct.Eancode, "Afgelopen6WKHJ");
-                                        await FillProductData(replacementproduct, kpis);
-                                        CheckIfExpired(replacementproduct);
+                                        // This lambda is outside the try/catch above, so an
+                                        // unknown replacement is reported here as an unknown
+                                        // article is.
+                                        try
+                                        {
+                                            Product replacementproduct = await ((App)Application.Current).dallatoApiService.GetStockByEAN(replacement.ReplacementEancode);
+                                            if (replacementproduct == null) throw new Exception("Product niet bekend");
+                                            List<ProductKPI> kpis = await ((App)Application.Current).dallatoApiService.GetKPIArticle(replacementproduct.Eancode, "Afgelopen6WKHJ");
+                                            await FillProductData(replacementproduct, kpis);
+                                            CheckIfExpired(replacementproduct);
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            FillMostRecentKPI(null);
+                                            SetPageToDefault();
+                                            await Application.Current.MainPage.DisplayAlert("Error", e.Message, "OK");
+                                        }
                                         ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, entries);
                                     }
                                     else
@@ -569,9 +577,10 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         private bool hasValuesChanged()
         {
-            // This dereferences product without a check. It is called only after the article text
-            // is non-empty.
-            if (minvoorraadEntry.Text != Convert.ToInt32(product.Minimum).ToString() ||
+            // It is called only after the article text is non-empty. Without a loaded product,
+            // for example offline, the entries count as changed.
+            if (product == null ||
+                minvoorraadEntry.Text != Convert.ToInt32(product.Minimum).ToString() ||
                 maxvoorraadEntry.Text != Convert.ToInt32(product.Maximum).ToString() ||
                 aantalopvoorraadEntry.Text != Convert.ToInt32(product.NewStockQuantity).ToString() ||
                 voorraadartikelSwitch.IsToggled != product.StockProduct)
@@ -612,8 +621,8 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         private void StockChanged()
         {
-            // Show reasonbox
-            if (aantalopvoorraadEntry.Text != Convert.ToInt32(product.NewStockQuantity).ToString())
+            // Show reasonbox; without a loaded product there is no stock to differ from.
+            if (product != null && aantalopvoorraadEntry.Text != Convert.ToInt32(product.NewStockQuantity).ToString())
                 dervingredenLayout.IsVisible = true;
             else
                 dervingredenLayout.IsVisible = false;
@@ -627,9 +636,11 @@ namespace GaltaTia.Views.Scannen
             if (!string.IsNullOrWhiteSpace(minvoorraadEntry.Text) && !string.IsNullOrWhiteSpace(maxvoorraadEntry.Text))
             {
                 // The warning is skipped when the maximum is 0 or less, so min 5 with max 0 gives
-                // no warning. AllFieldsFilledInCheck still blocks sending for that pair.
-                // double.Parse uses the current culture and throws on text that is not a number.
-                if (double.Parse(minvoorraadEntry.Text) > double.Parse(maxvoorraadEntry.Text) && double.Parse(maxvoorraadEntry.Text) > 0)
+                // no warning. AllFieldsFilledInCheck still blocks sending for that pair. The values
+                // are read as they are sent; text that is not a number gives no warning.
+                if (decimal.TryParse(minvoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal minimum)
+                    && decimal.TryParse(maxvoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal maximum)
+                    && minimum > maximum && maximum > 0)
                     Plugin.Toast.CrossToastPopUp.Current.ShowToastMessage("Minimale voorraad kan niet groter zijn dan maximale voorraad.");
                 AllFieldsFilledInCheck();
             }
@@ -647,7 +658,7 @@ namespace GaltaTia.Views.Scannen
             scannerartikelEntry.Text = string.Empty;
             scannerartikelEntry.TextColor = Color.Black;
             dervingredenPicker.SelectedItem = null;
-            // Setting the text raises StockChanged, which needs product to be non-null.
+            // Setting the text raises StockChanged.
             aantalopvoorraadEntry.Text = "0";
             inbestellingEntry.Text = "0";
             voorraadartikelSwitch.IsToggled = false;
@@ -759,10 +770,12 @@ namespace GaltaTia.Views.Scannen
 
             if (minvoorraadEntry != null)
             {
-                // double.Parse uses the current culture, while AddStockCorrection parses the same
-                // text with InvariantCulture. A value such as "1,5" can therefore pass this check
-                // and fail or change when sent.
-                if (String.IsNullOrWhiteSpace(minvoorraadEntry.Text) || String.IsNullOrWhiteSpace(maxvoorraadEntry.Text) || double.Parse(minvoorraadEntry.Text) > double.Parse(maxvoorraadEntry.Text))
+                // The values are read as AddStockCorrection reads them: a comma is the decimal
+                // separator, and text that is not a number cannot be sent.
+                if (String.IsNullOrWhiteSpace(minvoorraadEntry.Text) || String.IsNullOrWhiteSpace(maxvoorraadEntry.Text)
+                    || !decimal.TryParse(minvoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal minimum)
+                    || !decimal.TryParse(maxvoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal maximum)
+                    || minimum > maximum)
                     valueschanged = false;
             }
 
@@ -799,9 +812,15 @@ namespace GaltaTia.Views.Scannen
                     BranchIdentifier = u.DefaultShop
                 };
             }
-            // InvariantCulture expects a dot as the decimal separator. Text with a comma or empty
-            // text throws here, before the try, which ends this async void method.
-            product.NewStockQuantity = decimal.Parse(aantalopvoorraadEntry.Text, CultureInfo.InvariantCulture);
+            // A comma counts as the decimal separator. Values that are not numbers are not sent.
+            if (!decimal.TryParse(aantalopvoorraadEntry.Text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal stock)
+                || !decimal.TryParse(minvoorraadEntry.Text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal minimum)
+                || !decimal.TryParse(maxvoorraadEntry.Text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal maximum))
+            {
+                communiceerButton.IsEnabled = false;
+                return;
+            }
+            product.NewStockQuantity = stock;
 
             // Get entries
             List<Entry> entries = new List<Entry>() { artikelEntry, scannerartikelEntry, aantalopvoorraadEntry, minvoorraadEntry, maxvoorraadEntry };
@@ -811,8 +830,8 @@ namespace GaltaTia.Views.Scannen
             // are parsed and sent too.
             if (voorraadartikelSwitch != null)
             {
-                product.Minimum = decimal.Parse(minvoorraadEntry.Text, CultureInfo.InvariantCulture);
-                product.Maximum = decimal.Parse(maxvoorraadEntry.Text, CultureInfo.InvariantCulture);
+                product.Minimum = minimum;
+                product.Maximum = maximum;
                 product.StockProduct = voorraadartikelSwitch.IsToggled;
             }
             // With no reason selected, Reason keeps the value from an earlier correction on the
