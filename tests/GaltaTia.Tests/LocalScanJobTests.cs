@@ -78,13 +78,20 @@ namespace GaltaTia.Tests
 
             t.Ui(() => first.scannerartikelEntry.Text = Tulp);
             await t.Until(() => stock.Text == "12" && min.Text == "5" && stock.IsEnabled, "looked up");
-            t.Type(stock, "14");
+            // An emptied count is not sent; a comma is the decimal separator.
+            t.Ui(() =>
+            {
+                stock.Text = "";
+                send.SendClicked();
+            });
+            Assert.False(t.Ui(() => send.IsEnabled));
+            t.Type(stock, "14,5");
             t.Type(min, "6");
             t.Type(max, "20");
             t.Ui(() => send.SendClicked());
             await t.UntilToast("Voorraad van artikel is aangepast.");
             var tulp = t.Retail.Article(Tulp).Stock["W01"];
-            Assert.Equal((14m, 6m, 20m), (tulp.Quantity, tulp.Minimum, tulp.Maximum));
+            Assert.Equal((14.5m, 6m, 20m), (tulp.Quantity, tulp.Minimum, tulp.Maximum));
 
             // A send that fails keeps the looked-up article; saving it again keeps its stored data,
             // and a change of "Voorraad artikel" alone can be saved.

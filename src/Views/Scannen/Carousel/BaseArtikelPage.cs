@@ -170,14 +170,19 @@ namespace GaltaTia.Views.Scannen.Carousel
                 };
             }
 
-            // Throws when the quantity entry is empty or not a number in invariant format; nothing
-            // before this point guards against that.
-            product.NewStockQuantity = decimal.Parse(opVoorraadEntry.Text, CultureInfo.InvariantCulture);
+            // A comma counts as the decimal separator; an empty quantity, or one that is not a
+            // number, is not sent.
+            if (!decimal.TryParse(opVoorraadEntry.Text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal quantity))
+            {
+                toevoegenButton.IsEnabled = false;
+                return;
+            }
+            product.NewStockQuantity = quantity;
             List<Entry> entries = new List<Entry> { artikelEntry, scannerartikelEntry, opVoorraadEntry, minVoorraadEntry, maxVoorraadEntry };
             List<Button> buttons = new List<Button> { toevoegenButton, scannenButton, schaplabelButton };
             if (stockproductSwitch != null){
-                product.Maximum = decimal.Parse(maxVoorraadEntry.Text, CultureInfo.InvariantCulture);
-                product.Minimum = decimal.Parse(minVoorraadEntry.Text, CultureInfo.InvariantCulture);
+                product.Maximum = decimal.Parse(maxVoorraadEntry.Text.Replace(',', '.'), CultureInfo.InvariantCulture);
+                product.Minimum = decimal.Parse(minVoorraadEntry.Text.Replace(',', '.'), CultureInfo.InvariantCulture);
                 product.StockProduct = stockproductSwitch.IsToggled;
             }
             //als er een nieuw artikel moet worden aangemaakt, zal de API opgebeld worden
@@ -293,20 +298,19 @@ namespace GaltaTia.Views.Scannen.Carousel
             Navigation.RemovePage(Navigation.NavigationStack[Navigation.NavigationStack.Count - 2]);
         }
 
-        protected void RemoveArticle(string eancode, string page)
+        protected async void RemoveArticle(string eancode, string page)
         {
             ((App)Application.Current).databaseService.RemoveProductByEancode(eancode);
 
             if (page == "Voorraadcontrole")
             {
-                Navigation.PushAsync(new VoorraadControlePage(), false);
+                await Navigation.PushAsync(new VoorraadControlePage(), false);
             }
             else
             {
-                Navigation.PushAsync(new NieuweVoorraadPage(), false);
+                await Navigation.PushAsync(new NieuweVoorraadPage(), false);
             }
-            // Same stack rule as in SaveArticleLocal, but PushAsync is not awaited here, so the
-            // removal can run before the new page is on the stack.
+            // Same stack rule as in SaveArticleLocal.
             Navigation.RemovePage(Navigation.NavigationStack[Navigation.NavigationStack.Count - 2]);
         }
 
@@ -401,10 +405,12 @@ namespace GaltaTia.Views.Scannen.Carousel
 
             if (minVoorraadEntry != null)
             {
-                // Min and max are parsed with the current culture here, while AddStockCorrection
-                // parses them with the invariant culture, so both parses only agree on input they
-                // read the same way. Text that is not a number makes double.Parse throw.
-                if (string.IsNullOrWhiteSpace(minVoorraadEntry.Text) || string.IsNullOrWhiteSpace(maxVoorraadEntry.Text) || (double.Parse(minVoorraadEntry.Text) > double.Parse(maxVoorraadEntry.Text)))
+                // Min and max are read as AddStockCorrection reads them: a comma is the decimal
+                // separator, and text that is not a number cannot be sent.
+                if (string.IsNullOrWhiteSpace(minVoorraadEntry.Text) || string.IsNullOrWhiteSpace(maxVoorraadEntry.Text)
+                    || !decimal.TryParse(minVoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal minimum)
+                    || !decimal.TryParse(maxVoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal maximum)
+                    || minimum > maximum)
                 {
                     filled = false;
                 }
