@@ -31,6 +31,15 @@ namespace GaltaTia.Services
             }
         }
 
+        /// <summary>
+        /// Reads an amount as staff type it: a comma counts as the decimal separator, as the app
+        /// writes amounts with a dot. False for empty text or text that is not a number.
+        /// </summary>
+        public static bool TryParseAmount(string text, out decimal amount)
+        {
+            return decimal.TryParse(text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        }
+
         public static bool keyboardactive, scannedfromcamera = false;
 
         public void KeyboardPressed(Image keyboardimage, Entry artikelEntry, Entry scannerartikelEntry)

@@ -638,8 +638,8 @@ namespace GaltaTia.Views.Scannen
                 // The warning is skipped when the maximum is 0 or less, so min 5 with max 0 gives
                 // no warning. AllFieldsFilledInCheck still blocks sending for that pair. The values
                 // are read as they are sent; text that is not a number gives no warning.
-                if (decimal.TryParse(minvoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal minimum)
-                    && decimal.TryParse(maxvoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal maximum)
+                if (UtilityService.TryParseAmount(minvoorraadEntry.Text, out decimal minimum)
+                    && UtilityService.TryParseAmount(maxvoorraadEntry.Text, out decimal maximum)
                     && minimum > maximum && maximum > 0)
                     Plugin.Toast.CrossToastPopUp.Current.ShowToastMessage("Minimale voorraad kan niet groter zijn dan maximale voorraad.");
                 AllFieldsFilledInCheck();
@@ -773,8 +773,8 @@ namespace GaltaTia.Views.Scannen
                 // The values are read as AddStockCorrection reads them: a comma is the decimal
                 // separator, and text that is not a number cannot be sent.
                 if (String.IsNullOrWhiteSpace(minvoorraadEntry.Text) || String.IsNullOrWhiteSpace(maxvoorraadEntry.Text)
-                    || !decimal.TryParse(minvoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal minimum)
-                    || !decimal.TryParse(maxvoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal maximum)
+                    || !UtilityService.TryParseAmount(minvoorraadEntry.Text, out decimal minimum)
+                    || !UtilityService.TryParseAmount(maxvoorraadEntry.Text, out decimal maximum)
                     || minimum > maximum)
                     valueschanged = false;
             }
@@ -813,9 +813,9 @@ namespace GaltaTia.Views.Scannen
                 };
             }
             // A comma counts as the decimal separator. Values that are not numbers are not sent.
-            if (!decimal.TryParse(aantalopvoorraadEntry.Text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal stock)
-                || !decimal.TryParse(minvoorraadEntry.Text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal minimum)
-                || !decimal.TryParse(maxvoorraadEntry.Text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal maximum))
+            if (!UtilityService.TryParseAmount(aantalopvoorraadEntry.Text, out decimal stock)
+                || !UtilityService.TryParseAmount(minvoorraadEntry.Text, out decimal minimum)
+                || !UtilityService.TryParseAmount(maxvoorraadEntry.Text, out decimal maximum))
             {
                 communiceerButton.IsEnabled = false;
                 return;

@@ -172,7 +172,7 @@ namespace GaltaTia.Views.Scannen.Carousel
 
             // A comma counts as the decimal separator; an empty quantity, or one that is not a
             // number, is not sent.
-            if (!decimal.TryParse(opVoorraadEntry.Text?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal quantity))
+            if (!UtilityService.TryParseAmount(opVoorraadEntry.Text, out decimal quantity))
             {
                 toevoegenButton.IsEnabled = false;
                 return;
@@ -408,8 +408,8 @@ namespace GaltaTia.Views.Scannen.Carousel
                 // Min and max are read as AddStockCorrection reads them: a comma is the decimal
                 // separator, and text that is not a number cannot be sent.
                 if (string.IsNullOrWhiteSpace(minVoorraadEntry.Text) || string.IsNullOrWhiteSpace(maxVoorraadEntry.Text)
-                    || !decimal.TryParse(minVoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal minimum)
-                    || !decimal.TryParse(maxVoorraadEntry.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal maximum)
+                    || !UtilityService.TryParseAmount(minVoorraadEntry.Text, out decimal minimum)
+                    || !UtilityService.TryParseAmount(maxVoorraadEntry.Text, out decimal maximum)
                     || minimum > maximum)
                 {
                     filled = false;
