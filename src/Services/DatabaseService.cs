@@ -308,7 +308,7 @@ namespace GaltaTia.Services
                 return;
             }
 
-            DallatoApiService retailApi = ((App)Application.Current).dallatoApiService;
+            DallatoApiService retailApi = App.Current.dallatoApiService;
             // Order lines count one failure per shop batch; stock locations count one per item.
             int failure = 0;
 

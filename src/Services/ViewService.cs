@@ -54,11 +54,11 @@ namespace GaltaTia.Services
             {
                 // The shop line is added only when a default shop is set. Without it, the title
                 // stands alone in the middle row.
-                if (((App) Application.Current).defaultShop != null)
+                if (App.Current.defaultShop != null)
                 {
                     var SHOPTEXTLABEL = new Label
                     {
-                    HorizontalOptions = LayoutOptions.Center, HorizontalTextAlignment = TextAlignment.Center, VerticalOptions = LayoutOptions.CenterAndExpand, Text = ((App)Application.Current).defaultShop, LineBreakMode = LineBreakMode.TailTruncation, TextColor = Color.FromHex("3f7999"), 
+                    HorizontalOptions = LayoutOptions.Center, HorizontalTextAlignment = TextAlignment.Center, VerticalOptions = LayoutOptions.CenterAndExpand, Text = App.Current.defaultShop, LineBreakMode = LineBreakMode.TailTruncation, TextColor = Color.FromHex("3f7999"), 
                     };
                     TITLESTACK.Children.Add(SHOPTEXTLABEL);
                 }
@@ -187,7 +187,7 @@ namespace GaltaTia.Services
                 BackgroundColor = Color.FromHex("3f7999"), HorizontalOptions = LayoutOptions.FillAndExpand};
             MINUSBUTTON.Clicked += (a, c) =>
             {
-                ((App)Application.Current).utilityService.PlusMinusTextField(false, entry);
+                App.Current.utilityService.PlusMinusTextField(false, entry);
                 callback();
             };
 
@@ -198,7 +198,7 @@ namespace GaltaTia.Services
             };
             PLUSBUTTON.Clicked += (a, c) =>
             {
-                ((App)Application.Current).utilityService.PlusMinusTextField(true, entry);
+                App.Current.utilityService.PlusMinusTextField(true, entry);
                 callback();
             };
 
@@ -219,7 +219,7 @@ namespace GaltaTia.Services
         /// </summary>
         public StackLayout CreateArticleEntryLayout(Action<Entry, Entry, Image, Image, List<Label>, Grid> callback)
         {
-            var ARTICLELABEL = ((App)Application.Current).viewService.CreateDefaultLabel("Artikel");
+            var ARTICLELABEL = App.Current.viewService.CreateDefaultLabel("Artikel");
             // FocusedEntry is used only for the non-keyboard mode. The keyboard-mode field is a
             // plain Entry.
             var ARTICLEENTRY = new FocusedEntry(false)
@@ -231,9 +231,9 @@ namespace GaltaTia.Services
                 {Source = UtilityService.keyboardactive ? "keyboardnotactive.png" : "keyboardactive.png", WidthRequest = 30, HeightRequest = 30, HorizontalOptions = LayoutOptions.Fill};
             var ARTICLEINFOIMAGE = new Image {Source = "moreinfonotactive.png", WidthRequest = 24, HeightRequest = 24, Margin = new Thickness(3, 0), HorizontalOptions = LayoutOptions.Fill };
 
-            var ARTICLEDESCRIPTIONLALBE = ((App)Application.Current).viewService.CreateDefaultLabel("Omschrijving:");
-            var ARTICLEPRICELALBE = ((App)Application.Current).viewService.CreateDefaultLabel("Verkoopprijs:");
-            var ARTICLESUPPLIERLALBE = ((App)Application.Current).viewService.CreateDefaultLabel("Leverancier:");
+            var ARTICLEDESCRIPTIONLALBE = App.Current.viewService.CreateDefaultLabel("Omschrijving:");
+            var ARTICLEPRICELALBE = App.Current.viewService.CreateDefaultLabel("Verkoopprijs:");
+            var ARTICLESUPPLIERLALBE = App.Current.viewService.CreateDefaultLabel("Leverancier:");
 
             var ARTICLEDESCRIPTIONLABEL = new Label {FontSize = fontsizelabel, HorizontalOptions = LayoutOptions.EndAndExpand, LineBreakMode = LineBreakMode.WordWrap, HorizontalTextAlignment = TextAlignment.End, Text = "-"};
             var ARTICLPRICELABEL= new Label { FontSize = fontsizelabel, HorizontalOptions = LayoutOptions.EndAndExpand, HorizontalTextAlignment = TextAlignment.End, Text = "-"};
@@ -276,7 +276,7 @@ namespace GaltaTia.Services
         /// </summary>
         public StackLayout CreateSimpleArticleEntryLayout(Action<Entry, Entry, Image> callback)
         {
-            var ARTICLELABEL = ((App)Application.Current).viewService.CreateDefaultLabel("Artikel");
+            var ARTICLELABEL = App.Current.viewService.CreateDefaultLabel("Artikel");
             var ARTICLEENTRY = new FocusedEntry(false)
                 { Keyboard = Keyboard.Numeric, Placeholder = "800123456", HorizontalOptions = LayoutOptions.FillAndExpand, IsEnabled = true, IsVisible = !(UtilityService.keyboardactive) };
             var ARTICLEENTRYCAM = new Entry
@@ -300,7 +300,7 @@ namespace GaltaTia.Services
         /// </summary>
         public StackLayout CreateSupplierEntryLayout(Action<Entry, Picker> callback)
         {
-            var SUPPLIERLABEL = ((App)Application.Current).viewService.CreateDefaultLabel("Leverancier");
+            var SUPPLIERLABEL = App.Current.viewService.CreateDefaultLabel("Leverancier");
             var SUPPLIERENTRY = new Entry
                 { Keyboard = Keyboard.Text, Placeholder = "Filter", HorizontalOptions = LayoutOptions.FillAndExpand, IsEnabled=true, IsVisible=true};
 

@@ -23,7 +23,7 @@ namespace GaltaTia.ViewModels
                 Children =
                 {
                     new StackLayout { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.FillAndExpand, Children = { image, label } },
-                    ((App)Application.Current).viewService.CreateSeperator(false, 1)
+                    App.Current.viewService.CreateSeperator(false, 1)
                 }
             };
         }
@@ -35,7 +35,7 @@ namespace GaltaTia.ViewModels
         {
             var label = new Label { FontSize = 20, TextColor = Color.Black, Margin = new Thickness(20, 0), VerticalOptions = LayoutOptions.CenterAndExpand };
             label.SetBinding(Label.TextProperty, "text");
-            var seperator = ((App)Application.Current).viewService.CreateSeperator(true, 1);
+            var seperator = App.Current.viewService.CreateSeperator(true, 1);
             seperator.SetBinding(VisualElement.IsVisibleProperty, "hasSeperator");
 
             View = new StackLayout { Spacing = 0, Children = { label, seperator } };
@@ -50,7 +50,7 @@ namespace GaltaTia.ViewModels
     {
         protected ListPageCell(string seperatorPath, string icon, Func<TPage, object, Task> iconTapped, params View[] columns)
         {
-            var seperator = ((App)Application.Current).viewService.CreateSeperator(true, 1);
+            var seperator = App.Current.viewService.CreateSeperator(true, 1);
             seperator.SetBinding(VisualElement.IsVisibleProperty, seperatorPath);
 
             var row = new StackLayout { Orientation = StackOrientation.Horizontal, Padding = new Thickness(20, 0), Spacing = 0, VerticalOptions = LayoutOptions.FillAndExpand };

@@ -12,7 +12,7 @@ namespace GaltaTia.ViewModels
         {
             if (selectAllOnFocus)
             {
-                Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+                Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
             }
         }
     }

@@ -14,7 +14,6 @@ using GaltaTia.Views.Scannen;
 using GaltaTia.Views.Statistiek;
 using GaltaTia.Views.Settings;
 using Plugin.Clipboard;
-using static Xamarin.Forms.Application;
 
 namespace GaltaTia.Views
 {
@@ -36,7 +35,7 @@ namespace GaltaTia.Views
             NavigationPage.SetHasNavigationBar(this, false);
 
             Image logoImage = new Image { HeightRequest = 60, Margin = new Thickness(0, 50, 0, 50), VerticalOptions = LayoutOptions.CenterAndExpand, Source = "bridedex.png" };
-            BoxView boxview = ((App)Current).viewService.CreateSeperator(false);
+            BoxView boxview = App.Current.viewService.CreateSeperator(false);
             StackLayout logoContainer = new StackLayout
             {
                 BackgroundColor = Color.White,
@@ -106,7 +105,7 @@ namespace GaltaTia.Views
         /// </summary>
         private async void ShowCorrectLayout()
         {
-            if(await ((App)Current).IsAppCurrentVersion())
+            if(await App.Current.IsAppCurrentVersion())
             {
                 Authenticate();
             }
@@ -126,12 +125,12 @@ namespace GaltaTia.Views
                 try
                 {
                     //Check of User al een keer is geauthenticeert in device. zo niet, authenticeren en winkelcodes binnenhalen en User in de database opslaan.
-                    if (((App)Current).databaseService.GetUser() == null)
+                    if (App.Current.databaseService.GetUser() == null)
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             loadingimage.IsVisible = true;
-                            ((App)Current).loadingService.ShowLoading(loadingimage);
+                            App.Current.loadingService.ShowLoading(loadingimage);
                         });
 
                         if (DependencyService.Get<IConnectionManager>().IsConnected())
@@ -149,18 +148,18 @@ namespace GaltaTia.Views
                                UserInfo.DisplayableId;
                             }
 
-                            APIUser apiuser = await ((App)Current).dallatoApiService.AuthenticateWithApi(DetermineUserIdentifier(email));
+                            APIUser apiuser = await App.Current.dallatoApiService.AuthenticateWithApi(DetermineUserIdentifier(email));
 
                             if (apiuser != null && apiuser.Name != null)
                             {
-                                List<Shop> userdefinition = await ((App)Current).dallatoApiService.GetUserDefinition(apiuser.Name);
+                                List<Shop> userdefinition = await App.Current.dallatoApiService.GetUserDefinition(apiuser.Name);
                                 // The first shop returned becomes the initial default. The picker
                                 // is only offered when there is more than one shop to choose from.
                                 if (userdefinition.FirstOrDefault() != null)
                                 {
-                                    ((App)Current).databaseService.RegisterUser(apiuser.Name, userdefinition.FirstOrDefault().ShopCode, DetermineUserIdentifier(email), null);
-                                    ((App)Current).databaseService.RegisterUserRoles(apiuser.Roles);
-                                    ((App)Current).databaseService.RegisterShops(userdefinition);
+                                    App.Current.databaseService.RegisterUser(apiuser.Name, userdefinition.FirstOrDefault().ShopCode, DetermineUserIdentifier(email), null);
+                                    App.Current.databaseService.RegisterUserRoles(apiuser.Roles);
+                                    App.Current.databaseService.RegisterShops(userdefinition);
                                     // This is called from the background task. FillHomePageList
                                     // rebuilds the rows from the roles just stored and marshals
                                     // the ItemsSource assignment itself.
@@ -192,8 +191,8 @@ namespace GaltaTia.Views
                     }
                     else
                     {
-                        ((App)Current).databaseService.CleanUpStatistiek();
-                        ((App)Current).RefreshRoles();
+                        App.Current.databaseService.CleanUpStatistiek();
+                        App.Current.RefreshRoles();
                     }
                     // Runs for both first sign-in and a returning user, so the default shop name
                     // is loaded from the database either way.
@@ -247,7 +246,7 @@ namespace GaltaTia.Views
         /// </summary>
         public void FillHomePageList()
         {
-            List<Role> roles = new List<Role>(((App)Current).databaseService.GetUserRoles());
+            List<Role> roles = new List<Role>(App.Current.databaseService.GetUserRoles());
 
             homepagelist = new ObservableCollection<HomePageListRow>();
             if(roles.Where(r => r.RoleName == "AppLogistiek").Any())
@@ -276,29 +275,29 @@ namespace GaltaTia.Views
 
         private void GetDefaultShop()
         {
-            User user = ((App)Current).databaseService.GetUser();
-            List<Shop> shops = ((App)Current).databaseService.GetShops();
+            User user = App.Current.databaseService.GetUser();
+            List<Shop> shops = App.Current.databaseService.GetShops();
             if (shops.Any() && shops[0].Description != null)
             {
-                ((App)Current).defaultShop = shops.Where(x => x.ShopCode == user.DefaultShop).FirstOrDefault().Description;
+                App.Current.defaultShop = shops.Where(x => x.ShopCode == user.DefaultShop).FirstOrDefault().Description;
             }
         }
 
         private StackLayout CreateDefaultShopLayout()
         {
-            Label lblSelectShop = ((App)Current).viewService.CreateDefaultLabel("Selecteer standaard winkel:");
+            Label lblSelectShop = App.Current.viewService.CreateDefaultLabel("Selecteer standaard winkel:");
 
-            Button button = ((App)Current).viewService.CreateDefaultButton("Selecteer winkel");
+            Button button = App.Current.viewService.CreateDefaultButton("Selecteer winkel");
             button.VerticalOptions = LayoutOptions.EndAndExpand;
             button.Clicked += (a, c) =>
             {
                 defaultShopLayout.IsVisible = false;
-                User user = ((App)Current).databaseService.GetUser();
+                User user = App.Current.databaseService.GetUser();
                 // The chosen shop is found by its description. If two shops share a description,
                 // the first match is stored.
-                Shop selectedShop = ((App)Current).databaseService.GetShops().Where(x => x.Description == (string)winkelPicker.SelectedItem).FirstOrDefault();
-                ((App)Current).databaseService.RegisterUser(user.APIUsername, selectedShop.ShopCode, user.Username, null);
-                ((App)Current).defaultShop = selectedShop.Description;
+                Shop selectedShop = App.Current.databaseService.GetShops().Where(x => x.Description == (string)winkelPicker.SelectedItem).FirstOrDefault();
+                App.Current.databaseService.RegisterUser(user.APIUsername, selectedShop.ShopCode, user.Username, null);
+                App.Current.defaultShop = selectedShop.Description;
                 listView.IsVisible = true;
                 versionLabel.IsVisible = true;
             };
@@ -325,16 +324,16 @@ namespace GaltaTia.Views
 
         private StackLayout CreateUpdateAppLayout()
         {
-            Label lblUpdate = ((App)Current).viewService.CreateDefaultLabel("Er is een nieuwe versie van de app beschikbaar!");
+            Label lblUpdate = App.Current.viewService.CreateDefaultLabel("Er is een nieuwe versie van de app beschikbaar!");
             lblUpdate.FontSize = 20;
             lblUpdate.HorizontalTextAlignment = TextAlignment.Center;
 
-            Label lblInstructions = ((App)Current).viewService.CreateDefaultLabel("Druk op de knop om die nieuwe versie van de app te downloaden.");
+            Label lblInstructions = App.Current.viewService.CreateDefaultLabel("Druk op de knop om die nieuwe versie van de app te downloaden.");
             lblInstructions.FontSize = 20;
             lblInstructions.HorizontalTextAlignment = TextAlignment.Center;
             lblInstructions.Margin = new Thickness(0, 20, 0, 20);
 
-            Button button = ((App)Current).viewService.CreateDefaultButton("Update App");
+            Button button = App.Current.viewService.CreateDefaultButton("Update App");
             button.VerticalOptions = LayoutOptions.EndAndExpand;
             button.Clicked += (a, c) =>
             {
@@ -398,7 +397,7 @@ namespace GaltaTia.Views
             //Uploaden van de statistieken.
             Device.BeginInvokeOnMainThread(async () =>
             {
-                await ((App)Application.Current).databaseService.ShopDataSyncen();
+                await App.Current.databaseService.ShopDataSyncen();
             });
         }
     }

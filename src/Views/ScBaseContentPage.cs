@@ -32,13 +32,13 @@ namespace GaltaTia.Views
 
         void UnSubscribeFromChanges()
         {
-            ((App)Application.Current).ClipboardService._clipboardManager.OnChanged -= NewScanValue;
+            App.Current.ClipboardService._clipboardManager.OnChanged -= NewScanValue;
             onScanChangeSubscribed = false;
         }
 
         void SubscribeToOnChanges()
         {
-            ((App)Application.Current).ClipboardService._clipboardManager.OnChanged += NewScanValue;
+            App.Current.ClipboardService._clipboardManager.OnChanged += NewScanValue;
             onScanChangeSubscribed = true;
         }
 

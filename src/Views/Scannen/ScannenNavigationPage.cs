@@ -75,7 +75,7 @@ namespace GaltaTia.Views.Scannen
                 Padding = new Thickness(0, 0),
                 Children =
                 {
-                    ((App)App.Current).viewService.CreateNavigation("Scannen", Navigation, null, true, true),
+                    App.Current.viewService.CreateNavigation("Scannen", Navigation, null, true, true),
                     scannenNavigationLayout
                 },
             };
@@ -177,9 +177,9 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         private bool HasOtherCachedItems(string pagina)
         {
-            User user = ((App)App.Current).databaseService.GetUser();
+            User user = App.Current.databaseService.GetUser();
 
-            if (((App)App.Current).databaseService.GetProducts().Count > 0 && user.ScanPageEdited != pagina) {
+            if (App.Current.databaseService.GetProducts().Count > 0 && user.ScanPageEdited != pagina) {
                 Application.Current.MainPage.DisplayAlert("Let Op!", "U heeft nog items van " + user.ScanPageEdited + " lokaal staan. Communiceer deze eerst.", "OK");
                 return true;
             }

@@ -71,13 +71,13 @@ namespace GaltaTia.Views.Scannen
             };
 
             source.Children.Add(
-                ((App)Application.Current).viewService.CreateNavigation("Statistiek artikel", Navigation)
+                App.Current.viewService.CreateNavigation("Statistiek artikel", Navigation)
             );
             
             // The callback fills artikelEntry, infoArticleLabels and the other entry fields. It
             // must run before FillMostRecentKPI and FocusArticleField below, which dereference
             // them.
-            var articleentrylayout = ((App)Application.Current).viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
+            var articleentrylayout = App.Current.viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
 
             dropdownlistProperty = new Picker();
             foreach (var item in dropdowndataProperty)
@@ -90,7 +90,7 @@ namespace GaltaTia.Views.Scannen
             // Changing the property collapses the info panel without reloading.
             dropdownlistProperty.SelectedIndexChanged += (a, c) =>
             {
-                ((App)Application.Current).viewService.InfoButtonClicked(infoimage,infoArticleLabels, infoArticleGrid, false);
+                App.Current.viewService.InfoButtonClicked(infoimage,infoArticleLabels, infoArticleGrid, false);
             };
 
             var dropdownlistpropertylayout = new StackLayout { Orientation = StackOrientation.Horizontal, Spacing = 0, Padding = 0 };
@@ -106,7 +106,7 @@ namespace GaltaTia.Views.Scannen
                 // A filter change reloads only when an article is already entered. The info panel
                 // is collapsed first.
                 if (!string.IsNullOrEmpty(artikelEntry.Text)) {
-                    ((App)Application.Current).viewService.InfoButtonClicked(infoimage,infoArticleLabels, infoArticleGrid, false);
+                    App.Current.viewService.InfoButtonClicked(infoimage,infoArticleLabels, infoArticleGrid, false);
                     ScanningComplete(artikelEntry.Text, "Statistiek artikel", false);
                 }
             };
@@ -138,9 +138,9 @@ namespace GaltaTia.Views.Scannen
                 }
             };
 
-            firstYear = ((App)Application.Current).viewService.CreateDefaultLabel("");
+            firstYear = App.Current.viewService.CreateDefaultLabel("");
             firstYear.HorizontalOptions = LayoutOptions.CenterAndExpand;
-            secondYear = ((App)Application.Current).viewService.CreateDefaultLabel("");
+            secondYear = App.Current.viewService.CreateDefaultLabel("");
             secondYear.HorizontalOptions = LayoutOptions.CenterAndExpand;
             secondYear.IsVisible = false;
 
@@ -160,7 +160,7 @@ namespace GaltaTia.Views.Scannen
             // With no argument this sets all three info labels to "-".
             FillMostRecentKPI();
 
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             scannenButton.Clicked += async (a, c) =>
             {
                 await ScannerService.StartScanning(Navigation, "Statistiek artikel", ScanningComplete);
@@ -187,7 +187,7 @@ namespace GaltaTia.Views.Scannen
 
             this.Content = source;
 
-            ((App)Application.Current).utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
+            App.Current.utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
         }
 
 
@@ -326,8 +326,8 @@ namespace GaltaTia.Views.Scannen
                 scannerartikelEntry.IsVisible = false;
             }
 
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, entries);
-            ((App)Application.Current).loadingService.ShowLoading(loadingimage);
+            App.Current.loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, entries);
+            App.Current.loadingService.ShowLoading(loadingimage);
 
             // When offline, no request is made. The controls below are re-enabled on both paths.
             if (DependencyService.Get<IConnectionManager>().IsConnected())
@@ -338,7 +338,7 @@ namespace GaltaTia.Views.Scannen
                 {
                     try
                     {
-                        var MyResult = await ((App)Application.Current).dallatoApiService.GetKPIArticle(eancode, dropdowndataWeekFilterType[dropdownlistWeekFilterType.SelectedIndex].Value);
+                        var MyResult = await App.Current.dallatoApiService.GetKPIArticle(eancode, dropdowndataWeekFilterType[dropdownlistWeekFilterType.SelectedIndex].Value);
                         var prekpis = MyResult;
                         // The padded list is assigned on the worker thread, before the UI callback
                         // reads it.
@@ -392,7 +392,7 @@ namespace GaltaTia.Views.Scannen
             dropdownlistWeekFilterType.IsEnabled = true;
             dropdownlistProperty.IsEnabled = true;
 
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, entries);
+            App.Current.loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, entries);
         }
         
         private void AddEventsToArtikelEntries(Entry ScannerEntry, Entry ArtikelEntry, Image KeyboardImage, Image InfoImage, List<Label> InfoArticleLabels, Grid InfoArticleGrid)
@@ -438,7 +438,7 @@ namespace GaltaTia.Views.Scannen
                 artikelchanged = false;
             };
 
-            artikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            artikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
             
             keyboardImage.GestureRecognizers.Add(new TapGestureRecognizer
             {
@@ -452,7 +452,7 @@ namespace GaltaTia.Views.Scannen
                     }
 
                     scannerartikelEntry.Unfocus();
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -461,9 +461,9 @@ namespace GaltaTia.Views.Scannen
             {
                 Command = new Command(() =>
                 {
-                    ((App)Application.Current).viewService.InfoButtonClicked(InfoImage,InfoArticleLabels, InfoArticleGrid);
-                    ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
-                    ((App)Application.Current).utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
+                    App.Current.viewService.InfoButtonClicked(InfoImage,InfoArticleLabels, InfoArticleGrid);
+                    App.Current.utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -473,7 +473,7 @@ namespace GaltaTia.Views.Scannen
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
         }
         private void FillMostRecentKPI(List<ProductKPI> kpis = null)
         {
@@ -625,7 +625,7 @@ namespace GaltaTia.Views.Scannen
             }
             // After the lookup has started and disabled the scanner entry, so the code it copies
             // there starts no second lookup.
-            ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace GaltaTia.Views.Settings
                 Padding = 0
             };
 
-            pageContentStackLayout.Children.Add( ( (App)App.Current ).viewService.CreateNavigation( "Instellingen", Navigation, null, false, true ) );
+            pageContentStackLayout.Children.Add( App.Current.viewService.CreateNavigation( "Instellingen", Navigation, null, false, true ) );
 
             var currentStoreVerticalCenterStackLayout = new StackLayout {
                 Padding = new Thickness( 20 ),
@@ -40,7 +40,7 @@ namespace GaltaTia.Views.Settings
                 Spacing = 0
             };
 
-            var availableshopslabel = ( (App)App.Current ).viewService.CreateDefaultLabel( "Geselecteerde winkel:" );
+            var availableshopslabel = App.Current.viewService.CreateDefaultLabel( "Geselecteerde winkel:" );
 
             var moreinfoimage = new Image() {
                 Source = "moreinfo.png",
@@ -77,7 +77,7 @@ namespace GaltaTia.Views.Settings
                 VerticalOptions = LayoutOptions.CenterAndExpand
             };
 
-            refreshShopButton = ( (App)App.Current ).viewService.CreateDefaultButton( "Winkels opnieuw ophalen" );
+            refreshShopButton = App.Current.viewService.CreateDefaultButton( "Winkels opnieuw ophalen" );
             refreshShopButton.Margin = new Thickness( 20 );
             refreshShopButton.VerticalOptions = LayoutOptions.End;
 
@@ -100,12 +100,12 @@ namespace GaltaTia.Views.Settings
             var selectedshop = shops.Where( x => x.Description == (string)winkelPicker.SelectedItem ).FirstOrDefault();
 
             // Skips the database write when the picked shop is already the default.
-            if ( selectedshop != null && ( (App)App.Current ).defaultShop != (string)winkelPicker.SelectedItem )
+            if ( selectedshop != null && App.Current.defaultShop != (string)winkelPicker.SelectedItem )
             {
                 //Huidige winkel aanpassen
-                ( (App)App.Current ).defaultShop = (string)winkelPicker.SelectedItem;
+                App.Current.defaultShop = (string)winkelPicker.SelectedItem;
                 //Nieuw default opslaan naar database
-                ( (App)App.Current ).databaseService.UpdateDefaultShop( selectedshop.ShopCode );
+                App.Current.databaseService.UpdateDefaultShop( selectedshop.ShopCode );
             }
         }
 
@@ -125,17 +125,17 @@ namespace GaltaTia.Views.Settings
                          // on a worker from Task.Run.
                          Device.BeginInvokeOnMainThread( () => {
                              loadingimage.IsVisible = true;
-                             ( (App)App.Current ).loadingService.ShowLoading( loadingimage );
+                             App.Current.loadingService.ShowLoading( loadingimage );
                              refreshShopButton.IsEnabled = false;
                              winkelPicker.IsEnabled = false;
                          } );
 
-                         var user = ( (App)App.Current ).databaseService.GetUser();
+                         var user = App.Current.databaseService.GetUser();
                          // This local hides the shops field; the field is only updated when
                          // FillPickerWithShopData reads the database again.
-                         var shops = await ( (App)App.Current ).dallatoApiService.GetUserDefinition( user.APIUsername );
+                         var shops = await App.Current.dallatoApiService.GetUserDefinition( user.APIUsername );
 
-                         ( (App)App.Current ).databaseService.RegisterShops( shops );
+                         App.Current.databaseService.RegisterShops( shops );
 
                          // Reloads from the database rather than from the server result, so the
                          // picker always shows what RegisterShops stored.
@@ -171,9 +171,9 @@ namespace GaltaTia.Views.Settings
             // BeginInvokeOnMainThread callback below.
             Task.Run( () =>
               {
-                  var user = ( (App)App.Current ).databaseService.GetUser();
+                  var user = App.Current.databaseService.GetUser();
 
-                  shops = ( (App)App.Current ).databaseService.GetShops();
+                  shops = App.Current.databaseService.GetShops();
                   var winkelnamen = shops.Select( x => x.Description ).ToList();
                   var currentwinkel = shops.Where( x => x.ShopCode == user.DefaultShop ).FirstOrDefault();
 

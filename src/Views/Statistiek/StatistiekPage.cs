@@ -68,7 +68,7 @@ namespace GaltaTia.Views.Statistiek
 
             // The callback supplies the date picker, label, arrows and date stack that the
             // handlers and ShowDataOfSelectedType rely on.
-            dayNavigationLayer = (App.Current as App).viewService.CreateDayNavigationLayer(date, (datepicker, label, leftb, rightb, stack) => AddEventsToDayNavigationLayer(datepicker, label, leftb, rightb, stack));
+            dayNavigationLayer = App.Current.viewService.CreateDayNavigationLayer(date, (datepicker, label, leftb, rightb, stack) => AddEventsToDayNavigationLayer(datepicker, label, leftb, rightb, stack));
 
             typePicker = new Picker
             {
@@ -133,7 +133,7 @@ namespace GaltaTia.Views.Statistiek
             // Both sit in the same grid cell, so the loading image is drawn over the chart.
             chartLayer.Children.Add(loadingimage, 0, 0);
 
-            var refreshbutton = (App.Current as App).viewService.CreateDefaultButton("Refresh");
+            var refreshbutton = App.Current.viewService.CreateDefaultButton("Refresh");
             refreshbutton.Clicked += (a, c) => GatherData(); // Collect new statistics.
             statistiekPageLayout = new StackLayout
             {
@@ -154,9 +154,9 @@ namespace GaltaTia.Views.Statistiek
             ShowDataOfSelectedType();
 
             scrollView.Content = statistiekPageLayout;
-            uiTopLayer.Children.Add((App.Current as App).viewService.CreateNavigation(winkelnaam, Navigation, BackButtonPressed, false, true));
+            uiTopLayer.Children.Add(App.Current.viewService.CreateNavigation(winkelnaam, Navigation, BackButtonPressed, false, true));
             uiTopLayer.Children.Add(dayNavigationLayer);
-            uiTopLayer.Children.Add((App.Current as App).viewService.CreateSeperator(false, 3));
+            uiTopLayer.Children.Add(App.Current.viewService.CreateSeperator(false, 3));
             uiTopLayer.Children.Add(scrollView);
             Content = uiTopLayer;
         }
@@ -245,7 +245,7 @@ namespace GaltaTia.Views.Statistiek
             List<StatistiekShop> statistiekshopdata = new List<StatistiekShop>();
 
             // Get last updated data.
-            var statistiekupdated = (App.Current as App).databaseService.GetLastUpdated(datepicker.Date.ToShortDateString(), dropdowndataType[typePicker.SelectedIndex].Value);
+            var statistiekupdated = App.Current.databaseService.GetLastUpdated(datepicker.Date.ToShortDateString(), dropdowndataType[typePicker.SelectedIndex].Value);
 
             // Only for day value.
             // Only use last day (today) for "last updated". A selected day without a record is
@@ -258,7 +258,7 @@ namespace GaltaTia.Views.Statistiek
                 // the whole seven-day window is covered.
                 for (int i = 1; i < 7; i++) // Gather statistiekupdated from all days.
                 {
-                    statistiekupdated = (App.Current as App).databaseService.GetLastUpdated(datepicker.Date.AddDays(-i).ToShortDateString(), dropdowndataType[typePicker.SelectedIndex].Value);
+                    statistiekupdated = App.Current.databaseService.GetLastUpdated(datepicker.Date.AddDays(-i).ToShortDateString(), dropdowndataType[typePicker.SelectedIndex].Value);
 
                     if (statistiekupdated == null) // If one day is null. We need new data.
                     {
@@ -280,12 +280,12 @@ namespace GaltaTia.Views.Statistiek
             {
                 if (dropdowndataType[typePicker.SelectedIndex].Value == "Hour")
                 {
-                    statistiekshopdata = (App.Current as App).databaseService.GetStatistiekenFromShopPerHour(datepicker.Date, branchname);
+                    statistiekshopdata = App.Current.databaseService.GetStatistiekenFromShopPerHour(datepicker.Date, branchname);
                     statistiekshopdata = FillDataWithEmptyHours(statistiekshopdata);
                 }
                 else
                 {
-                    statistiekshopdata = (App.Current as App).databaseService.GetStatistiekenFromShopPerWeek(datepicker.Date, branchname);
+                    statistiekshopdata = App.Current.databaseService.GetStatistiekenFromShopPerWeek(datepicker.Date, branchname);
                     statistiekshopdata = FillDataWithEmptyWeeks(statistiekshopdata);
                 }
 
@@ -514,7 +514,7 @@ namespace GaltaTia.Views.Statistiek
                 {
                     chartView.Opacity = 0.5;
                     loadingimage.IsVisible = true;
-                    (App.Current as App).loadingService.ShowLoading(loadingimage);
+                    App.Current.loadingService.ShowLoading(loadingimage);
                 });
 
                 await Task.Run(async () =>
@@ -523,7 +523,7 @@ namespace GaltaTia.Views.Statistiek
                     if (DependencyService.Get<IConnectionManager>().IsConnected())
                     {
                         // Get statistics data from server.
-                        var data = await (App.Current as App).dallatoApiService.GetStatistiek(
+                        var data = await App.Current.dallatoApiService.GetStatistiek(
                             (dropdowndataType[typePicker.SelectedIndex].Value == "Day" ? datepicker.Date.AddDays(-6) : datepicker.Date).ToString("yyyy-MM-ddTHH\\:mm\\:ss"),
                             datepicker.Date.ToString("yyyy-MM-ddTHH\\:mm\\:ss"),
                             dropdowndataType[typePicker.SelectedIndex].Value);
@@ -531,10 +531,10 @@ namespace GaltaTia.Views.Statistiek
                         if (data.Any())
                         {
                             // Save data to the database.
-                            (App.Current as App).databaseService.SaveStatistiekenShop(data);
+                            App.Current.databaseService.SaveStatistiekenShop(data);
                         }
 
-                        (App.Current as App).databaseService.AddStatistiekUpdated(
+                        App.Current.databaseService.AddStatistiekUpdated(
                             new StatistiekUpdated { Date = datepicker.Date.ToShortDateString(), LastUpdated = DateTime.Now, GroupBy = dropdowndataType[typePicker.SelectedIndex].Value }
                         );
 
@@ -545,7 +545,7 @@ namespace GaltaTia.Views.Statistiek
 
                             for (int i = 1; i < 7; i++)
                             {
-                                (App.Current as App).databaseService.AddStatistiekUpdated(
+                                App.Current.databaseService.AddStatistiekUpdated(
                                     new StatistiekUpdated { Date = datepicker.Date.AddDays(-i).ToShortDateString(), LastUpdated = updated, GroupBy = dropdowndataType[typePicker.SelectedIndex].Value }
                                     );
                             }
