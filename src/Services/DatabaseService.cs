@@ -185,9 +185,9 @@ namespace GaltaTia.Services
         /// </summary>
         public void CleanUpStatistiek()
         {
-            DateTime today = DateTime.Now.AddDays(-1);
-            var cleanupdate = new DateTime(today.Year,
-                today.Month, today.Day, 0, 0, 0);
+            DateTime yesterday = DateTime.Now.AddDays(-1);
+            var cleanupdate = new DateTime(yesterday.Year,
+                yesterday.Month, yesterday.Day, 0, 0, 0);
             List<StatistiekUpdated> statistiekenToClean = StatistiekUpdatedRepository.
                     GetList(x => x.LastUpdated < cleanupdate);
             // Dates are collected before the delete because the list is needed afterwards to clear
@@ -395,10 +395,10 @@ namespace GaltaTia.Services
             foreach (var shop in deleteGroupedStockLocations)
             {
                 string shopcode = shop.Key;
-                List<StockLocation> toUpdatestockLocations = shop.Value;
+                List<StockLocation> toDeletestockLocations = shop.Value;
                 // Same as above: a throw here is not caught and ends the sync.
                 List<Location> allPossibleShopLocations = await retailApi.GetAllLocations(shopcode);
-                foreach (StockLocation location in toUpdatestockLocations)
+                foreach (StockLocation location in toDeletestockLocations)
                 {
                     try
                     {

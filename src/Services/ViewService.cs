@@ -153,27 +153,23 @@ namespace GaltaTia.Services
         /// </summary>
         public BoxView CreateSeperator(bool margin = false, int size = 3)
         {
-            var SEPERATOR = new BoxView {BackgroundColor = Color.FromHex("d3d3d3"), HeightRequest = size, Margin = margin ? new Thickness(10, 0, 10, 0) : new Thickness(0) };
-            return SEPERATOR;
+            return new BoxView {BackgroundColor = Color.FromHex("d3d3d3"), HeightRequest = size, Margin = margin ? new Thickness(10, 0, 10, 0) : new Thickness(0) };
         }
 
         public Button CreateDefaultButton(string text)
         {
-            var BUTTON = new Button {Text = text, FontSize = fontsizebutton, Margin = new Thickness(3), TextColor = Color.White, CornerRadius = 8, HeightRequest = 50, BackgroundColor = Color.FromHex("3f7999"),
+            return new Button {Text = text, FontSize = fontsizebutton, Margin = new Thickness(3), TextColor = Color.White, CornerRadius = 8, HeightRequest = 50, BackgroundColor = Color.FromHex("3f7999"),
                 HorizontalOptions = LayoutOptions.FillAndExpand};
-            return BUTTON;
         }
 
         public Label CreateDefaultLabel(string text)
         {
-            var LABEL = new Label {Margin = new Thickness(4, 0, 0, 0), FontSize = fontsizelabel, Text = text, HorizontalOptions = LayoutOptions.StartAndExpand, FontAttributes = FontAttributes.Bold, TextColor = Color.Black };
-            return LABEL;
+            return new Label {Margin = new Thickness(4, 0, 0, 0), FontSize = fontsizelabel, Text = text, HorizontalOptions = LayoutOptions.StartAndExpand, FontAttributes = FontAttributes.Bold, TextColor = Color.Black };
         }
 
         public Label CreateDefaultLabelArticle(string text)
         {
-            var LABEL = new Label { Margin = new Thickness(4, 0, 0, 0), FontSize = fontsizelabel, Text = text, FontAttributes = FontAttributes.Bold, TextColor = Color.Black };
-            return LABEL;
+            return new Label { Margin = new Thickness(4, 0, 0, 0), FontSize = fontsizelabel, Text = text, FontAttributes = FontAttributes.Bold, TextColor = Color.Black };
         }
 
         /// <summary>
@@ -231,29 +227,29 @@ namespace GaltaTia.Services
                 {Source = UtilityService.keyboardactive ? "keyboardnotactive.png" : "keyboardactive.png", WidthRequest = 30, HeightRequest = 30, HorizontalOptions = LayoutOptions.Fill};
             var ARTICLEINFOIMAGE = new Image {Source = "moreinfonotactive.png", WidthRequest = 24, HeightRequest = 24, Margin = new Thickness(3, 0), HorizontalOptions = LayoutOptions.Fill };
 
-            var ARTICLEDESCRIPTIONLALBE = App.Current.viewService.CreateDefaultLabel("Omschrijving:");
-            var ARTICLEPRICELALBE = App.Current.viewService.CreateDefaultLabel("Verkoopprijs:");
-            var ARTICLESUPPLIERLALBE = App.Current.viewService.CreateDefaultLabel("Leverancier:");
+            var ARTICLEDESCRIPTIONCAPTION = App.Current.viewService.CreateDefaultLabel("Omschrijving:");
+            var ARTICLEPRICECAPTION = App.Current.viewService.CreateDefaultLabel("Verkoopprijs:");
+            var ARTICLESUPPLIERCAPTION = App.Current.viewService.CreateDefaultLabel("Leverancier:");
 
             var ARTICLEDESCRIPTIONLABEL = new Label {FontSize = fontsizelabel, HorizontalOptions = LayoutOptions.EndAndExpand, LineBreakMode = LineBreakMode.WordWrap, HorizontalTextAlignment = TextAlignment.End, Text = "-"};
-            var ARTICLPRICELABEL= new Label { FontSize = fontsizelabel, HorizontalOptions = LayoutOptions.EndAndExpand, HorizontalTextAlignment = TextAlignment.End, Text = "-"};
-            var ARTICLSUPPLIERLABEL = new Label { FontSize = fontsizelabel, HorizontalOptions = LayoutOptions.EndAndExpand, HorizontalTextAlignment = TextAlignment.End, Text = "-" };
+            var ARTICLEPRICELABEL = new Label { FontSize = fontsizelabel, HorizontalOptions = LayoutOptions.EndAndExpand, HorizontalTextAlignment = TextAlignment.End, Text = "-"};
+            var ARTICLESUPPLIERLABEL = new Label { FontSize = fontsizelabel, HorizontalOptions = LayoutOptions.EndAndExpand, HorizontalTextAlignment = TextAlignment.End, Text = "-" };
 
             var INFOLABELS = new List<Label>
             {
                 ARTICLEDESCRIPTIONLABEL,
-                ARTICLPRICELABEL,
-                ARTICLSUPPLIERLABEL
+                ARTICLEPRICELABEL,
+                ARTICLESUPPLIERLABEL
             };
             // Three auto-height rows of caption and value. The grid starts hidden and is shown
             // only through InfoButtonClicked, which also hides or shows the value labels.
             var ARTICLEINFOGRID = new Grid {ColumnDefinitions = {new ColumnDefinition {Width = GridLength.Auto}, new ColumnDefinition { Width = GridLength.Star } }, RowDefinitions = { new RowDefinition {Height = GridLength.Auto},new RowDefinition { Height = GridLength.Auto}, new RowDefinition { Height = GridLength.Auto} }, RowSpacing = 5, ColumnSpacing = 5, IsVisible = false, Padding = new Thickness(20, 0, 22, 0), VerticalOptions = LayoutOptions.FillAndExpand};
-            ARTICLEINFOGRID.Children.Add(ARTICLEDESCRIPTIONLALBE,0,0);
+            ARTICLEINFOGRID.Children.Add(ARTICLEDESCRIPTIONCAPTION,0,0);
             ARTICLEINFOGRID.Children.Add(ARTICLEDESCRIPTIONLABEL,1,0);
-            ARTICLEINFOGRID.Children.Add(ARTICLEPRICELALBE,0,1);
-            ARTICLEINFOGRID.Children.Add(ARTICLPRICELABEL, 1, 1);
-            ARTICLEINFOGRID.Children.Add(ARTICLESUPPLIERLALBE, 0, 2);
-            ARTICLEINFOGRID.Children.Add(ARTICLSUPPLIERLABEL, 1, 2);
+            ARTICLEINFOGRID.Children.Add(ARTICLEPRICECAPTION,0,1);
+            ARTICLEINFOGRID.Children.Add(ARTICLEPRICELABEL, 1, 1);
+            ARTICLEINFOGRID.Children.Add(ARTICLESUPPLIERCAPTION, 0, 2);
+            ARTICLEINFOGRID.Children.Add(ARTICLESUPPLIERLABEL, 1, 2);
             // The callback receives every control before they go into stacks. It is expected to
             // wire the keyboard/scan toggle and the info button. The info captions are not passed,
             // so they follow only the grid's visibility.
@@ -264,10 +260,7 @@ namespace GaltaTia.Services
 
             var STACKMAIN = new StackLayout {Orientation = StackOrientation.Horizontal, Padding = 0, Spacing = 0, Children = { ARTICLEINFOGRID } };
             
-            var STACKENTRY =
-                new StackLayout {Spacing = 0, Padding = 0, Children = {ARTICLELABEL, STACKARTICLEINPUT, STACKMAIN}};
-
-            return STACKENTRY;
+            return new StackLayout {Spacing = 0, Padding = 0, Children = {ARTICLELABEL, STACKARTICLEINPUT, STACKMAIN}};
         }
 
         /// <summary>
@@ -289,9 +282,7 @@ namespace GaltaTia.Services
             var STACKARTICLEINPUT =
                 new StackLayout { Orientation = StackOrientation.Horizontal, Padding = 0, Spacing = 0, Children = { ARTICLEENTRY, ARTICLEENTRYCAM, ARTICLECAMERAIMAGE } };
 
-            var STACKENTRY =
-                new StackLayout { Spacing = 0, Padding = 0, Children = { ARTICLELABEL, STACKARTICLEINPUT } };
-            return STACKENTRY;
+            return new StackLayout { Spacing = 0, Padding = 0, Children = { ARTICLELABEL, STACKARTICLEINPUT } };
         }
 
         /// <summary>
@@ -314,9 +305,7 @@ namespace GaltaTia.Services
             var STACKSUPPLIERINPUT =
                 new StackLayout { Orientation = StackOrientation.Horizontal, Padding = 0, Spacing = 0, Children = { SUPPLIERPICKER } };
 
-            var STACKENTRY =
-                new StackLayout { Spacing = 0, Padding = 0, Children = { SUPPLIERLABEL, STACKARTICLEINPUT, STACKSUPPLIERINPUT } };
-            return STACKENTRY;
+            return new StackLayout { Spacing = 0, Padding = 0, Children = { SUPPLIERLABEL, STACKARTICLEINPUT, STACKSUPPLIERINPUT } };
         }
 
         /// <summary>

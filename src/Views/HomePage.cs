@@ -144,7 +144,7 @@ namespace GaltaTia.Views
                             else
                             {
                                 email = (await authentication.
-                               Authenticate(App.authority, "https://graph.windows.net", App.clientId, App.returnUri)).
+                               Authenticate(App.authority, App.graphResourceUri, App.clientId, App.returnUri)).
                                UserInfo.DisplayableId;
                             }
 
@@ -305,7 +305,7 @@ namespace GaltaTia.Views
             winkelPicker = new Picker();
             Label lblmessage = new Label() { Margin = new Thickness(4, 0), Text = "Aanpassingen die gemaakt worden met scannen zijn van toepassing op de geselecteerde winkel. Deze keuze kan later nog worden gewijzigd bij Instellingen." };
 
-            StackLayout stacklayout = new StackLayout
+            return new StackLayout
             {
                 Margin = new Thickness(20),
                 IsVisible = false,
@@ -318,8 +318,6 @@ namespace GaltaTia.Views
                     button
                 }
             };
-
-            return stacklayout;
         }
 
         private StackLayout CreateUpdateAppLayout()
@@ -340,7 +338,7 @@ namespace GaltaTia.Views
                 Device.OpenUri(new Uri("https://updates.example/App"));
             };
 
-            StackLayout stacklayout = new StackLayout
+            return new StackLayout
             {
                 Margin = new Thickness(20),
                 IsVisible = false,
@@ -352,8 +350,6 @@ namespace GaltaTia.Views
                     button
                 }
             };
-
-            return stacklayout;
         }
 
         async void OnItemSelected(object sender, SelectedItemChangedEventArgs args)

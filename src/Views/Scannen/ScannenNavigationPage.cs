@@ -50,7 +50,7 @@ namespace GaltaTia.Views.Scannen
             // resize the rows.
             listView = new ListView
             {
-                RowHeight = (int)Math.Floor((Application.Current.MainPage.Height - headerPixels) / (double)itemCount),
+                RowHeight = (int)Math.Floor((Application.Current.MainPage.Height - headerPixels) / itemCount),
                 ItemTemplate = new DataTemplate(typeof(ScannerListCell)),
                 ItemsSource = scannerlist,
                 BackgroundColor = Color.White,

@@ -338,8 +338,7 @@ namespace GaltaTia.Views.Scannen
                 {
                     try
                     {
-                        var MyResult = await App.Current.dallatoApiService.GetKPIArticle(eancode, dropdowndataWeekFilterType[dropdownlistWeekFilterType.SelectedIndex].Value);
-                        var prekpis = MyResult;
+                        var prekpis = await App.Current.dallatoApiService.GetKPIArticle(eancode, dropdowndataWeekFilterType[dropdownlistWeekFilterType.SelectedIndex].Value);
                         // The padded list is assigned on the worker thread, before the UI callback
                         // reads it.
                         kpis = FillEmptyWeekNumbers(prekpis);
@@ -416,7 +415,7 @@ namespace GaltaTia.Views.Scannen
             
             scannerartikelEntry.TextChanged += (a, c) =>
             {
-                var version = Build.VERSION.Release.ToString();
+                var version = Build.VERSION.Release;
                 if (scannerartikelEntry.Text != string.Empty && scannerartikelEntry.IsEnabled == true && UtilityService.keyboardactive == false && version.Substring(0, 1) == "6")
                 {
                     ScanningComplete(scannerartikelEntry.Text, "Voorraad", false);

@@ -405,8 +405,8 @@ namespace GaltaTia.Views.Statistiek
             {
                 // Dates are compared through their short date strings, so the time of day is
                 // ignored.
-                var ss = data.Where(x => x.Date.ToShortDateString() == olddate.AddDays(-i).ToShortDateString()).FirstOrDefault();
-                newData.Add(ss ?? new StatistiekShop {Date = olddate.AddDays(-i) });
+                var stat = data.Where(x => x.Date.ToShortDateString() == olddate.AddDays(-i).ToShortDateString()).FirstOrDefault();
+                newData.Add(stat ?? new StatistiekShop {Date = olddate.AddDays(-i) });
             }
 
             newData.Reverse();
@@ -426,8 +426,8 @@ namespace GaltaTia.Views.Statistiek
 
             for (int i = starthour; i <= endhour; i++)
             {
-                var ss = data.Where(x => x.Hour == i).FirstOrDefault();
-                newData.Add(ss ?? new StatistiekShop { Hour = i });
+                var stat = data.Where(x => x.Hour == i).FirstOrDefault();
+                newData.Add(stat ?? new StatistiekShop { Hour = i });
             }
 
             return newData;
