@@ -57,7 +57,7 @@ namespace GaltaTia
             {
                 // Runs off the UI thread, so ShowUpdateLayout and the list refresh are called from
                 // a background thread.
-                Task task = Task.Run(async () =>
+                Task.Run(async () =>
                 {
                     // first check the app version
                     if (!(await IsAppCurrentVersion()))
@@ -100,17 +100,17 @@ namespace GaltaTia
 
                 // new Version throws on a malformed online string, so the caller gets an exception
                 // rather than a false.
-                var version1 = new Version(onlineAppVersion);
+                var onlineVersion = new Version(onlineAppVersion);
 
                 var localAppVersionString = DependencyService.Get<IVersionManager>().GetAppVersion();
-                var version2 = new Version(localAppVersionString);
+                var localVersion = new Version(localAppVersionString);
 
                 // CompareTo returns only -1, 0 or 1 here, so exactly one case is hit; only an
                 // older local version reports false.
-                switch (version2.CompareTo(version1))
+                switch (localVersion.CompareTo(onlineVersion))
                 {
                     case -1:
-                        // Version 1 is newer than version 2
+                        // The online version is newer than the local one
                         isAppCurrentVersion = false;
                         break;
                     case 0:
@@ -118,7 +118,7 @@ namespace GaltaTia
                         isAppCurrentVersion = true;
                         break;
                     case 1:
-                        // Version 2 is newer than version 1
+                        // The local version is newer than the online one
                         isAppCurrentVersion = true;
                         break;
                 }  
