@@ -31,12 +31,12 @@ namespace GaltaTia.Views
             layout = new StackLayout { BackgroundColor = Color.White, VerticalOptions = LayoutOptions.FillAndExpand, Spacing = -0.5, Padding = 0 };
 
             // aantal section
-            aantalLabel = ((App)Xamarin.Forms.Application.Current).viewService.CreateDefaultLabel("Aantal");
+            aantalLabel = App.Current.viewService.CreateDefaultLabel("Aantal");
             // Starts at "0" but is overwritten by the prefill at the end of the constructor.
             aantalEntry = new Entry() { Keyboard = Keyboard.Numeric, Text = "0", HorizontalOptions = LayoutOptions.FillAndExpand };
             // The plus/minus buttons call EditPrintList, so every change is written straight back
             // to the list.
-            plusminusbuttonLayout = ((App)Xamarin.Forms.Application.Current).viewService.CreatePlusMinusButtonStack(aantalEntry, EditPrintList);
+            plusminusbuttonLayout = App.Current.viewService.CreatePlusMinusButtonStack(aantalEntry, EditPrintList);
             // A typed quantity is written back the same way.
             aantalEntry.Unfocused += (a, c) => { if (!string.IsNullOrWhiteSpace(aantalEntry.Text)) EditPrintList(); };
             aantalLayout = new StackLayout() { Spacing = 0, Padding = 0 };
@@ -47,7 +47,7 @@ namespace GaltaTia.Views
             labelentryLayout = new StackLayout { Padding = new Thickness(20), HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, Spacing = 0 };
             labelentryLayout.Children.Add(aantalLayout);
 
-            layout.Children.Add(((App)Xamarin.Forms.Application.Current).viewService.CreateNavigation("Label printen", this.Navigation, null, true, true));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Label printen", this.Navigation, null, true, true));
             layout.Children.Add(labelentryLayout);
             Content = layout;
 

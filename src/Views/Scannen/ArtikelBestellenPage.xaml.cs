@@ -53,19 +53,19 @@ namespace GaltaTia.Views.Scannen
             };
             // BackButtonPressed is passed so the on-screen back arrow gets the same unsaved-list
             // confirmation as the hardware back button.
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Artikelen bestellen", Navigation, BackButtonPressed, true, true));
-            artikelStack = ((App)Application.Current).viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
-            aantalopvoorraadLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Aantal op voorraad");
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Artikelen bestellen", Navigation, BackButtonPressed, true, true));
+            artikelStack = App.Current.viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
+            aantalopvoorraadLabel = App.Current.viewService.CreateDefaultLabel("Aantal op voorraad");
             aantalopvoorraadEntry = new Entry() { Keyboard = Keyboard.Numeric, IsEnabled = false, Text = "1", HorizontalOptions = LayoutOptions.FillAndExpand };
             aantalopvoorraadLayout = new StackLayout() { Orientation = StackOrientation.Vertical, Spacing = 0, Padding = 0 };
             aantalopvoorraadLayout.Children.Add(aantalopvoorraadLabel);
             aantalopvoorraadLayout.Children.Add(aantalopvoorraadEntry);
-            inbestellingLabel = ((App)Application.Current).viewService.CreateDefaultLabel("In bestelling");
+            inbestellingLabel = App.Current.viewService.CreateDefaultLabel("In bestelling");
             inbestellingEntry = new Entry() { IsEnabled = false, Keyboard = Keyboard.Numeric, Text = "0", HorizontalOptions = LayoutOptions.FillAndExpand };
             inbestellingLayout = new StackLayout() { Orientation = StackOrientation.Vertical, Spacing = 0, Padding = 0 };
             inbestellingLayout.Children.Add(inbestellingLabel);
             inbestellingLayout.Children.Add(inbestellingEntry);
-            aantalBestellen = ((App)Application.Current).viewService.CreateDefaultLabel("Aantal bestellen");
+            aantalBestellen = App.Current.viewService.CreateDefaultLabel("Aantal bestellen");
             // Starts at 1 so a freshly looked-up article can be added straight away; ResetPage
             // restores this value.
             aantalbestellenEntry = new FocusedEntry(true) { Keyboard = Keyboard.Numeric, Text = "1", HorizontalOptions = LayoutOptions.FillAndExpand };
@@ -79,8 +79,8 @@ namespace GaltaTia.Views.Scannen
             aantalbestellenlayout = new StackLayout() { Orientation = StackOrientation.Horizontal, Spacing = 0, Padding = 0 };
             aantalbestellenlayout.Children.Add(aantalbestellenEntry);
             aantalbestellenlayout.Children.Add(loadingImage);
-            plusminusbuttonsstack = ((App)Application.Current).viewService.CreatePlusMinusButtonStack(aantalbestellenEntry, CheckIfFormIsFilledIn);
-            volgendeButton = ((App)Application.Current).viewService.CreateDefaultButton("Toevoegen");
+            plusminusbuttonsstack = App.Current.viewService.CreatePlusMinusButtonStack(aantalbestellenEntry, CheckIfFormIsFilledIn);
+            volgendeButton = App.Current.viewService.CreateDefaultButton("Toevoegen");
             // Stays disabled until a lookup succeeds or CheckIfFormIsFilledIn finds both fields
             // filled.
             volgendeButton.IsEnabled = false;
@@ -88,14 +88,14 @@ namespace GaltaTia.Views.Scannen
             {
                 AddArticleToOrder();
             };
-            bestellijstButton = ((App)Application.Current).viewService.CreateDefaultButton("Artikellijst");
+            bestellijstButton = App.Current.viewService.CreateDefaultButton("Artikellijst");
             bestellijstButton.Clicked += async (a, c) =>
             {
                 // Passes the live list and this page, so changes made on the list page are seen
                 // here without copying back.
                 await Navigation.PushAsync(new ArtikelenBestellenListPage(ArtikelBestellen, this),false);
             };
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             scannenButton.Clicked += async (a,c) => 
             {
                await ScannerService.StartScanning(Navigation, "Artikel bestellen",ScanningComplete);
@@ -183,8 +183,8 @@ namespace GaltaTia.Views.Scannen
                 // Cleared after either branch so the next unfocus without new typing does nothing.
                 artikelchanged = false;
             };
-            artikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
-            scannerartikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            artikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
+            scannerartikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
             keyboardImage.GestureRecognizers.Add(new TapGestureRecognizer()
             {
                 Command = new Command(() =>
@@ -195,7 +195,7 @@ namespace GaltaTia.Views.Scannen
                     {
                         artikelchanged = false;
                     }
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
                 }),
                 NumberOfTapsRequired = 1
             });                 
@@ -203,9 +203,9 @@ namespace GaltaTia.Views.Scannen
             {
                 Command = new Command(() =>
                 {
-                    ((App)Application.Current).viewService.InfoButtonClicked(infoimage, infoArticleLabels, infoArticleGrid);
-                    ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
-                    ((App)Application.Current).utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
+                    App.Current.viewService.InfoButtonClicked(infoimage, infoArticleLabels, infoArticleGrid);
+                    App.Current.utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -216,7 +216,7 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         protected async Task<bool> FillAPIAdvice(string eancode)
         {
-            APIAdvice advice = await ((App)Application.Current).dallatoApiService.GetOrderAdviceArticle(eancode);
+            APIAdvice advice = await App.Current.dallatoApiService.GetOrderAdviceArticle(eancode);
             if (advice == null)
             {
                 // Unknown article: shows the error in red, then clears the article and refocuses
@@ -239,7 +239,7 @@ namespace GaltaTia.Views.Scannen
                 {
                     // Stock is fetched separately from the advice; without an answer the stock
                     // fields are left as they are.
-                    Product product = await ((App)Application.Current).dallatoApiService.GetStockByEAN(eancode);
+                    Product product = await App.Current.dallatoApiService.GetStockByEAN(eancode);
                     if (product == null) return;
                     // Quantities are shown as whole numbers; Convert.ToInt32 on a decimal rounds
                     // to even, e.g. 2.5 becomes 2 and 3.5 becomes 4.
@@ -333,8 +333,8 @@ namespace GaltaTia.Views.Scannen
             {
                 List<Entry> entries = new List<Entry>() { artikelEntry, scannerartikelEntry, aantalbestellenEntry };
                 List<Button> buttons = new List<Button>() { volgendeButton, scannenButton };
-                ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
-                ((App)Application.Current).loadingService.ShowLoading(loadingImage);
+                App.Current.loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
+                App.Current.loadingService.ShowLoading(loadingImage);
                 // The list is checked for the original scanned EAN before any replacement choice,
                 // so an existing line always switches the button to "Updaten".
                 var previousproduct = ArtikelBestellen.Where(x => x.Eancode == eancode).FirstOrDefault();
@@ -354,10 +354,10 @@ namespace GaltaTia.Views.Scannen
                         volgendeButton.Text = "Toevoegen";
                         try
                         {
-                            Replacement replacement = await ((App)Application.Current).dallatoApiService.GetReplacementByEancode(eancode);
+                            Replacement replacement = await App.Current.dallatoApiService.GetReplacementByEancode(eancode);
                             if (replacement != null)
                             {
-                                if (await ((App)Application.Current).MainPage.DisplayAlert("Let op", "Dit product heeft een vervanger. Wilt u de vervanger zien?", "Ja", "Nee") == true)
+                                if (await App.Current.MainPage.DisplayAlert("Let op", "Dit product heeft een vervanger. Wilt u de vervanger zien?", "Ja", "Nee") == true)
                                 {
                                     // Accepting the offer swaps the lookup and the fields shown to
                                     // the replacement EAN.
@@ -374,7 +374,7 @@ namespace GaltaTia.Views.Scannen
                             }
                             if (success)
                             {
-                                List<ProductKPI> kpis = await ((App)Application.Current).dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
+                                List<ProductKPI> kpis = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
                                 Device.BeginInvokeOnMainThread(() =>
                                 {
                                     FillMostRecentKPI(kpis);
@@ -408,7 +408,7 @@ namespace GaltaTia.Views.Scannen
                         scannerartikelEntry.Unfocus();
                         scannerartikelEntry.Focus();
                     }
-                    ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, entries);
+                    App.Current.loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, entries);
                     CheckIfFormIsFilledIn();
                 });
             }
@@ -464,7 +464,7 @@ namespace GaltaTia.Views.Scannen
         {
             if (ArtikelBestellen.Count != 0)
             {
-                if (await ((App)Application.Current).MainPage.DisplayAlert("Let op", "Weet u zeker dat u terug wilt gaan? Niet doorgecommuniceerde gegevens gaan verloren.", "Ja", "Nee"))
+                if (await App.Current.MainPage.DisplayAlert("Let op", "Weet u zeker dat u terug wilt gaan? Niet doorgecommuniceerde gegevens gaan verloren.", "Ja", "Nee"))
                 {
                     await Navigation.PopAsync(false);
                 }
@@ -495,7 +495,7 @@ namespace GaltaTia.Views.Scannen
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
             // Runs on every appearance, including the return from the list page, so the list
             // button reflects edits made there.
             ResetPage();

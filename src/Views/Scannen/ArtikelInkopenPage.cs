@@ -44,17 +44,17 @@ namespace GaltaTia.Views.Scannen
                 Spacing = -.5,
                 Padding = 0
             };
-            AllElementsStack.Children.Add(((App)Application.Current).viewService.CreateNavigation("Inkopen zonder order", Navigation, BackButtonPressed, true, true));
-            StackLayout artikelEntryLayout = ((App)Application.Current).viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
+            AllElementsStack.Children.Add(App.Current.viewService.CreateNavigation("Inkopen zonder order", Navigation, BackButtonPressed, true, true));
+            StackLayout artikelEntryLayout = App.Current.viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
 
-            bestellijstButton = ((App)Application.Current).viewService.CreateDefaultButton("Artikellijst");
+            bestellijstButton = App.Current.viewService.CreateDefaultButton("Artikellijst");
             // The page passes its own list and itself to the list page, so any changes made there
             // affect this same collection.
             bestellijstButton.Clicked += async (a, c) =>
                 await Navigation.PushAsync(new ArtikelenInkopenListPage(ArtikelInkopen, this), false);
             ;
 
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             scannenButton.Clicked += async (a, c) =>
                 await ScannerService.StartScanning(Navigation, "Inkopen zonder order", ScanningComplete)
             ;
@@ -71,14 +71,14 @@ namespace GaltaTia.Views.Scannen
             bestelStack.Children.Add(scannenButton);
 
 
-            Label artikelLabel = ((App)Application.Current).viewService.CreateDefaultLabelArticle("Laatse Artikel: ");
-            lastArticleCode = ((App)Application.Current).viewService.CreateDefaultLabel("");
+            Label artikelLabel = App.Current.viewService.CreateDefaultLabelArticle("Laatse Artikel: ");
+            lastArticleCode = App.Current.viewService.CreateDefaultLabel("");
 
             StackLayout lastArticleStack = new StackLayout { Orientation = StackOrientation.Horizontal };
             lastArticleStack.Children.Add(artikelLabel);
             lastArticleStack.Children.Add(lastArticleCode);
 
-            Label ophogenLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Automatisch ophogen");
+            Label ophogenLabel = App.Current.viewService.CreateDefaultLabel("Automatisch ophogen");
             automatischOphogenSwitch = new Switch
             {
                 HorizontalOptions = LayoutOptions.End,
@@ -91,10 +91,10 @@ namespace GaltaTia.Views.Scannen
                 ToggleSwitch(automatischOphogenSwitch.IsToggled);
             };
 
-            Label aantalGeteldLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Aantal geleverd");
+            Label aantalGeteldLabel = App.Current.viewService.CreateDefaultLabel("Aantal geleverd");
             // Starts at "1", matching the quantity a newly scanned article gets.
             aantalgeteldEntry = new FocusedEntry(true) { Keyboard = Keyboard.Numeric, Text = "1", HorizontalOptions = LayoutOptions.FillAndExpand };
-            plusminusbuttonsstack = ((App)Application.Current).viewService.CreatePlusMinusButtonStack(aantalgeteldEntry, CheckIfFormIsFilledIn);
+            plusminusbuttonsstack = App.Current.viewService.CreatePlusMinusButtonStack(aantalgeteldEntry, CheckIfFormIsFilledIn);
             // A typed quantity is stored as the plus/minus buttons store it.
             aantalgeteldEntry.Unfocused += (a, c) => { if (!string.IsNullOrWhiteSpace(aantalgeteldEntry.Text)) CheckIfFormIsFilledIn(); };
             // Hidden at the start because automatic raising starts switched on.
@@ -149,7 +149,7 @@ namespace GaltaTia.Views.Scannen
         private void CheckIfFormIsFilledIn()
         {
             AddArticleToOrder(decimal.Parse(aantalgeteldEntry.Text));
-            ((App)Application.Current).utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
+            App.Current.utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
         }
 
         private void AddEventsToArtikelEntries(Entry ScannerEntry, Entry ArtikelEntry, Image KeyboardImage, Image InfoImage, List<Label> InfoArticleLabels, Grid InfoArticleGrid)
@@ -160,7 +160,7 @@ namespace GaltaTia.Views.Scannen
             infoArticleGrid = InfoArticleGrid;
             scannerartikelEntry = ScannerEntry;
             artikelEntry = ArtikelEntry;
-            artikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            artikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
             artikelEntry.TextChanged += (a, c) =>
             {
                 artikelchanged = true;
@@ -195,7 +195,7 @@ namespace GaltaTia.Views.Scannen
                     // earlier is not processed as a new entry.
                     if (UtilityService.keyboardactive == false)
                         artikelchanged = false;
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -203,9 +203,9 @@ namespace GaltaTia.Views.Scannen
             {
                 Command = new Command(() =>
                 {
-                    ((App)Application.Current).viewService.InfoButtonClicked(infoImage, infoArticleLabels, infoArticleGrid);
-                    ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
-                    ((App)Application.Current).utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
+                    App.Current.viewService.InfoButtonClicked(infoImage, infoArticleLabels, infoArticleGrid);
+                    App.Current.utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -239,7 +239,7 @@ namespace GaltaTia.Views.Scannen
             }
             // The plus/minus buttons are usable only when automatic raising is off.
             EnablePlusMinusButtons(!toggled);
-            ((App)Application.Current).utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
+            App.Current.utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
         }
 
         private async Task GetAdviceByEancode(string eancode)
@@ -335,7 +335,7 @@ namespace GaltaTia.Views.Scannen
                 bestellijstButton,
                 scannenButton
             };
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, null, buttons, entries);
+            App.Current.loadingService.EnableDisableButtonsEntries(true, null, buttons, entries);
             // Called without an amount, so the -1 default applies: the quantity increments only
             // while automatic raising is on. Otherwise the entry just shows the current quantity.
             this.AddArticleToOrder();
@@ -354,7 +354,7 @@ namespace GaltaTia.Views.Scannen
             // This must come after AddArticleToOrder, because it reads the quantity that step just
             // wrote into the entry.
             CheckIfFormIsFilledIn();
-            if (((App)Application.Current).viewService.infoactive)
+            if (App.Current.viewService.infoactive)
             {
                 if (DependencyService.Get<Interfaces.IConnectionManager>().IsConnected() == true)
                 {
@@ -365,7 +365,7 @@ namespace GaltaTia.Views.Scannen
                         try
                         {
 
-                            var KPIstock = await ((App)Application.Current).dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
+                            var KPIstock = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
 
                             Device.BeginInvokeOnMainThread(() =>
                             {
@@ -395,7 +395,7 @@ namespace GaltaTia.Views.Scannen
                 scannerartikelEntry.Unfocus();
                 scannerartikelEntry.Focus();
             }
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, null, buttons, entries);
+            App.Current.loadingService.EnableDisableButtonsEntries(false, null, buttons, entries);
             // With automatic raising off, staff set quantities by hand, so the plus/minus buttons
             // are re-enabled once processing is done.
             if (this.automatischOphogenSwitch.IsToggled == false)
@@ -437,7 +437,7 @@ namespace GaltaTia.Views.Scannen
             infoArticleLabels[2].Text = "-";
             this.ButtonValidation();
             EnablePlusMinusButtons(false);
-            ((App)Application.Current).utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
+            App.Current.utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
         }
         private void FillMostRecentKPI(List<DataModels.ProductKPI> kpis = null)
         {
@@ -499,7 +499,7 @@ namespace GaltaTia.Views.Scannen
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
             ResetPage();
         }
 

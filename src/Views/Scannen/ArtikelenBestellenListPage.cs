@@ -108,10 +108,10 @@ namespace GaltaTia.Views.Scannen
                     });
                 }
             }
-            this.communiceerbutton = ((App)Current).viewService.CreateDefaultButton("Communiceren");
+            this.communiceerbutton = App.Current.viewService.CreateDefaultButton("Communiceren");
             this.communiceerbutton.Clicked += SendDataToServer;
 
-            var seperator = ((App)Current).viewService.CreateSeperator(false, 3);
+            var seperator = App.Current.viewService.CreateSeperator(false, 3);
 
             this.aantalArtikelen = new Label
             {
@@ -170,9 +170,9 @@ namespace GaltaTia.Views.Scannen
             Inkopenlist.Children.Add(footerLayout, 0, 2);
 
             //Setting Parent to complete contentpage
-            layout.Children.Add(((App)Current).viewService.CreateNavigation("Artikelen bestellen", Navigation, null, true, true));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Artikelen bestellen", Navigation, null, true, true));
             layout.Children.Add(labelentryLayout);
-            layout.Children.Add(((App)Current).viewService.CreateSeperator(true, 3));
+            layout.Children.Add(App.Current.viewService.CreateSeperator(true, 3));
             layout.Children.Add(Inkopenlist);
             Content = layout;
         }
@@ -183,7 +183,7 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         private void OnItemSelected(object sender, ItemTappedEventArgs args)
         {
-            ((App)Current).utilityService.TapOrDoubleTapEvent(args, SingleTapped, DoubleTapped);
+            App.Current.utilityService.TapOrDoubleTapEvent(args, SingleTapped, DoubleTapped);
         }
 
         private void SingleTapped(ItemTappedEventArgs args)
@@ -270,15 +270,15 @@ namespace GaltaTia.Views.Scannen
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         (ViewService.backbutton).IsVisible = false;
-                        ((App)Current).loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, new List<Entry>() { });
-                        ((App)Current).loadingService.ShowLoading(loadingimage);
+                        App.Current.loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, new List<Entry>() { });
+                        App.Current.loadingService.ShowLoading(loadingimage);
                     });
 
                     try
                     {
                         // The products are cleared only after this call succeeds, so a failure
                         // keeps the list for another try.
-                        await ((App)Current).dallatoApiService.SendOrderAdviceArticle(ArtikelBestellen);
+                        await App.Current.dallatoApiService.SendOrderAdviceArticle(ArtikelBestellen);
                         Device.BeginInvokeOnMainThread(async () =>
                         {
                             Plugin.Toast.CrossToastPopUp.Current.ShowToastMessage("Artikelen zijn besteld.");
@@ -303,7 +303,7 @@ namespace GaltaTia.Views.Scannen
 					// already closing.
 					Device.BeginInvokeOnMainThread(() =>
 					{
-                        ((App)Current).loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, new List<Entry>() { });
+                        App.Current.loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, new List<Entry>() { });
                         (ViewService.backbutton).IsVisible = true;
                     });
                 }

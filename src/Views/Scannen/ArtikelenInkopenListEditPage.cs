@@ -34,7 +34,7 @@ namespace GaltaTia.Views.Scannen
                 Padding = 0
             };
 
-            this.aantalLabel = ((App)Current).viewService.CreateDefaultLabel("Aantal");
+            this.aantalLabel = App.Current.viewService.CreateDefaultLabel("Aantal");
             this.aantalEntry = new Entry
             {
                 Keyboard = Keyboard.Numeric,
@@ -43,7 +43,7 @@ namespace GaltaTia.Views.Scannen
             };
             // The plus and minus buttons call EditArtikelList, so each change is passed back to
             // the list page right away.
-            this.plusminusbuttonLayout = ((App)Current).viewService.CreatePlusMinusButtonStack(aantalEntry, EditArtikelList);
+            this.plusminusbuttonLayout = App.Current.viewService.CreatePlusMinusButtonStack(aantalEntry, EditArtikelList);
             // A typed quantity is passed back the same way.
             this.aantalEntry.Unfocused += (a, c) => { if (!string.IsNullOrWhiteSpace(this.aantalEntry.Text)) EditArtikelList(); };
 
@@ -69,7 +69,7 @@ namespace GaltaTia.Views.Scannen
                            }
             };
 
-            this.layout.Children.Add(((App)Current).viewService.CreateNavigation("Inkopen zonder order", Navigation, null, true, true));
+            this.layout.Children.Add(App.Current.viewService.CreateNavigation("Inkopen zonder order", Navigation, null, true, true));
             this.layout.Children.Add(this.labelentryLayout);
             this.Content = this.layout;
 

@@ -114,13 +114,13 @@ namespace GaltaTia.Views.Scannen
                 }
             }
 
-            communiceerbutton = ((App)Application.Current).viewService.CreateDefaultButton("Communiceren");
+            communiceerbutton = App.Current.viewService.CreateDefaultButton("Communiceren");
             communiceerbutton.Clicked += SendDataToServer;
 
-            leverancierbutton = ((App)Application.Current).viewService.CreateDefaultButton("Leverancier");
+            leverancierbutton = App.Current.viewService.CreateDefaultButton("Leverancier");
             leverancierbutton.Clicked += SelectSupplier;
 
-            BoxView seperatorbottom = ((App)Application.Current).viewService.CreateSeperator(false, 3);
+            BoxView seperatorbottom = App.Current.viewService.CreateSeperator(false, 3);
 
             aantalArtikelen = new Label()
             {
@@ -185,9 +185,9 @@ namespace GaltaTia.Views.Scannen
             datagrid.Children.Add(bottombuttonstack, 0, 2);
 
 
-            mainStack.Children.Add(((App)Application.Current).viewService.CreateNavigation("Inkopen zonder order", Navigation));
+            mainStack.Children.Add(App.Current.viewService.CreateNavigation("Inkopen zonder order", Navigation));
             mainStack.Children.Add(topname);
-            mainStack.Children.Add(((App)Application.Current).viewService.CreateSeperator());
+            mainStack.Children.Add(App.Current.viewService.CreateSeperator());
             mainStack.Children.Add(datagrid);
 
             Content = mainStack;
@@ -199,7 +199,7 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         private void OnItemSelected(object sender, ItemTappedEventArgs args)
         {
-            ((App)Application.Current).utilityService.TapOrDoubleTapEvent(args, SingleTapped, DoubleTapped);
+            App.Current.utilityService.TapOrDoubleTapEvent(args, SingleTapped, DoubleTapped);
         }
 
         /// <summary>
@@ -271,7 +271,7 @@ namespace GaltaTia.Views.Scannen
                         // separator to keep the top edge clean.
                         ArtikelListRow[0].hasSeperator = false;
                     }
-                    ((App)Application.Current).MainPage.Navigation.PopAsync(false);
+                    App.Current.MainPage.Navigation.PopAsync(false);
                 }
                 return result;
             }
@@ -383,13 +383,13 @@ namespace GaltaTia.Views.Scannen
                         // so the page cannot be left or the data sent twice.
                         ViewService.backbutton.IsVisible = false;
 
-                        ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, new List<Entry>());
-                        ((App)Application.Current).loadingService.ShowLoading(loadingimage);
+                        App.Current.loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, new List<Entry>());
+                        App.Current.loadingService.ShowLoading(loadingimage);
                     });
 
                     try
                     {
-                        await((App)Application.Current).dallatoApiService.SendOrderDeliveryArticle(ArtikelInkopen, SupplierIdentifier);
+                        await App.Current.dallatoApiService.SendOrderDeliveryArticle(ArtikelInkopen, SupplierIdentifier);
 
                         // The product list is cleared only after the API call completes without an
                         // exception, so a failed send keeps every line for a retry.
@@ -412,7 +412,7 @@ namespace GaltaTia.Views.Scannen
                     // both paths fall through to here.
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, new List<Entry>());
+                        App.Current.loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, new List<Entry>());
                         ViewService.backbutton.IsVisible = true;
                     });
                 }

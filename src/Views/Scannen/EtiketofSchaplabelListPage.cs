@@ -84,7 +84,7 @@ namespace GaltaTia.Views.Scannen
             {
                 PrintLines = new ObservableCollection<EtiketofSchaplabelListRow>();
             }
-            communiceerButton = ((App)Application.Current).viewService.CreateDefaultButton("Communiceren");
+            communiceerButton = App.Current.viewService.CreateDefaultButton("Communiceren");
             communiceerButton.Clicked += SendDataToServer;
             //If PrintLines is empty disable the button so you cant send data to server
             if (PrintLines.Count != 0)
@@ -96,7 +96,7 @@ namespace GaltaTia.Views.Scannen
                 communiceerButton.IsEnabled = false;
             }
 
-            seperator = ((App)Application.Current).viewService.CreateSeperator(false, 3);
+            seperator = App.Current.viewService.CreateSeperator(false, 3);
 
             aantalRegelsLabel = new Label()
             {
@@ -159,9 +159,9 @@ namespace GaltaTia.Views.Scannen
             grid.Children.Add(footerLayout, 0, 2);
 
             //Add children to the layout
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Label printen", this.Navigation));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Label printen", this.Navigation));
             layout.Children.Add(tableheaderLayout);
-            layout.Children.Add(((App)Application.Current).viewService.CreateSeperator(true, 3));
+            layout.Children.Add(App.Current.viewService.CreateSeperator(true, 3));
             layout.Children.Add(grid);
 
             //Set the page content
@@ -244,7 +244,7 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         void OnItemSelected(object sender, ItemTappedEventArgs args)
         {
-            ((App)Application.Current).utilityService.TapOrDoubleTapEvent
+            App.Current.utilityService.TapOrDoubleTapEvent
             (
                 args,
                 SingleTapped,
@@ -296,14 +296,14 @@ namespace GaltaTia.Views.Scannen
                         // check in OnBackButtonPressed, this keeps the page from being left
                         // mid-send.
                         ViewService.backbutton.IsVisible = false;
-                        ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, new List<Entry>());
-                        ((App)Application.Current).loadingService.ShowLoading(loadingImage);
+                        App.Current.loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, new List<Entry>());
+                        App.Current.loadingService.ShowLoading(loadingImage);
                     });
                     //Post the data to the webservices, only if all data in the list has been processed succesfully the list willl be cleared and the successmessage can be shown
                     try
                     {
                         List<Product> productList = new List<Product>();
-                        User user = ((App)Application.Current).databaseService.GetUser();
+                        User user = App.Current.databaseService.GetUser();
                         foreach (EtiketofSchaplabelListRow row in PrintLines)
                         {
                             Product product = new Product
@@ -316,7 +316,7 @@ namespace GaltaTia.Views.Scannen
                             productList.Add(product);
                         }
 
-                        await ((App)Application.Current).dallatoApiService.SendStockCorrection(productList);
+                        await App.Current.dallatoApiService.SendStockCorrection(productList);
 
                         Device.BeginInvokeOnMainThread(async () =>
                         {
@@ -324,7 +324,7 @@ namespace GaltaTia.Views.Scannen
                             // The list is cleared only after SendStockCorrection completed without
                             // throwing. On failure the lines stay for a retry.
                             PrintLines.Clear();
-                            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, new List<Entry>());
+                            App.Current.loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, new List<Entry>());
                             Navigation.PopAsync();
                         });
                     }
@@ -339,7 +339,7 @@ namespace GaltaTia.Views.Scannen
                     // always restored once the attempt ends.
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, new List<Entry>());
+                        App.Current.loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, new List<Entry>());
                         ViewService.backbutton.IsVisible = true;
                     });
                 }

@@ -41,13 +41,13 @@ namespace GaltaTia.Views.Scannen
                 Padding = 0
             };
 
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Label printen", Navigation, BackButtonPressed, true, true));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Label printen", Navigation, BackButtonPressed, true, true));
 
             printLines = new ObservableCollection<EtiketofSchaplabelListRow>();
 
-            artikelLayout = ((App)Application.Current).viewService.CreateSimpleArticleEntryLayout(AddEventsToArtikelEntries);
+            artikelLayout = App.Current.viewService.CreateSimpleArticleEntryLayout(AddEventsToArtikelEntries);
 
-            aantalLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Aantal");
+            aantalLabel = App.Current.viewService.CreateDefaultLabel("Aantal");
 
             aantalEntry =  new  Entry
             {
@@ -55,7 +55,7 @@ namespace GaltaTia.Views.Scannen
                 Text = "0",
                 HorizontalOptions = LayoutOptions.FillAndExpand
             };
-            plusminusbuttonLayout = ((App)Application.Current).viewService.CreatePlusMinusButtonStack(aantalEntry, PlusMinusEvent);
+            plusminusbuttonLayout = App.Current.viewService.CreatePlusMinusButtonStack(aantalEntry, PlusMinusEvent);
             // A typed quantity is stored as the plus/minus buttons store it.
             aantalEntry.Unfocused += (a, c) => { if (!string.IsNullOrWhiteSpace(aantalEntry.Text)) PlusMinusEvent(); };
 
@@ -71,14 +71,14 @@ namespace GaltaTia.Views.Scannen
                 }
             };
 
-            printlijstButton = ((App)Application.Current).viewService.CreateDefaultButton("Printlijst");
+            printlijstButton = App.Current.viewService.CreateDefaultButton("Printlijst");
             printlijstButton.IsEnabled = false;
             printlijstButton.Clicked += async (a, c) =>
             {
                 await Navigation.PushAsync(new EtiketofSchaplabelListPage(printLines), false);
             };
 
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             scannenButton.Clicked += async (a, c) =>
             {
                    await ScannerService.StartScanning(Navigation, "EtiketofSchaplabelPrintenPage", ScanningComplete);
@@ -198,8 +198,8 @@ namespace GaltaTia.Views.Scannen
             scannerartikelEntry = ScannenEntry;
             artikelEntry = ArtikelEntry;
 
-            artikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
-            scannerartikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            artikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
+            scannerartikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
 
             artikelEntry.TextChanged += (a, c) =>
             {
@@ -242,7 +242,7 @@ namespace GaltaTia.Views.Scannen
                     {
                         artikelchanged = false;
                     }
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -455,7 +455,7 @@ namespace GaltaTia.Views.Scannen
 
 
             scannerartikelEntry.Unfocus();
-            ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
         }
 
         /// <summary>
