@@ -58,10 +58,10 @@ namespace GaltaTia.Views
         private async void EditPrintList()
         {
             PrintLine.aantal = aantalEntry.Text;
-            var navlist = Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.Count;
+            var stackCount = Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.Count;
             // Assumes the page directly under this one is the EtiketofSchaplabelListPage; any
             // other page there makes the cast throw.
-            var etiketofSchaplabelListPage = (EtiketofSchaplabelListPage)Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack[navlist - 2];
+            var etiketofSchaplabelListPage = (EtiketofSchaplabelListPage)Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack[stackCount - 2];
             var success = await etiketofSchaplabelListPage.EditList(PrintLine.eancode, PrintLine.aantal);
 
             // When the list rejects the edit, the entry falls back to 1; PrintLine.aantal still

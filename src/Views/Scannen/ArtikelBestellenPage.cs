@@ -20,7 +20,7 @@ namespace GaltaTia.Views.Scannen
     public class ArtikelBestellenPage : ScBaseContentPage
     {
         Entry artikelEntry, scannerartikelEntry, aantalopvoorraadEntry, inbestellingEntry, aantalbestellenEntry;
-        Label aantalopvoorraadLabel, inbestellingLabel, aantalBestellen;
+        Label aantalopvoorraadLabel, inbestellingLabel, aantalbestellenLabel;
         Button scannenButton, volgendeButton, bestellijstButton;
         Image keyboardImage, infoimage, loadingImage;
         StackLayout layout, artikelStack, plusminusbuttonsstack, aantalopvoorraadLayout, inbestellingLayout, aantalbestellenlayout, buttonstack, labelEntryLayout, ArtikelBestellenLayout;
@@ -65,7 +65,7 @@ namespace GaltaTia.Views.Scannen
             inbestellingLayout = new StackLayout() { Orientation = StackOrientation.Vertical, Spacing = 0, Padding = 0 };
             inbestellingLayout.Children.Add(inbestellingLabel);
             inbestellingLayout.Children.Add(inbestellingEntry);
-            aantalBestellen = App.Current.viewService.CreateDefaultLabel("Aantal bestellen");
+            aantalbestellenLabel = App.Current.viewService.CreateDefaultLabel("Aantal bestellen");
             // Starts at 1 so a freshly looked-up article can be added straight away; ResetPage
             // restores this value.
             aantalbestellenEntry = new FocusedEntry(true) { Keyboard = Keyboard.Numeric, Text = "1", HorizontalOptions = LayoutOptions.FillAndExpand };
@@ -118,7 +118,7 @@ namespace GaltaTia.Views.Scannen
                 Spacing = 0
             };
             labelEntryLayout.Children.Add(artikelStack);
-            labelEntryLayout.Children.Add(aantalBestellen);
+            labelEntryLayout.Children.Add(aantalbestellenLabel);
             labelEntryLayout.Children.Add(aantalbestellenlayout);
             labelEntryLayout.Children.Add(plusminusbuttonsstack);
             labelEntryLayout.Children.Add(aantalopvoorraadLayout);
@@ -157,7 +157,7 @@ namespace GaltaTia.Views.Scannen
             {
                 // Release is read on every keystroke; Substring(0, 1) assumes a non-empty release
                 // string.
-                var version = Android.OS.Build.VERSION.Release.ToString();
+                var version = Android.OS.Build.VERSION.Release;
                 // Auto-lookup on text change only happens when the hardware keyboard mode is off
                 // and the first character of the Android release is "6"; on other releases this
                 // entry triggers no lookup here.
@@ -275,12 +275,12 @@ namespace GaltaTia.Views.Scannen
             }
             else if (decimal.Parse(aantalbestellenEntry.Text, CultureInfo.InvariantCulture) > 0)
             {
-                Product Product = new Product()
+                Product product = new Product()
                 {
                     Eancode = artikelEntry.Text,
                     NewStockQuantity = decimal.Parse(aantalbestellenEntry.Text, CultureInfo.InvariantCulture),
                 };
-                ArtikelBestellen.Add(Product);
+                ArtikelBestellen.Add(product);
             }
             ResetPage();
         }

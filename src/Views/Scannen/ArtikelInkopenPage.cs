@@ -264,7 +264,6 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         private void AddArticleToOrder(decimal amount = -1)
         {
-            var hoidijhetlekkerop = 1;
             // An empty code (as set by ResetPage) adds nothing.
             if (this.eanCode != String.Empty)
             {
@@ -290,14 +289,14 @@ namespace GaltaTia.Views.Scannen
                         }
                         else
                         {
-                            var c = (from a in ArtikelInkopen
+                            var current = (from a in ArtikelInkopen
                                      where a.Eancode == eanCode
                                      select a).FirstOrDefault();
                             // The increment only happens while the switch is on. With the switch
                             // off, a rescan leaves the quantity unchanged and only refreshes the
                             // entry.
-                            if (c != null && automatischOphogenSwitch.IsToggled == true)
-                                c.NewStockQuantity++;
+                            if (current != null && automatischOphogenSwitch.IsToggled == true)
+                                current.NewStockQuantity++;
                             aantalgeteldEntry.Text = (from a in ArtikelInkopen
                                                       where a.Eancode == eanCode
                                                       select a).FirstOrDefault().NewStockQuantity.ToString();
@@ -309,7 +308,7 @@ namespace GaltaTia.Views.Scannen
                     DataModels.Product product = new DataModels.Product
                     {
                         Eancode = this.eanCode,
-                        NewStockQuantity = hoidijhetlekkerop
+                        NewStockQuantity = 1
                     };
                     aantalgeteldEntry.Text = "1";
                     this.ArtikelInkopen.Add(product);
@@ -365,11 +364,11 @@ namespace GaltaTia.Views.Scannen
                         try
                         {
 
-                            var KPIstock = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
+                            var kpis = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
 
                             Device.BeginInvokeOnMainThread(() =>
                             {
-                                FillMostRecentKPI(KPIstock);
+                                FillMostRecentKPI(kpis);
                             });
 
                         }

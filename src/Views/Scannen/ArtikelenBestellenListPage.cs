@@ -158,22 +158,22 @@ namespace GaltaTia.Views.Scannen
             //itemtapped event
             listView.ItemTapped += OnItemSelected;
 
-            Grid Inkopenlist = new Grid();
-            Inkopenlist.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-            Inkopenlist.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Inkopenlist.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Inkopenlist.VerticalOptions = LayoutOptions.FillAndExpand;
-            Inkopenlist.RowSpacing = 0;
-            Inkopenlist.Children.Add(this.listView, 0, 0);
-            Inkopenlist.Children.Add(this.loadingimage, 0, 0);
-            Inkopenlist.Children.Add(seperator, 0, 1);
-            Inkopenlist.Children.Add(footerLayout, 0, 2);
+            Grid bestellijstGrid = new Grid();
+            bestellijstGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
+            bestellijstGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            bestellijstGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            bestellijstGrid.VerticalOptions = LayoutOptions.FillAndExpand;
+            bestellijstGrid.RowSpacing = 0;
+            bestellijstGrid.Children.Add(this.listView, 0, 0);
+            bestellijstGrid.Children.Add(this.loadingimage, 0, 0);
+            bestellijstGrid.Children.Add(seperator, 0, 1);
+            bestellijstGrid.Children.Add(footerLayout, 0, 2);
 
             //Setting Parent to complete contentpage
             layout.Children.Add(App.Current.viewService.CreateNavigation("Artikelen bestellen", Navigation, null, true, true));
             layout.Children.Add(labelentryLayout);
             layout.Children.Add(App.Current.viewService.CreateSeperator(true, 3));
-            layout.Children.Add(Inkopenlist);
+            layout.Children.Add(bestellijstGrid);
             Content = layout;
         }
 

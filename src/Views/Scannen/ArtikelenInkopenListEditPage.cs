@@ -84,11 +84,11 @@ namespace GaltaTia.Views.Scannen
 
             // The previous page sits one below this page at the top of the navigation stack. With
             // a stack of 3, index 1 is used.
-            int count = (Current.MainPage.Navigation.NavigationStack.Count - 2);
-            ContentPage prevPage = ((ContentPage)(Current.MainPage.Navigation.NavigationStack[count]));
+            int prevPageIndex = Current.MainPage.Navigation.NavigationStack.Count - 2;
+            var prevPage = (ArtikelenInkopenListPage)Current.MainPage.Navigation.NavigationStack[prevPageIndex];
             // The cast assumes this page was always pushed from an ArtikelenInkopenListPage. A
             // false result resets the entry to 1, while the row keeps the rejected text.
-            if (!await ((ArtikelenInkopenListPage)prevPage).EditList(PrintLine.eancode, this.PrintLine.aantal))
+            if (!await prevPage.EditList(PrintLine.eancode, this.PrintLine.aantal))
             {
                 this.aantalEntry.Text = "1";
             }

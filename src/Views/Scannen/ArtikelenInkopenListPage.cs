@@ -54,7 +54,7 @@ namespace GaltaTia.Views.Scannen
                 MinimumHeightRequest = 60
             };
 
-            Label text = new Label()
+            Label eanLabel = new Label()
             {
                 FontSize = 16,
                 Margin = new Thickness(4, 0, 0, 0),
@@ -65,7 +65,7 @@ namespace GaltaTia.Views.Scannen
                 HorizontalOptions = LayoutOptions.FillAndExpand
             };
 
-            Label text2 = new Label()
+            Label aantalLabel = new Label()
             {
                 FontSize = 16,
                 Text = "Aantal",
@@ -76,8 +76,8 @@ namespace GaltaTia.Views.Scannen
                 Margin = new Thickness(0, 0, 37, 0)
             };
 
-            topname.Children.Add(text);
-            topname.Children.Add(text2);
+            topname.Children.Add(eanLabel);
+            topname.Children.Add(aantalLabel);
 
             // Products with the same eancode collapse into one row, and a later product's
             // NewStockQuantity overwrites the earlier row's quantity instead of adding to it. The

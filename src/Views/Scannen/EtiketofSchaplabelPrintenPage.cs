@@ -211,7 +211,7 @@ namespace GaltaTia.Views.Scannen
             // NewScanValue. Android.OS ties this shared code to Android.
             scannerartikelEntry.TextChanged += (a, c) =>
             {
-                var os = Android.OS.Build.VERSION.Release.ToString();
+                var os = Android.OS.Build.VERSION.Release;
                 if (scannerartikelEntry.Text != string.Empty && scannerartikelEntry.IsEnabled && !UtilityService.keyboardactive && os.Substring(0, 1) == "6")
                 {
                     ScanningComplete(scannerartikelEntry.Text, "Voorraad",false);
