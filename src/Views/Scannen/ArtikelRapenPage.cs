@@ -28,7 +28,7 @@ namespace GaltaTia.Views.Scannen
         {
             // Must be set before the deferred load below runs, because the loading code calls the
             // service through this field.
-            _dallatoApiService = ((App)Application.Current).dallatoApiService;
+            _dallatoApiService = App.Current.dallatoApiService;
             NavigationPage.SetHasNavigationBar(this, false);
             // Loading is deferred to the main thread so the constructor returns at once; the list
             // shows its refresh state until the awaits below finish.
@@ -36,7 +36,7 @@ namespace GaltaTia.Views.Scannen
             {
                 try
                 {
-                    User user = ((App)Application.Current).databaseService.GetUser();
+                    User user = App.Current.databaseService.GetUser();
                     // The layout is built before the first await so _radioBtnListView exists when
                     // ItemsSource and EndRefresh are set below.
                     FillPageLayout();
@@ -118,7 +118,7 @@ namespace GaltaTia.Views.Scannen
                 Padding = 0,
             };
 
-            _layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Artikel rapen", Navigation, BackButtonPressed));
+            _layout.Children.Add(App.Current.viewService.CreateNavigation("Artikel rapen", Navigation, BackButtonPressed));
 
             var titleLabel = new Label()
             {
@@ -144,7 +144,7 @@ namespace GaltaTia.Views.Scannen
                 }
             };
 
-            _nextBtn = ((App)Application.Current).viewService.CreateDefaultButton("Volgende");
+            _nextBtn = App.Current.viewService.CreateDefaultButton("Volgende");
 
             _nextBtn.Clicked += (sender, e) =>
             {

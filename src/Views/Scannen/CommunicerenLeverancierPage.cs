@@ -51,7 +51,7 @@ namespace GaltaTia.Views.Scannen
                 Padding = 0,
             };
 
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Leverancier selecteren", this.Navigation));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Leverancier selecteren", this.Navigation));
 
             loadingimage = new Image()
             {
@@ -63,7 +63,7 @@ namespace GaltaTia.Views.Scannen
                 HorizontalOptions = LayoutOptions.CenterAndExpand
             };
 
-            selecterenButton = ((App)Application.Current).viewService.CreateDefaultButton("Selecteren");
+            selecterenButton = App.Current.viewService.CreateDefaultButton("Selecteren");
             // Selecting is only allowed when the purchase list already has rows.
             selecterenButton.IsEnabled = ArtikelInkopen.Count > 0;
             selecterenButton.Clicked += SelectSupplier;
@@ -71,7 +71,7 @@ namespace GaltaTia.Views.Scannen
             // The layout builder hands back the entry and picker through AddEventsToEntries, so
             // filterEntry and leveranciersPicker are set during this call and exist before
             // TypingComplete runs below.
-            leverancierStack = ((App)Application.Current).viewService.CreateSupplierEntryLayout(AddEventsToEntries);
+            leverancierStack = App.Current.viewService.CreateSupplierEntryLayout(AddEventsToEntries);
 
             buttonStack = new StackLayout()
             {
@@ -132,7 +132,7 @@ namespace GaltaTia.Views.Scannen
         {
             loadingimage.IsVisible = true;
 
-            ((App)Application.Current).loadingService.ShowLoading(loadingimage);
+            App.Current.loadingService.ShowLoading(loadingimage);
 
             if (DependencyService.Get<IConnectionManager>().IsConnected())
             {
@@ -142,7 +142,7 @@ namespace GaltaTia.Views.Scannen
                 {
                     try
                     {
-                        var suppliers = await ((App)Application.Current).dallatoApiService.GetSupplier(leverancier);
+                        var suppliers = await App.Current.dallatoApiService.GetSupplier(leverancier);
 
                         // Awaited, so a failure to fill the list goes to the error path below.
                         await Device.InvokeOnMainThreadAsync(() =>
@@ -196,7 +196,7 @@ namespace GaltaTia.Views.Scannen
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    ((App)Application.Current).MainPage.DisplayAlert("Error", "Geen leverancier geselecteerd.", "OK");
+                    App.Current.MainPage.DisplayAlert("Error", "Geen leverancier geselecteerd.", "OK");
                 });
             }
         }

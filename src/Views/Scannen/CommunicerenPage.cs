@@ -37,9 +37,9 @@ namespace GaltaTia.Views.Scannen
 
             // The article count is read once here; the labels and buttons below reflect this
             // moment and are only changed again by reset or send.
-            int countofartikels = ((App)Application.Current).databaseService.GetProducts().Count;
+            int countofartikels = App.Current.databaseService.GetProducts().Count;
 
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Communicatie", this.Navigation));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Communicatie", this.Navigation));
 
             // this label is edited.
             communiceerlabel = new Xamarin.Forms.Label()
@@ -77,7 +77,7 @@ namespace GaltaTia.Views.Scannen
                 // ScanPageEdited.
                 formattedString.Spans.Add(new Span
                 {
-                    Text = ((App)Application.Current).databaseService.GetUser().ScanPageEdited + ".",
+                    Text = App.Current.databaseService.GetUser().ScanPageEdited + ".",
                     FontAttributes = FontAttributes.Bold, FontSize = 16
                 });
 
@@ -103,17 +103,17 @@ namespace GaltaTia.Views.Scannen
                 HorizontalOptions = LayoutOptions.CenterAndExpand
             };
 
-            communiceerButton = ((App)Application.Current).viewService.CreateDefaultButton("Communiceren");
+            communiceerButton = App.Current.viewService.CreateDefaultButton("Communiceren");
             communiceerButton.IsEnabled = countofartikels > 0;
             communiceerButton.Clicked += SendDataToServer;
 
-            resetButton = ((App)Application.Current).viewService.CreateDefaultButton( "Resetten");
+            resetButton = App.Current.viewService.CreateDefaultButton( "Resetten");
             resetButton.IsEnabled = countofartikels > 0;
             resetButton.Clicked += ResetLocalData;
 
-            var user = ((App)Application.Current).databaseService.GetUser();
+            var user = App.Current.databaseService.GetUser();
 
-            leverancierButton = ((App)Application.Current).viewService.CreateDefaultButton("Leverancier");
+            leverancierButton = App.Current.viewService.CreateDefaultButton("Leverancier");
             // Supplier choice only applies to purchases, so the button is enabled only for
             // "Artikelen inkopen" with at least one article.
             leverancierButton.IsEnabled = user.ScanPageEdited == "Artikelen inkopen" && countofartikels > 0;
@@ -159,7 +159,7 @@ namespace GaltaTia.Views.Scannen
                 var result = await Xamarin.Forms.Application.Current.MainPage.DisplayAlert("Waarschuwing", "Weet u zeker dat u de lokale gegevens wilt wissen?", "Ja", "Nee");
                 if (result)
                 {
-                    ((App)Application.Current).databaseService.CleanProductTable();
+                    App.Current.databaseService.CleanProductTable();
                     communiceerlabel.Text = "Er is niets om te communiceren.";
                     communiceerButton.IsEnabled = false;
                     // Clears the count text and its margin so no empty gap is left above the
@@ -230,7 +230,7 @@ namespace GaltaTia.Views.Scannen
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         loadingimage.IsVisible = true;
-                        ((App)Application.Current).loadingService.ShowLoading(loadingimage);
+                        App.Current.loadingService.ShowLoading(loadingimage);
                         communiceerButton.IsEnabled = false;
                         // Hides the shared back button so the user cannot leave the page during a
                         // send.
@@ -239,19 +239,19 @@ namespace GaltaTia.Views.Scannen
 
                     try
                     {
-                        var artikelen = ((App)Application.Current).databaseService.GetProducts();
-                        var name = ((App)Application.Current).databaseService.GetUser().ScanPageEdited;
+                        var artikelen = App.Current.databaseService.GetProducts();
+                        var name = App.Current.databaseService.GetUser().ScanPageEdited;
                         switch (name)
                         {
 
                             case "Artikelen bestellen":
                                 //Send to orderAdvice endpoint
-                                await ((App)Application.Current).dallatoApiService.SendOrderAdviceArticle(artikelen);
+                                await App.Current.dallatoApiService.SendOrderAdviceArticle(artikelen);
                                 break;
 
                             case "Artikelen inkopen":
                                 // Send to orderdelivery endpoint
-                                await ((App)Application.Current).dallatoApiService.SendOrderDeliveryArticle(artikelen, SupplierIdentifier);
+                                await App.Current.dallatoApiService.SendOrderDeliveryArticle(artikelen, SupplierIdentifier);
                                 break;
 
                             case "Voorraadcontrole":
@@ -262,7 +262,7 @@ namespace GaltaTia.Views.Scannen
                                     artikel.Minimum = null;
                                 }
 
-                                await ((App)Application.Current).dallatoApiService.SendStockCorrection(artikelen);
+                                await App.Current.dallatoApiService.SendStockCorrection(artikelen);
 
                                 break;
 
@@ -270,7 +270,7 @@ namespace GaltaTia.Views.Scannen
                             // a stock correction, but without clearing Maximum and Minimum.
                             default:
                                 // Send default endpoint
-                                await ((App)Application.Current).dallatoApiService.SendStockCorrection(artikelen);
+                                await App.Current.dallatoApiService.SendStockCorrection(artikelen);
 
                                 break;
                         }
@@ -287,7 +287,7 @@ namespace GaltaTia.Views.Scannen
                             }
                         });
 
-                        ((App)Application.Current).databaseService.CleanProductTable();
+                        App.Current.databaseService.CleanProductTable();
                     }
                     catch (Exception)
                     {

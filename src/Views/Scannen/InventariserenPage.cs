@@ -69,14 +69,14 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Navigation
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Inventariseren", Navigation, BackButtonPressed, true, true));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Inventariseren", Navigation, BackButtonPressed, true, true));
 
             // Artikel controls
-            artikelStack = ((App)Application.Current).viewService.CreateSimpleArticleEntryLayout(AddEventsToArtikelEntries);
+            artikelStack = App.Current.viewService.CreateSimpleArticleEntryLayout(AddEventsToArtikelEntries);
 
             // Switch Controls
-            aantalopvoorraadLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Aantal op voorraad");
-            automatischOphogenLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Automatisch ophogen");
+            aantalopvoorraadLabel = App.Current.viewService.CreateDefaultLabel("Aantal op voorraad");
+            automatischOphogenLabel = App.Current.viewService.CreateDefaultLabel("Automatisch ophogen");
 
             // Collections
             articleLines = new ObservableCollection<InventariserenListRow>();
@@ -107,7 +107,7 @@ namespace GaltaTia.Views.Scannen
 
             // The plus and minus buttons also re-check the form, so the button state follows their
             // changes.
-            plusminusbuttonLayout = ((App)Application.Current).viewService.CreatePlusMinusButtonStack(aantalopvoorraadEntry, CheckIfFormIsFilledIn);
+            plusminusbuttonLayout = App.Current.viewService.CreatePlusMinusButtonStack(aantalopvoorraadEntry, CheckIfFormIsFilledIn);
 
             aantalvoorraadLayout = new StackLayout
             {
@@ -127,11 +127,11 @@ namespace GaltaTia.Views.Scannen
             // keeps only the current unsent batch and is what GetProduct searches.
             articlelistpageLines = new ObservableCollection<InventariserenListRow>();
 
-            toevoegenButton = ((App)Application.Current).viewService.CreateDefaultButton("Toevoegen");
+            toevoegenButton = App.Current.viewService.CreateDefaultButton("Toevoegen");
             toevoegenButton.IsEnabled = false;
             toevoegenButton.Clicked += (a, c) => { AddCountedArticleToArticleList(); };
 
-            artikellijstButton = ((App)Application.Current).viewService.CreateDefaultButton("Artikellijst");
+            artikellijstButton = App.Current.viewService.CreateDefaultButton("Artikellijst");
             artikellijstButton.Clicked += async (a, c) =>
             {
                 // The list page gets this page so it can call back, for example
@@ -139,14 +139,14 @@ namespace GaltaTia.Views.Scannen
                 await Navigation.PushAsync(new InventariserenListPage(code, name, articlelistpageLines, this), false);
             };
 
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             scannenButton.Clicked += async (a, c) => 
             {
                 await ScannerService.StartScanning(Navigation, "Inventariseren", ScanningComplete);
             };
 
             // Schaplabel printen controls
-            schaplabelprintenLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Schaplabel printen");
+            schaplabelprintenLabel = App.Current.viewService.CreateDefaultLabel("Schaplabel printen");
 
             schaplabelprintenSwitch = new Switch
             {
@@ -295,7 +295,7 @@ namespace GaltaTia.Views.Scannen
                     eancodeLabel.Text = selectedrow.eancode;
                     aantalLabel.Text = selectedrow.aantal;
 
-                    ((App)Application.Current).utilityService.HighlightLabel(aantalLabel);
+                    App.Current.utilityService.HighlightLabel(aantalLabel);
 
                     // Resetting opacity before the fade makes the row visibly flash on every scan,
                     // even when its text does not change.
@@ -335,7 +335,7 @@ namespace GaltaTia.Views.Scannen
                     eancodeLabel.Text = row.eancode;
                     aantalLabel.Text = row.aantal;
 
-                    ((App)Application.Current).utilityService.HighlightLabel(aantalLabel);
+                    App.Current.utilityService.HighlightLabel(aantalLabel);
 
                     tableRowLayout.Opacity = 0;
                     tableRowLayout.FadeTo(1, 1000, Easing.CubicInOut);
@@ -606,7 +606,7 @@ namespace GaltaTia.Views.Scannen
             {
                 Command = new Command(() =>
                 {
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannenartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannenartikelEntry);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -685,7 +685,7 @@ namespace GaltaTia.Views.Scannen
 
         StackLayout CreateAutomatischOphogenStack()
         {
-            var opVoorraadLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Op Voorraad");
+            var opVoorraadLabel = App.Current.viewService.CreateDefaultLabel("Op Voorraad");
             opVoorraadLabel.HorizontalOptions = LayoutOptions.End;
             opVoorraadLabel.HorizontalTextAlignment = TextAlignment.End;
             opVoorraadLabel.Margin = new Thickness(0,0,4,0);
@@ -699,12 +699,12 @@ namespace GaltaTia.Views.Scannen
                 Spacing = 0,
                 Children =
                     {
-                        ((App)Application.Current).viewService.CreateDefaultLabel("Eancode"),
+                        App.Current.viewService.CreateDefaultLabel("Eancode"),
                         opVoorraadLabel
                     }
             };
 
-            var headerline = ((App)Application.Current).viewService.CreateSeperator(false, 3);
+            var headerline = App.Current.viewService.CreateSeperator(false, 3);
 
             headerline.Margin = new Thickness(4, 0);
 
@@ -865,7 +865,7 @@ namespace GaltaTia.Views.Scannen
                     articleLinesToServer.Add(scannerData);
                 }
 
-                await ((App)Application.Current).dallatoApiService.SendArticleLinesToInvenratisation(Code, articleLinesToServer);
+                await App.Current.dallatoApiService.SendArticleLinesToInvenratisation(Code, articleLinesToServer);
 
                 // Only rows whose codes are in this batch are marked as sent, and only after the
                 // server call returns.
@@ -917,7 +917,7 @@ namespace GaltaTia.Views.Scannen
         {
             base.OnAppearing();
 
-            ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannenartikelEntry);
+            App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannenartikelEntry);
 
             // Set by the list page before it returns. The row is looked up again so the display
             // shows the current batch entry, or nothing.

@@ -46,17 +46,17 @@ namespace GaltaTia.Views.Scannen
                 Spacing = 0,
             };
 
-            var eancodeLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Eancode");
+            var eancodeLabel = App.Current.viewService.CreateDefaultLabel("Eancode");
             eancodeLabel.VerticalOptions = LayoutOptions.CenterAndExpand;
 
-            var besteldLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Besteld");
+            var besteldLabel = App.Current.viewService.CreateDefaultLabel("Besteld");
             besteldLabel.WidthRequest = 65;
             besteldLabel.VerticalOptions = LayoutOptions.CenterAndExpand;
             besteldLabel.HorizontalOptions = LayoutOptions.End;
             besteldLabel.HorizontalTextAlignment = TextAlignment.End;
             besteldLabel.Margin = 0;
 
-            var geleverdLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Geleverd");
+            var geleverdLabel = App.Current.viewService.CreateDefaultLabel("Geleverd");
             geleverdLabel.WidthRequest = 70;
             geleverdLabel.VerticalOptions = LayoutOptions.CenterAndExpand;
             geleverdLabel.HorizontalOptions = LayoutOptions.End;
@@ -82,7 +82,7 @@ namespace GaltaTia.Views.Scannen
                 }
             }
 
-            communiceerbutton = ((App)Application.Current).viewService.CreateDefaultButton("Communiceren");
+            communiceerbutton = App.Current.viewService.CreateDefaultButton("Communiceren");
             communiceerbutton.Clicked += SendDataToServer;
 
             var instructionLayout = new StackLayout
@@ -119,12 +119,12 @@ namespace GaltaTia.Views.Scannen
 
             listgrid.Children.Add(listView, 0, 0);
             listgrid.Children.Add(loadingimage, 0, 0);
-            listgrid.Children.Add(((App)Application.Current).viewService.CreateSeperator(false), 0, 1);
+            listgrid.Children.Add(App.Current.viewService.CreateSeperator(false), 0, 1);
             listgrid.Children.Add(instructionLayout, 0, 2);
 
-            mainLayout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Order controle", Navigation));
+            mainLayout.Children.Add(App.Current.viewService.CreateNavigation("Order controle", Navigation));
             mainLayout.Children.Add(headerLayout);
-            mainLayout.Children.Add(((App)Application.Current).viewService.CreateSeperator(true));
+            mainLayout.Children.Add(App.Current.viewService.CreateSeperator(true));
             mainLayout.Children.Add(listgrid);
 
             Content = mainLayout;
@@ -147,8 +147,8 @@ namespace GaltaTia.Views.Scannen
                         // The back button is hidden and the buttons disabled while sending, so the
                         // page can't be left mid-send.
                         ViewService.backbutton.IsVisible = false;
-                        ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, new List<Entry>());
-                        ((App)Application.Current).loadingService.ShowLoading(loadingimage);
+                        App.Current.loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, new List<Entry>());
+                        App.Current.loadingService.ShowLoading(loadingimage);
                     });
 
                     // Awaited, so the buttons are restored below only once the choice and the send
@@ -165,7 +165,7 @@ namespace GaltaTia.Views.Scannen
                             {
                                 return;
                             }
-                            await ((App)Application.Current).dallatoApiService.SendOrderControlArticles(order, result == "Volledig");
+                            await App.Current.dallatoApiService.SendOrderControlArticles(order, result == "Volledig");
                             Plugin.Toast.CrossToastPopUp.Current.ShowToastMessage("Order controle is verwerkt.");
                             // Removes the page under this one, then pops this page, so the user
                             // lands two levels back. This assumes at least two pages sit below
@@ -190,7 +190,7 @@ namespace GaltaTia.Views.Scannen
                     // Restores the buttons and the back button that were disabled above.
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, new List<Entry>());
+                        App.Current.loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, new List<Entry>());
                         ViewService.backbutton.IsVisible = true;
                     });
                 }
@@ -206,7 +206,7 @@ namespace GaltaTia.Views.Scannen
 
         private void OnItemSelected(object sender, ItemTappedEventArgs args)
         {
-            ((App)Application.Current).utilityService.TapOrDoubleTapEvent(args, SingleTapped, DoubleTapped);
+            App.Current.utilityService.TapOrDoubleTapEvent(args, SingleTapped, DoubleTapped);
         }
 
         /// <summary>

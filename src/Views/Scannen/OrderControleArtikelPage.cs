@@ -54,11 +54,11 @@ namespace GaltaTia.Views.Scannen
                 Padding = 0
             };
 
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Order controle", Navigation, BackButtonPressed, true, true));
-            var articleStack = ((App)Application.Current).viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Order controle", Navigation, BackButtonPressed, true, true));
+            var articleStack = App.Current.viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
 
-            var lastArticleLabel = ((App)Application.Current).viewService.CreateDefaultLabelArticle("Laatse Artikel: ");
-            lastArticleCode = ((App)Application.Current).viewService.CreateDefaultLabel("");
+            var lastArticleLabel = App.Current.viewService.CreateDefaultLabelArticle("Laatse Artikel: ");
+            lastArticleCode = App.Current.viewService.CreateDefaultLabel("");
             var lastArticleStack = new StackLayout()
             {
                 Orientation = StackOrientation.Horizontal
@@ -66,7 +66,7 @@ namespace GaltaTia.Views.Scannen
             lastArticleStack.Children.Add(lastArticleLabel);
             lastArticleStack.Children.Add(lastArticleCode);
 
-            var automatischOphogenLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Automatisch ophogen");
+            var automatischOphogenLabel = App.Current.viewService.CreateDefaultLabel("Automatisch ophogen");
             automatischOphogenSwitch = new Switch
             {
                 HorizontalOptions = LayoutOptions.End,
@@ -87,10 +87,10 @@ namespace GaltaTia.Views.Scannen
             automatischOphogenLayout.Children.Add(automatischOphogenLabel);
             automatischOphogenLayout.Children.Add(automatischOphogenSwitch);
 
-            var label = ((App)Application.Current).viewService.CreateDefaultLabel("Aantal geleverd");
+            var label = App.Current.viewService.CreateDefaultLabel("Aantal geleverd");
             aantalgeteldEntry = new FocusedEntry(true) { Keyboard = Keyboard.Numeric, Text = "1.0", HorizontalOptions = LayoutOptions.FillAndExpand };
             aantalgeteldEntry.Unfocused += (a, c) => CheckIfFormIsFilledIn();
-            var plusminuteButtonStack = ((App)Application.Current).viewService.CreatePlusMinusButtonStack(aantalgeteldEntry, CheckIfFormIsFilledIn);
+            var plusminuteButtonStack = App.Current.viewService.CreatePlusMinusButtonStack(aantalgeteldEntry, CheckIfFormIsFilledIn);
             aantalGeteldStack = new StackLayout
             {
                 Spacing = 0,
@@ -119,20 +119,20 @@ namespace GaltaTia.Views.Scannen
 
             ExtraArticle = new Label() { Text = "Artikel staat niet in artikellijst.", TextColor = Color.Red, IsVisible = false, HorizontalOptions = LayoutOptions.CenterAndExpand };
 
-            toevoegenButton = ((App)Application.Current).viewService.CreateDefaultButton("Toevoegen");
+            toevoegenButton = App.Current.viewService.CreateDefaultButton("Toevoegen");
             toevoegenButton.IsEnabled = false;
             toevoegenButton.Clicked += (a, c) =>
             {
                 AddCountedArticleToOrderList();
             };
 
-            orderlijstButton = ((App)Application.Current).viewService.CreateDefaultButton("Artikellijst");
+            orderlijstButton = App.Current.viewService.CreateDefaultButton("Artikellijst");
             orderlijstButton.Clicked += async (a, c) =>
             {
                 await Navigation.PushAsync(new OrderControleArtikelListPage(order, this), false);
             };
 
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             scannenButton.Clicked += async (a, c) =>
             {
                 await ScannerService.StartScanning(Navigation, "Order controle", ScanningComplete);
@@ -205,7 +205,7 @@ namespace GaltaTia.Views.Scannen
             {
                 Command = new Command(() =>
                 {
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardimage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardimage, artikelEntry, scannerartikelEntry);
                 }),
                 NumberOfTapsRequired = 1,
             });
@@ -214,7 +214,7 @@ namespace GaltaTia.Views.Scannen
             {
                 Command = new Command(() =>
                 {
-                    ((App)Application.Current).viewService.InfoButtonClicked(infoimage, infoArticleLabels, infoArticleGrid);
+                    App.Current.viewService.InfoButtonClicked(infoimage, infoArticleLabels, infoArticleGrid);
                 }),
                 NumberOfTapsRequired = 1,
             });
@@ -281,7 +281,7 @@ namespace GaltaTia.Views.Scannen
                     // The warning is shown for lines with nothing ordered, which covers articles
                     // added earlier during this check.
                     ExtraArticle.IsVisible = Decimal.Parse(article.Ordered, CultureInfo.InvariantCulture) == 0;
-                    ((App)Application.Current).utilityService.HighlightLabel(geteldLabel);
+                    App.Current.utilityService.HighlightLabel(geteldLabel);
                     tableRow.Opacity = 0;
                     tableRow.FadeTo(1, 1000, Easing.CubicInOut);
                     // Decimal.ToString uses the current culture, so a comma is turned back into a
@@ -309,7 +309,7 @@ namespace GaltaTia.Views.Scannen
 
                         orderLines.Add(newArticle);
                         tableRow.BindingContext = newArticle;
-                        ((App)Application.Current).utilityService.HighlightLabel(geteldLabel);
+                        App.Current.utilityService.HighlightLabel(geteldLabel);
                         tableRow.Opacity = 0;
                         tableRow.FadeTo(1, 1000, Easing.CubicInOut);
                         ExtraArticle.IsVisible = true;
@@ -359,7 +359,7 @@ namespace GaltaTia.Views.Scannen
                 scannerartikelEntry.IsVisible = false;
             }
 
-            if (((App)Application.Current).viewService.infoactive)
+            if (App.Current.viewService.infoactive)
             {
                 if (DependencyService.Get<Interfaces.IConnectionManager>().IsConnected())
                 {
@@ -370,7 +370,7 @@ namespace GaltaTia.Views.Scannen
                     {
                         try
                         {
-                            var kpis = await ((App)Application.Current).dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
+                            var kpis = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
                             Device.BeginInvokeOnMainThread(() =>
                             {
                                 FillMostRecentKPI(kpis);
@@ -625,13 +625,13 @@ namespace GaltaTia.Views.Scannen
                 MinimumHeightRequest = 30,
                 Spacing = 0
             };
-            var eanlabel = ((App)Application.Current).viewService.CreateDefaultLabel("Eancode");
-            var orderedlabel = ((App)Application.Current).viewService.CreateDefaultLabel("Besteld");
+            var eanlabel = App.Current.viewService.CreateDefaultLabel("Eancode");
+            var orderedlabel = App.Current.viewService.CreateDefaultLabel("Besteld");
             orderedlabel.WidthRequest = 65;
             orderedlabel.HorizontalOptions = LayoutOptions.End;
             orderedlabel.HorizontalTextAlignment = TextAlignment.Center;
             orderedlabel.Margin = new Thickness(0);
-            var deliveredlabel = ((App)Application.Current).viewService.CreateDefaultLabel("Geleverd");
+            var deliveredlabel = App.Current.viewService.CreateDefaultLabel("Geleverd");
             deliveredlabel.WidthRequest = 70;
             deliveredlabel.HorizontalOptions = LayoutOptions.End;
             deliveredlabel.HorizontalTextAlignment = TextAlignment.Center;
@@ -639,7 +639,7 @@ namespace GaltaTia.Views.Scannen
             labelstack.Children.Add(eanlabel);
             labelstack.Children.Add(orderedlabel);
             labelstack.Children.Add(deliveredlabel);
-            var seperator = ((App)Application.Current).viewService.CreateSeperator(false, 3);
+            var seperator = App.Current.viewService.CreateSeperator(false, 3);
             seperator.Margin = new Thickness(4,0);
 
 
@@ -864,7 +864,7 @@ namespace GaltaTia.Views.Scannen
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
             // savedrow is set from outside the page, and the line is looked up again here so the
             // row binds to the live line rather than the passed instance. It is cleared so the
             // selection is applied only once.

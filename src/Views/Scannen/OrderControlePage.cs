@@ -28,7 +28,7 @@ namespace GaltaTia.Views.Scannen
                 Padding = new Thickness(0, 0),
                 Children =
                 {
-                    ((App)App.Current).viewService.CreateNavigation("Order controle", Navigation, null, true, true),
+                    App.Current.viewService.CreateNavigation("Order controle", Navigation, null, true, true),
                 },
             };
 
@@ -85,28 +85,28 @@ namespace GaltaTia.Views.Scannen
                 IsVisible = false,
             };
 
-            Label aantalRegelsLabel = ((App)App.Current).viewService.CreateDefaultLabel("Aantal regels: ");
+            Label aantalRegelsLabel = App.Current.viewService.CreateDefaultLabel("Aantal regels: ");
             aantalRegelsLabel.FontAttributes = FontAttributes.Bold;
-            Label leverancierLabel = ((App)App.Current).viewService.CreateDefaultLabel("Leverancier: ");
+            Label leverancierLabel = App.Current.viewService.CreateDefaultLabel("Leverancier: ");
             leverancierLabel.FontAttributes = FontAttributes.Bold;
-            Label statusLabel = ((App)App.Current).viewService.CreateDefaultLabel("Status: ");
+            Label statusLabel = App.Current.viewService.CreateDefaultLabel("Status: ");
             statusLabel.FontAttributes = FontAttributes.Bold;
-            Label datumLabel = ((App)App.Current).viewService.CreateDefaultLabel("Datum: ");
+            Label datumLabel = App.Current.viewService.CreateDefaultLabel("Datum: ");
             datumLabel.FontAttributes = FontAttributes.Bold;
 
-            aantalArtikelenLabelResult = ((App)App.Current).viewService.CreateDefaultLabel("");
+            aantalArtikelenLabelResult = App.Current.viewService.CreateDefaultLabel("");
             aantalArtikelenLabelResult.FontAttributes = FontAttributes.Bold;
             aantalArtikelenLabelResult.Margin = new Thickness(0, 0, 4, 0);
             aantalArtikelenLabelResult.HorizontalOptions = LayoutOptions.End;
-            supplierLabelResult = ((App)App.Current).viewService.CreateDefaultLabel("");
+            supplierLabelResult = App.Current.viewService.CreateDefaultLabel("");
             supplierLabelResult.FontAttributes = FontAttributes.Bold;
             supplierLabelResult.Margin = new Thickness(0, 0, 4, 0);
             supplierLabelResult.HorizontalOptions = LayoutOptions.End;
-            statusOrderResult = ((App)App.Current).viewService.CreateDefaultLabel("");
+            statusOrderResult = App.Current.viewService.CreateDefaultLabel("");
             statusOrderResult.FontAttributes = FontAttributes.Bold;
             statusOrderResult.Margin = new Thickness(0, 0, 4, 0);
             statusOrderResult.HorizontalOptions = LayoutOptions.End;
-            datumResult = ((App)App.Current).viewService.CreateDefaultLabel("");
+            datumResult = App.Current.viewService.CreateDefaultLabel("");
             datumResult.FontAttributes = FontAttributes.Bold;
             datumResult.Margin = new Thickness(0, 0, 4, 0);
             datumResult.HorizontalOptions = LayoutOptions.End;
@@ -128,7 +128,7 @@ namespace GaltaTia.Views.Scannen
                 Padding = new Thickness(0, 0, 0, 20),
                 Children =
                 {
-                    ((App)App.Current).viewService.CreateDefaultLabel("Ordernummer"),
+                    App.Current.viewService.CreateDefaultLabel("Ordernummer"),
                     ordernrBox,
                     grid,
                 },
@@ -137,7 +137,7 @@ namespace GaltaTia.Views.Scannen
             //*****************
             //Knop voor volgende pagina
             //*****************
-            controlleerOrderButton =  ((App)App.Current).viewService.CreateDefaultButton("Controleer order");
+            controlleerOrderButton =  App.Current.viewService.CreateDefaultButton("Controleer order");
             controlleerOrderButton.IsEnabled = false;
             // Opens the check page with whatever order was last loaded; the button is disabled at
             // start and after each edit.
@@ -200,9 +200,9 @@ namespace GaltaTia.Views.Scannen
                 // values are not shown next to a new number.
                 grid.IsVisible = false;
 
-                ((App)App.Current).loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, entries);
+                App.Current.loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, entries);
 
-                ((App)App.Current).loadingService.ShowLoading(loadingimage);
+                App.Current.loadingService.ShowLoading(loadingimage);
 
                 // The service call runs off the UI thread; every label update below is marshalled
                 // back with BeginInvokeOnMainThread because Xamarin.Forms views may only be
@@ -211,7 +211,7 @@ namespace GaltaTia.Views.Scannen
                 {
                     try
                     {
-                        Order orderItem = await ((App)App.Current).dallatoApiService.GetOrderControlArticles(ordernrEntry.Text);
+                        Order orderItem = await App.Current.dallatoApiService.GetOrderControlArticles(ordernrEntry.Text);
                         // The field is set before the labels are filled because the check button
                         // passes this same instance to the next page.
                         order = orderItem;
@@ -237,7 +237,7 @@ namespace GaltaTia.Views.Scannen
                     }
                 });
 
-                ((App)App.Current).loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, entries);
+                App.Current.loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, entries);
             }
             else
             {

@@ -43,7 +43,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
         public ArtikelRapenListOrders(Shop selectedMagazijn)
         {
             _selectedMagazijn = selectedMagazijn;
-            _dallatoApiService = ((App)App.Current).dallatoApiService;
+            _dallatoApiService = App.Current.dallatoApiService;
             NavigationPage.SetHasNavigationBar(this, false);
 
             _layout = new StackLayout
@@ -54,7 +54,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                 Padding = 0
             };
 
-            _layout.Children.Add((((App)App.Current).viewService.CreateNavigation("Artikel rapen", Navigation, BackButtonPressed, true, true)));
+            _layout.Children.Add((App.Current.viewService.CreateNavigation("Artikel rapen", Navigation, BackButtonPressed, true, true)));
 
             Label headerLabel = new Label { Text = "2. Kies een of meerdere orders", FontAttributes = FontAttributes.Bold };
             headerLabel.Margin = new Thickness(20, 20, 0, 0);
@@ -138,7 +138,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                 }
             };
 
-            _nextBtn = ((App)App.Current).viewService.CreateDefaultButton("Volgende");
+            _nextBtn = App.Current.viewService.CreateDefaultButton("Volgende");
             // Reads the checkbox states at click time, so the list passed on always matches what
             // is ticked on screen at that moment.
             _nextBtn.Clicked += (a, c) =>
@@ -160,7 +160,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             };
 
 
-            _backBtn = ((App)App.Current).viewService.CreateDefaultButton("Vorige");
+            _backBtn = App.Current.viewService.CreateDefaultButton("Vorige");
             _backBtn.Clicked += (a, c) =>
             {
                 BackButtonPressed();

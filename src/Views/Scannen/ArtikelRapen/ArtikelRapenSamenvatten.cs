@@ -37,7 +37,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
         public ArtikelRapenSamenvatten(Shop shop, Dictionary<OrderLine, double> list, List<CustomerOrder> customerOrders)
         {
             _selectedShop = shop;
-            _dallatoApiService = ((App)Application.Current).dallatoApiService;
+            _dallatoApiService = App.Current.dallatoApiService;
             // Copied so that later changes to the caller's list do not add or drop rows here; the
             // CustomerOrder objects themselves are shared.
             _ordersList = new List<CustomerOrder>(customerOrders);
@@ -53,7 +53,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             };
 
             // Header bar met terug knop.
-            _payeLayout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Artikel rapen", Navigation, BackButtonPressed, true, true));
+            _payeLayout.Children.Add(App.Current.viewService.CreateNavigation("Artikel rapen", Navigation, BackButtonPressed, true, true));
 
 
 
@@ -80,9 +80,9 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
         private void CreateFooterBtns()
         {
 
-            _bevestigenButton = ((App)Application.Current).viewService.CreateDefaultButton("Bevestigen");
+            _bevestigenButton = App.Current.viewService.CreateDefaultButton("Bevestigen");
 
-            _saveLocalButton = ((App)Application.Current).viewService.CreateDefaultButton("Lokaal opslaan om later te synchroniseren");
+            _saveLocalButton = App.Current.viewService.CreateDefaultButton("Lokaal opslaan om later te synchroniseren");
             _saveLocalButton.FontSize = 14;
             _saveLocalButton.IsVisible = false;
             _saveLocalButton.Clicked += async (a, c) =>
@@ -95,7 +95,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             {
                 await UpdateCustomerOrdersLines();
             };
-            _wijzigenButton = ((App)Application.Current).viewService.CreateDefaultButton("Wijzigen");
+            _wijzigenButton = App.Current.viewService.CreateDefaultButton("Wijzigen");
             _wijzigenButton.Clicked += (a, c) =>
             {
                 BackButtonPressed();
@@ -117,7 +117,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
 
         private async Task SaveOrdersLocally()
         {
-            DatabaseService db = ((App)Application.Current).databaseService;
+            DatabaseService db = App.Current.databaseService;
 
             // Disabled at once, so the lines are neither saved twice nor also sent.
             _saveLocalButton.IsEnabled = false;

@@ -55,7 +55,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
         {
             _selectedShop = shop;
             _selectedLocation = selectedLocation;
-            _dallatoApiService = ((App)Xamarin.Forms.Application.Current).dallatoApiService;
+            _dallatoApiService = App.Current.dallatoApiService;
 
             Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
             {
@@ -96,13 +96,13 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
 
         private void UnSubscribeFromChanges()
         {
-            ((App)Xamarin.Forms.Application.Current).ClipboardService._clipboardManager.OnChanged -= NewScanValue;
+            App.Current.ClipboardService._clipboardManager.OnChanged -= NewScanValue;
             onScanChangeSubscribed = false;
         }
 
         private void SubscribeToOnChanges()
         {
-            ((App)Xamarin.Forms.Application.Current).ClipboardService._clipboardManager.OnChanged += NewScanValue;
+            App.Current.ClipboardService._clipboardManager.OnChanged += NewScanValue;
             onScanChangeSubscribed = true;
         }
 
@@ -123,8 +123,8 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
 
         private void CreateFooterBtns()
         {
-            _bevestigenButton = ((App)Xamarin.Forms.Application.Current).viewService.CreateDefaultButton("Bevestigen");
-            _saveLocalButton = ((App)Xamarin.Forms.Application.Current).viewService.CreateDefaultButton("Lokaal opslaan om later te synchroniseren");
+            _bevestigenButton = App.Current.viewService.CreateDefaultButton("Bevestigen");
+            _saveLocalButton = App.Current.viewService.CreateDefaultButton("Lokaal opslaan om later te synchroniseren");
             _saveLocalButton.FontSize = 14;
             _saveLocalButton.IsVisible = false;
 
@@ -173,7 +173,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
 
         private async Task SaveOrdersLocally()
         {
-            var db = ((App)Xamarin.Forms.Application.Current).databaseService;
+            var db = App.Current.databaseService;
             CrossToastPopUp.Current.ShowToastMessage("Data wordt lokaal opgeslagen.");
             await Task.Delay(1000);
             foreach (var item in _ordersDeliveryUpdateList.Keys)
@@ -248,7 +248,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             _activityIndicator.IsVisible = false;
 
             NavigationPage.SetHasNavigationBar(this, false);
-            _pageLayout.Children.Add(((App)Xamarin.Forms.Application.Current).viewService.CreateNavigation("Artikel rapen", this.Navigation, BackButtonPressed));
+            _pageLayout.Children.Add(App.Current.viewService.CreateNavigation("Artikel rapen", this.Navigation, BackButtonPressed));
 
 
             var header = new Label { Text = "3. Scan de te rapen artikelen", FontAttributes = FontAttributes.Bold, Margin = new Thickness(20, 20, 0, 0), TextColor = Color.Black };
@@ -625,7 +625,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
 
         private StackLayout CreatePopUpbody(string eanCode, string orderNr)
         {
-            _popUpheaderLabel = ((App)Xamarin.Forms.Application.Current).viewService.CreateDefaultLabel("Aantallen wijzigen");
+            _popUpheaderLabel = App.Current.viewService.CreateDefaultLabel("Aantallen wijzigen");
             _popUpheaderLabel.TextColor = Color.FromHex("3f7999");
             _popUpheaderLabel.FontAttributes = FontAttributes.None;
             _popUpheaderLabel.HorizontalTextAlignment = TextAlignment.Center;
@@ -653,7 +653,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
 
             Task.Run(async () =>
             {
-                var stock = await ((App)Xamarin.Forms.Application.Current).dallatoApiService.GetStockByEAN(eanCode);
+                var stock = await App.Current.dallatoApiService.GetStockByEAN(eanCode);
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     stockLayout.Children.RemoveAt(stockLayout.Children.Count - 1);
@@ -662,7 +662,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             });
 
 
-            var boxViewSeperator = ((App)Xamarin.Forms.Application.Current).viewService.CreateSeperator(false, 1);
+            var boxViewSeperator = App.Current.viewService.CreateSeperator(false, 1);
 
 
             FlexLayout itemLayout = new FlexLayout()
@@ -724,8 +724,8 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                     counter++;
                 }
             }
-            var btnConfirm = ((App)Xamarin.Forms.Application.Current).viewService.CreateDefaultButton("Bevestigen");
-            var btnCancel = ((App)Xamarin.Forms.Application.Current).viewService.CreateDefaultButton("Annuleren");
+            var btnConfirm = App.Current.viewService.CreateDefaultButton("Bevestigen");
+            var btnCancel = App.Current.viewService.CreateDefaultButton("Annuleren");
 
             btnCancel.Clicked += (a, e) =>
             {

@@ -23,7 +23,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
         string _selectedLocation;
         GenericRadioButton _radioBtnListView;
 
-        DallatoApiService _dallatoApiService = ((App)App.Current).dallatoApiService;
+        DallatoApiService _dallatoApiService = App.Current.dallatoApiService;
         Shop _selectedShop;
 
         List<CustomerOrder> _ordersList;
@@ -51,7 +51,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             {
                 try
                 {
-                    var user = ((App)App.Current).databaseService.GetUser();
+                    var user = App.Current.databaseService.GetUser();
                     // The whole layout, including a new radio list, is rebuilt every time the page
                     // appears, so returning from the scan page reloads the locations. The new list
                     // starts in the refreshing state and stays that way until the locations have
@@ -134,7 +134,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                 Padding = 0
             };
 
-            _layout.Children.Add(((App)App.Current).viewService.CreateNavigation("Artikel rapen", Navigation, async () => { BackButtonPressed();  }));
+            _layout.Children.Add(App.Current.viewService.CreateNavigation("Artikel rapen", Navigation, async () => { BackButtonPressed();  }));
             var scanCode = new Label()
             {
                 Text = "Kies een magazijnlocatie",
@@ -158,7 +158,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                     },
                 }
             };
-            _nextBtn = ((App)App.Current).viewService.CreateDefaultButton("Volgende");
+            _nextBtn = App.Current.viewService.CreateDefaultButton("Volgende");
 
             _nextBtn.Clicked += (object sender, EventArgs e) =>
             {

@@ -44,7 +44,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
         public MagazijnLocatiesTableLayout(MagazijnLocatiesBase magazijnLocatiesPage)
         {
             this.magazijnLocatiesPage = magazijnLocatiesPage;
-            _dallatoApiService = ((App)Application.Current).dallatoApiService;
+            _dallatoApiService = App.Current.dallatoApiService;
 
             // The loading runs on the main thread, so layout creation and the shop and location
             // lists arrive after the constructor has returned. The popup body expects _listshops
@@ -54,7 +54,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 try
                 {
                     FillPageLayout();
-                    var user = ((App)Application.Current).databaseService.GetUser();
+                    var user = App.Current.databaseService.GetUser();
                     _listshops = await _dallatoApiService.GetUserDefinition(user.APIUsername);
                     _listAllLocations = await _dallatoApiService.GetAllLocations("");
 
@@ -82,7 +82,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
             };
 
-            _communicerenButton = ((App)Application.Current).viewService.CreateDefaultButton("Communiceren");
+            _communicerenButton = App.Current.viewService.CreateDefaultButton("Communiceren");
             // The button stays disabled until ClosePopop or Active finds queued changes.
             _communicerenButton.IsEnabled = false;
 
@@ -93,7 +93,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 await SyncListWithAPI();
             };
 
-            _annulerenButton = ((App)Application.Current).viewService.CreateDefaultButton("Annuleren");
+            _annulerenButton = App.Current.viewService.CreateDefaultButton("Annuleren");
             _annulerenButton.Clicked += async (sender, args) =>
             {
                 magazijnLocatiesPage.ClosePopop();
@@ -498,7 +498,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
         {
 
 
-            _popUpheaderLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Locatie " + (editmode ? "wijzigen" : "toevoegen"));
+            _popUpheaderLabel = App.Current.viewService.CreateDefaultLabel("Locatie " + (editmode ? "wijzigen" : "toevoegen"));
             _popUpheaderLabel.TextColor = Color.FromHex("3f7999");
             _popUpheaderLabel.HorizontalTextAlignment = TextAlignment.Center;
             _popUpheaderLabel.HorizontalOptions = LayoutOptions.Center;
@@ -552,7 +552,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 primairelocatieToggle.IsToggled = toEdit.Primary;
             }
 
-            _primairelocatieLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Hoofdlocatie");
+            _primairelocatieLabel = App.Current.viewService.CreateDefaultLabel("Hoofdlocatie");
 
             _voorraadartikelLayout = new StackLayout()
             {
@@ -561,13 +561,13 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 Children = { _primairelocatieLabel, primairelocatieToggle }
             };
 
-            var annulerenButton = ((App)Application.Current).viewService.CreateDefaultButton("Annuleren");
+            var annulerenButton = App.Current.viewService.CreateDefaultButton("Annuleren");
             annulerenButton.Clicked += (sender, args) =>
             {
                 ClosePopop();
             };
 
-            var bevestigenButton = ((App)Application.Current).viewService.CreateDefaultButton("Bevestigen");
+            var bevestigenButton = App.Current.viewService.CreateDefaultButton("Bevestigen");
             bevestigenButton.Clicked += async (sender, args) =>
             {
                 string locatie = locatieEntry.SelectedValue;
@@ -708,7 +708,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 {
                     // The server cannot be reached: the delete waits for the home page's sync.
                     CrossToastPopUp.Current.ShowToastMessage("Failed to Remove item");
-                    ((App)Application.Current).databaseService.SaveStockLocationsLocally(toDeletItem, false);
+                    App.Current.databaseService.SaveStockLocationsLocally(toDeletItem, false);
                     CacheService.ToDeleteStockLocations.Remove(toDeletItem);
                 }
             }
@@ -729,7 +729,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 {
                     // As above: the change waits for the home page's sync.
                     CrossToastPopUp.Current.ShowToastMessage("Failed to Update item");
-                    ((App)Application.Current).databaseService.SaveStockLocationsLocally(toDeletItem, true);
+                    App.Current.databaseService.SaveStockLocationsLocally(toDeletItem, true);
                     CacheService.ToUpdateStockLocations.Remove(toDeletItem);
                 }
             }

@@ -26,7 +26,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
         public MagazijnLocatiesPage()
         {
-            dallatoApiService = ((App)Application.Current).dallatoApiService;
+            dallatoApiService = App.Current.dallatoApiService;
             // Building is posted to the main thread, so the entries stay null until it runs; the
             // ScanningComplete handler needs them set.
             Device.BeginInvokeOnMainThread(() =>
@@ -34,7 +34,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 try
                 {
                     FillPageLayout();
-                    ((App)Application.Current).databaseService.GetUser();
+                    App.Current.databaseService.GetUser();
                     scannerartikelEntry.Focus();
                 }
                 catch (Exception)
@@ -55,8 +55,8 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 Padding = 0
             };
 
-            Label title = ((App)Application.Current).viewService.CreateDefaultLabelArticle("Laatse Artikel: ");
-            lastArticleCode = ((App)Application.Current).viewService.CreateDefaultLabel("");
+            Label title = App.Current.viewService.CreateDefaultLabelArticle("Laatse Artikel: ");
+            lastArticleCode = App.Current.viewService.CreateDefaultLabel("");
 
             StackLayout artikelCode = new StackLayout
             {
@@ -68,12 +68,12 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                     lastArticleCode
                 }
             };
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Magazijn locaties", Navigation, BackButtonPressed, true, true));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Magazijn locaties", Navigation, BackButtonPressed, true, true));
 
 
             // The view service builds the entry row and hands its controls back through this
             // callback so the page can keep them and attach events.
-            StackLayout artikelEntryLayout = ((App)Application.Current).viewService.CreateArticleEntryLayout((ScannerEntry, ArtikelEntry, KeyboardImage, InfoImage, InfoArticleLabels, InfoArticleGrid) => AddEventsToArtikelEntries(ScannerEntry, ArtikelEntry, KeyboardImage, InfoImage, InfoArticleLabels, InfoArticleGrid));
+            StackLayout artikelEntryLayout = App.Current.viewService.CreateArticleEntryLayout((ScannerEntry, ArtikelEntry, KeyboardImage, InfoImage, InfoArticleLabels, InfoArticleGrid) => AddEventsToArtikelEntries(ScannerEntry, ArtikelEntry, KeyboardImage, InfoImage, InfoArticleLabels, InfoArticleGrid));
             Frame headerFrame = new Frame
             {
                 Margin = new Thickness(0),
@@ -89,7 +89,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 VerticalOptions = LayoutOptions.FillAndExpand
             };
 
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             scannenButton.Clicked += async (a, c) =>
             {
                 // The table is made inactive while the camera scanner is open; ScanningComplete
@@ -151,7 +151,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
             scannerartikelEntry = ScannerEntry;
             artikelEntry = ArtikelEntry;
-            scannerartikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            scannerartikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
 
             artikelEntry.TextChanged += (a, c) =>
             {
@@ -183,7 +183,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 artikelchanged = false;
             };
 
-            artikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            artikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
 
             keyboardImage.GestureRecognizers.Add(new TapGestureRecognizer()
             {
@@ -192,7 +192,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                     // When the keyboard is switched on, a stale edit flag is dropped so the next
                     // unfocus does not look up old text.
                     if (!UtilityService.keyboardactive) { artikelchanged = false; };
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -201,9 +201,9 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             {
                 Command = new Command(() =>
                 {
-                    ((App)Application.Current).viewService.InfoButtonClicked(infoImage, infoArticleLabels, infoArticleGrid);
-                    ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
-                    ((App)Application.Current).utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
+                    App.Current.viewService.InfoButtonClicked(infoImage, infoArticleLabels, infoArticleGrid);
+                    App.Current.utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -218,7 +218,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 magazijnLocatiesTableLayout.Active(false);
                 // Any exception from the lookup or table update goes to the catch below, which
                 // shows a toast and resets the page instead of crashing this async void handler.
-                List<ProductKPI> product = await ((App)Application.Current).dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
+                List<ProductKPI> product = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
                 magazijnLocatiesTableLayout.ScanningComplete(eancode);
                 // Labels are filled on the main thread because this continuation may not run
                 // there.
@@ -284,7 +284,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             artikelEntry.Text = string.Empty;
             scannerartikelEntry.Text = string.Empty;
             magazijnLocatiesTableLayout.Active(false);
-            ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
         }
 
         public override void ClosePopop()
@@ -304,7 +304,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
         }
     }
 }
