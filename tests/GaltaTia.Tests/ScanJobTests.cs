@@ -342,7 +342,7 @@ namespace GaltaTia.Tests
             Assert.Equal("Communiceren (1 Update)", t.Ui(() => t.Field<Button>(table, "_communicerenButton").Text));
             Assert.Single(Helpers.CacheService.ToDeleteStockLocations);
             Helpers.CacheService.ToDeleteStockLocations.Clear();
-            t.Ui(() => articles.ClosePopop());
+            t.Ui(() => articles.ClosePopUp());
 
             // Switching off "Automatisch ophogen" shows the count to edit by hand.
             t.Ui(() => articles.automatischOphogenSwitch.IsToggled = false);

@@ -46,7 +46,7 @@ namespace GaltaTia.Views.Scannen
         /// Number of new lines added since the last send. When it reaches 5, those lines are sent
         /// before the sixth new line is added. Deleting a line lowers it again.
         /// </summary>
-        int eancodeChanged = 0;
+        int unsentLineCount = 0;
 
         /// <summary>
         /// The code is passed to the server with every batch. The name is sent as the user on each
@@ -312,10 +312,10 @@ namespace GaltaTia.Views.Scannen
                     // straight away while the send is still running. The send marks its rows as
                     // sent once the server took them; until then they stay in the list page's
                     // list, so a failed batch can be sent from there.
-                    if (eancodeChanged == 5)
+                    if (unsentLineCount == 5)
                     {
                         SendDataToServer(articleLines.ToList());
-                        eancodeChanged = 0;
+                        unsentLineCount = 0;
                         // The batch list is cleared, so a code from an earlier batch is not found
                         // again. Scanning it again starts a new line at 1.
                         articleLines.Clear();
@@ -344,7 +344,7 @@ namespace GaltaTia.Views.Scannen
                     scannenartikelEntry.Text = string.Empty;
                     // Only new lines are counted. Adding to an existing line does not move the
                     // batch counter.
-                    eancodeChanged++;
+                    unsentLineCount++;
                 }
 
                 // The shelf-label choice applies to one scan only.
@@ -418,7 +418,7 @@ namespace GaltaTia.Views.Scannen
             // batch: then only the list page held it.
             if (articleLines.Remove(articleLines.Where(x => x.eancode == eancode).FirstOrDefault()))
             {
-                eancodeChanged--;
+                unsentLineCount--;
             }
         }
 
@@ -455,10 +455,10 @@ namespace GaltaTia.Views.Scannen
                 {
                     // Same batch rule as in auto mode: send the previous five before adding the
                     // sixth.
-                    if (eancodeChanged == 5)
+                    if (unsentLineCount == 5)
                     {
                         SendDataToServer(articleLines.ToList());
-                        eancodeChanged = 0;
+                        unsentLineCount = 0;
                         articleLines.Clear();
                     }
 
@@ -475,7 +475,7 @@ namespace GaltaTia.Views.Scannen
                     articleLines.Add(row);
                     articlelistpageLines.Add(row);
 
-                    eancodeChanged++;
+                    unsentLineCount++;
                 }
             }
 
@@ -747,7 +747,7 @@ namespace GaltaTia.Views.Scannen
                 }
             };
 
-            var automatischSchapLayout = new StackLayout
+            return new StackLayout
             {
                 IsVisible = true,
                 Children = {
@@ -756,8 +756,6 @@ namespace GaltaTia.Views.Scannen
                      tableRowLayout
                 }
             };
-
-            return automatischSchapLayout;
         }
 
         /// <summary>

@@ -438,7 +438,7 @@ namespace GaltaTia.Views.Scannen
             TapGestureRecognizer popupTap = new TapGestureRecognizer { NumberOfTapsRequired = 1 };
             popupTap.Tapped += (sender, args) =>
             {
-                ClosePopop();
+                ClosePopUp();
             };
             popup.GestureRecognizers.Add(popupTap);
 
@@ -460,7 +460,7 @@ namespace GaltaTia.Views.Scannen
             };
             closeButton.Clicked += (sender, args) =>
             {
-                ClosePopop();
+                ClosePopUp();
             };
             popupStack.Children.Add(closeButton);
             popupFrame.Content = _magazijnLocatiesTableLayout;
@@ -502,7 +502,7 @@ namespace GaltaTia.Views.Scannen
         /// Restores the saved layout rather than rebuilding it, so entered text and bindings
         /// survive the popup.
         /// </summary>
-        public override void ClosePopop()
+        public override void ClosePopUp()
         {
             isModalOpen = false;
             layout.Opacity = 1;
@@ -517,7 +517,7 @@ namespace GaltaTia.Views.Scannen
         protected override bool OnBackButtonPressed()
         {
             if (isModalOpen)
-                ClosePopop();
+                ClosePopUp();
             else
                 BackButtonPressed();
 
@@ -802,12 +802,12 @@ namespace GaltaTia.Views.Scannen
 
             if (UPC_A_Or_Ean13.Length == 12 && UPC_A_Or_Ean13.Substring(3, 5) == "10000")
             {
-                string e = UPC_A_Or_Ean13[1].ToString() + UPC_A_Or_Ean13[2].ToString() + UPC_A_Or_Ean13[8].ToString() + UPC_A_Or_Ean13[9].ToString() + UPC_A_Or_Ean13[10].ToString() + "1" + UPC_A_Or_Ean13[11].ToString();
-                while (e.Length < 8)
+                string result = UPC_A_Or_Ean13[1].ToString() + UPC_A_Or_Ean13[2].ToString() + UPC_A_Or_Ean13[8].ToString() + UPC_A_Or_Ean13[9].ToString() + UPC_A_Or_Ean13[10].ToString() + "1" + UPC_A_Or_Ean13[11].ToString();
+                while (result.Length < 8)
                 {
-                    e = "0" + e;
+                    result = "0" + result;
                 }
-                return e;
+                return result;
             }
             return string.Empty;
         }
@@ -827,12 +827,12 @@ namespace GaltaTia.Views.Scannen
 
             if (UPC_E_Or_Ean8.Length == 7 && UPC_E_Or_Ean8.Substring(5, 1) == "1")
             {
-                string a = UPC_E_Or_Ean8[0].ToString() + UPC_E_Or_Ean8[1].ToString() + "10000" + UPC_E_Or_Ean8[2].ToString() + UPC_E_Or_Ean8[3].ToString() + UPC_E_Or_Ean8[4].ToString() + UPC_E_Or_Ean8[6].ToString();
-                while (a.Length < 13)
+                string result = UPC_E_Or_Ean8[0].ToString() + UPC_E_Or_Ean8[1].ToString() + "10000" + UPC_E_Or_Ean8[2].ToString() + UPC_E_Or_Ean8[3].ToString() + UPC_E_Or_Ean8[4].ToString() + UPC_E_Or_Ean8[6].ToString();
+                while (result.Length < 13)
                 {
-                    a = "0" + a;
+                    result = "0" + result;
                 }
-                return a;
+                return result;
             }
             return string.Empty;
         }

@@ -60,13 +60,13 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             headerLabel.Margin = new Thickness(20, 20, 0, 0);
 
 
-            Label headerLabel2 = new Label { Text = "Magazijn: " + selectedMagazijn.Description };
-            headerLabel2.Margin = new Thickness(20, 0, 20, 10);
+            Label magazijnLabel = new Label { Text = "Magazijn: " + selectedMagazijn.Description };
+            magazijnLabel.Margin = new Thickness(20, 0, 20, 10);
 
 
             _layout.Children.Add(headerLabel);
 
-            _layout.Children.Add(headerLabel2);
+            _layout.Children.Add(magazijnLabel);
 
             // The light gray background shows through the 1-unit padding of the white cell frames
             // and draws the grid lines.

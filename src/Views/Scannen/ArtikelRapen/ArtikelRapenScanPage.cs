@@ -559,12 +559,10 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             };
 
 
-            StackLayout stackLayout = new StackLayout
+            return new StackLayout
             {
                 Children = { _grid }
             };
-
-            return stackLayout;
 
         }
 
@@ -589,7 +587,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
 
             closeTapRecognizer.Tapped += (a, e) =>
             {
-                ClosePopop();
+                ClosePopUp();
             };
 
             mainLayout.GestureRecognizers.Add(closeTapRecognizer);
@@ -731,14 +729,14 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
             {
                 ResetModel(eanCode);
                 FillpageContent();
-                ClosePopop();
+                ClosePopUp();
             };
 
             btnConfirm.Clicked += async (a, e) =>
             {
                 UpdateModel(eanCode);
                 FillpageContent();
-                ClosePopop();
+                ClosePopUp();
                 await SyncOrderLinesToServer();
             };
 
@@ -753,7 +751,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                 }
             };
 
-            StackLayout mainlayout = new StackLayout
+            return new StackLayout
             {
                 Children =
                 {
@@ -768,10 +766,8 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                 }
             };
 
-            return mainlayout;
-
         }
-        private void ClosePopop()
+        private void ClosePopUp()
         {
             _pageLayout.Opacity = 1;
             _pageLayout.IsEnabled = true;

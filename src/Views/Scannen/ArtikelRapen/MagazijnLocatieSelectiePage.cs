@@ -109,8 +109,7 @@ namespace GaltaTia.Views.Scannen.ArtikelRapen
                     // After an unlock, the working order list is narrowed to orders still "Pickbaar"
                     // at the unlocked location. Later locks and the scan page use this narrowed list,
                     // not the list the page was opened with.
-                    var Orderslist = await _dallatoApiService.GetCustomersOrder(_ordersList.Select(x => x.Identifier), _selectedShop.ShopCode, "Pickbaar", location, false);
-                    _ordersList = Orderslist;
+                    _ordersList = await _dallatoApiService.GetCustomersOrder(_ordersList.Select(x => x.Identifier), _selectedShop.ShopCode, "Pickbaar", location, false);
                     _radioBtnListView.ItemsSource = shopAndOrdersTupleList;
                     _selectedLocation = null;
                     CrossToastPopUp.Current.ShowToastMessage("Locatie is unlocked");

@@ -11,7 +11,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
         public StackLayout layout;
         public bool isModalForm;
         public abstract void ResetPage();
-        public abstract void ClosePopop();
+        public abstract void ClosePopUp();
         public abstract void CreatePopUp();
     }
 }

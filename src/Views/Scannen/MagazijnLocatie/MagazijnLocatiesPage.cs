@@ -287,7 +287,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
         }
 
-        public override void ClosePopop()
+        public override void ClosePopUp()
         {
             // Nothing to close: this page creates no popup.
             return;

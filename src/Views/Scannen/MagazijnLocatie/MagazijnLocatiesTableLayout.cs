@@ -83,7 +83,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             };
 
             _communicerenButton = App.Current.viewService.CreateDefaultButton("Communiceren");
-            // The button stays disabled until ClosePopop or Active finds queued changes.
+            // The button stays disabled until ClosePopUp or Active finds queued changes.
             _communicerenButton.IsEnabled = false;
 
 
@@ -96,7 +96,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             _annulerenButton = App.Current.viewService.CreateDefaultButton("Annuleren");
             _annulerenButton.Clicked += async (sender, args) =>
             {
-                magazijnLocatiesPage.ClosePopop();
+                magazijnLocatiesPage.ClosePopUp();
             };
 
             _penImage = new Image()
@@ -305,7 +305,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
         /// <summary>
         /// The list raises PropertyChanged when its selection is cleared, for example by
-        /// ClosePopop. That is where the edit icons are greyed out again.
+        /// ClosePopUp. That is where the edit icons are greyed out again.
         /// </summary>
         private void _magezijnListView_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
@@ -329,7 +329,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
             // Closing first puts the page content back in place. CreatePopUp then wraps that
             // restored content.
-            magazijnLocatiesPage.ClosePopop();
+            magazijnLocatiesPage.ClosePopUp();
             CreatePopUp(true);
         }
 
@@ -385,7 +385,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
         private void AddNewLocatie()
         {
-            magazijnLocatiesPage.ClosePopop();
+            magazijnLocatiesPage.ClosePopUp();
             CreatePopUp(false);
         }
 
@@ -405,7 +405,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             if (item.RowId != 0) CacheService.ToDeleteStockLocations.Add(item);
             _listStockLocations.Remove(item);
             ReapplyListViewSource();
-            ClosePopop();
+            ClosePopUp();
         }
 
         /// <summary>
@@ -437,7 +437,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             // anything already queued stays queued.
             closeTapGestureRecognizer.Tapped += (s, e) =>
             {
-                ClosePopop();
+                ClosePopUp();
             };
 
             absLayout.GestureRecognizers.Add(closeTapGestureRecognizer);
@@ -467,7 +467,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             _closePopupBtn.Clicked += (sender, args) =>
             {
 
-                ClosePopop();
+                ClosePopUp();
             };
 
             headerLayout.Children.Add(_closePopupBtn);
@@ -513,7 +513,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             var listLocationStrings = _listAllLocations.Select(x => x.Code).ToList();
             var listShopsStrings = _listshops.Select(x => x.Description).ToList();
 
-            ScDropDown magezijnEntry = new ScDropDown()
+            ScDropDown magazijnEntry = new ScDropDown()
             {
                 Items = listShopsStrings,
                 SelectedValue = listShopsStrings.First()
@@ -526,7 +526,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             if (editmode)
             {
                 toEdit = _magezijnListView.SelectedItem as StockLocation;
-                magezijnEntry.SelectedValue = toEdit.BranchName;
+                magazijnEntry.SelectedValue = toEdit.BranchName;
             }
 
             Label locatieLabel = new Label()
@@ -564,14 +564,14 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
             var annulerenButton = App.Current.viewService.CreateDefaultButton("Annuleren");
             annulerenButton.Clicked += (sender, args) =>
             {
-                ClosePopop();
+                ClosePopUp();
             };
 
             var bevestigenButton = App.Current.viewService.CreateDefaultButton("Bevestigen");
             bevestigenButton.Clicked += async (sender, args) =>
             {
                 string locatie = locatieEntry.SelectedValue;
-                string magazijnName = magezijnEntry.SelectedValue;
+                string magazijnName = magazijnEntry.SelectedValue;
                 // FirstOrDefault followed by ShopCode assumes the chosen description exists in
                 // _listshops. The dropdown only offers those descriptions, so a match is expected.
                 var branchIdentifer = _listshops.Where(x => x.Description.Equals(magazijnName)).FirstOrDefault().ShopCode;
@@ -580,7 +580,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 if (editmode)
                 {
                     // The selected row is read again when confirming, since the popup was built
-                    // from it. ClosePopop clears the selection only after this handler has
+                    // from it. ClosePopUp clears the selection only after this handler has
                     // finished.
                     toEdit = (_magezijnListView.SelectedItem as StockLocation);
                     toEdit.BranchIdentifier = branchIdentifer;
@@ -642,7 +642,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
                 CacheService.ToUpdateStockLocations.Add(toEdit);
 
                 ReapplyListViewSource();
-                ClosePopop();
+                ClosePopUp();
 
 
             };
@@ -656,12 +656,12 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
 
 
-            var layout = new StackLayout
+            return new StackLayout
             {
                 Children = {
                 _popUpheaderLabel,
                 magazijnLabel,
-                magezijnEntry,
+                magazijnEntry,
                 locatieLabel,
                 locatieEntry,
                 _voorraadartikelLayout,
@@ -669,8 +669,6 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
             }
             };
-
-            return layout;
         }
 
         /// <summary>
@@ -742,7 +740,7 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
             // This runs after every sync, even a partial one. It closes the popup, empties the
             // list and resets the page, so the user has to scan again to see the rows.
-            ClosePopop();
+            ClosePopUp();
             _magezijnListView.ItemsSource = null;
             DeactivateAddModeIcons();
             magazijnLocatiesPage.ResetPage();
@@ -750,11 +748,11 @@ namespace GaltaTia.Views.Scannen.MagazijnLocatie
 
             if (magazijnLocatiesPage.isModalForm)
             {
-                magazijnLocatiesPage.ClosePopop();
+                magazijnLocatiesPage.ClosePopUp();
             }
         }
 
-        public void ClosePopop()
+        public void ClosePopUp()
         {
             _magezijnListView.SelectedItem = null;
             magazijnLocatiesPage.layout.Opacity = 1;
