@@ -18,7 +18,7 @@ namespace GaltaTia.Views.Scannen
         {
             NavigationPage.SetHasNavigationBar(this, false);
 
-            var products = ((App)Application.Current).databaseService.GetProducts();
+            var products = App.Current.databaseService.GetProducts();
 
             var pages = new List<BaseCarouselViewModel>
             {
@@ -72,7 +72,7 @@ namespace GaltaTia.Views.Scannen
                 }
             };
 
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Etiket Scannen", Navigation, null, true, true));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Etiket Scannen", Navigation, null, true, true));
             layout.Children.Add(carouselLayout);
 
             Content = layout;
@@ -92,7 +92,7 @@ namespace GaltaTia.Views.Scannen
             // Only the new-product page at index 0 takes focus for entry.
             if (carouselpage.SelectedIndex == 0)
             {
-                ((App)Application.Current).utilityService.FocusOnRightArticleEntry(((ArtikelPage)carouselpage.Children[0]).artikelEntry, ((ArtikelPage)carouselpage.Children[0]).scannerartikelEntry);
+                App.Current.utilityService.FocusOnRightArticleEntry(((ArtikelPage)carouselpage.Children[0]).artikelEntry, ((ArtikelPage)carouselpage.Children[0]).scannerartikelEntry);
             }
         }
     }

@@ -23,7 +23,7 @@ namespace GaltaTia.Views.Scannen
             NavigationPage.SetHasNavigationBar(this, false);
             // Every stored product gets its own carousel page, in the order the database service
             // returns them.
-            var allproducts = ((App) Application.Current).databaseService.GetProducts();
+            var allproducts = App.Current.databaseService.GetProducts();
             var items = new List<BaseCarouselViewModel>
             { new NieuwArtikelModel{Eancode = "", Stock = "1", Min = "0", Max = "0", Stockproduct = true, NewPage = true} };
 
@@ -69,7 +69,7 @@ namespace GaltaTia.Views.Scannen
 
             carouselstack.Children.Add(carouselpage);
 
-            mainLayout.Children.Add(((App) Application.Current).viewService.CreateNavigation("Nieuwe voorraad", Navigation));
+            mainLayout.Children.Add(App.Current.viewService.CreateNavigation("Nieuwe voorraad", Navigation));
             mainLayout.Children.Add(carouselstack);
 
             Content = mainLayout;
@@ -91,7 +91,7 @@ namespace GaltaTia.Views.Scannen
             // Entry focus is only set on the blank first page, where the next article is scanned.
             if (carouselpage.SelectedIndex == 0)
             {
-                ((App)Application.Current).utilityService.FocusOnRightArticleEntry(((NieuwArtikelPage)carouselpage.Children[0]).artikelEntry, ((NieuwArtikelPage)carouselpage.Children[0]).scannerartikelEntry);
+                App.Current.utilityService.FocusOnRightArticleEntry(((NieuwArtikelPage)carouselpage.Children[0]).artikelEntry, ((NieuwArtikelPage)carouselpage.Children[0]).scannerartikelEntry);
             }
         }
     }

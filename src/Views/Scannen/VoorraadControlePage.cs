@@ -20,7 +20,7 @@ namespace GaltaTia.Views.Scannen
         {
             NavigationPage.SetHasNavigationBar(this, false);
 
-            List<Product> artikelen = ((App)Application.Current).databaseService.GetProducts();
+            List<Product> artikelen = App.Current.databaseService.GetProducts();
 
             // Index 0 is always the blank new-item page, so product pages start at index 1.
             List<BaseCarouselViewModel> vm = new List<BaseCarouselViewModel>
@@ -64,7 +64,7 @@ namespace GaltaTia.Views.Scannen
                 Padding = new Thickness(0),
                 Children =
                {
-                   ((App)Application.Current).viewService.CreateNavigation("Voorraadcontrole",Navigation,null),
+                   App.Current.viewService.CreateNavigation("Voorraadcontrole",Navigation,null),
                    page
                }
             };
@@ -83,7 +83,7 @@ namespace GaltaTia.Views.Scannen
             // Focus goes to the entry field only while the blank first page is shown.
             if (carouselpage.SelectedIndex == 0)
             {
-                ((App)Application.Current).utilityService.FocusOnRightArticleEntry(((ArtikelPage)carouselpage.Children[0]).artikelEntry, ((ArtikelPage)carouselpage.Children[0]).scannerartikelEntry);
+                App.Current.utilityService.FocusOnRightArticleEntry(((ArtikelPage)carouselpage.Children[0]).artikelEntry, ((ArtikelPage)carouselpage.Children[0]).scannerartikelEntry);
             }
         }
     }

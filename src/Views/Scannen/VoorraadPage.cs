@@ -60,12 +60,12 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Add nav bar
-            layout.Children.Add(((App)Application.Current).viewService.CreateNavigation("Voorraad", Navigation, BackButtonPressed, true, true));
+            layout.Children.Add(App.Current.viewService.CreateNavigation("Voorraad", Navigation, BackButtonPressed, true, true));
 
             // The factory calls AddEventsToArtikelEntries back, and that assigns artikelEntry and
             // scannerartikelEntry. The handlers below dereference both fields, so this call must
             // stay before them.
-            artikelLayout = ((App)Application.Current).viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
+            artikelLayout = App.Current.viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
             artikelLayout.Margin = new Thickness(0, -12, 0, 0);
 
             // When artikelentry is changed
@@ -98,13 +98,13 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Check if stock is filled in
-            aantalopvoorraadLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Op voorraad");
+            aantalopvoorraadLabel = App.Current.viewService.CreateDefaultLabel("Op voorraad");
             // Stock stays disabled until a camera scan enables it in ScanningComplete.
             aantalopvoorraadEntry = new Entry { Keyboard = Keyboard.Numeric, Text = "0", Margin = new Thickness(0, -12, 0, 0), HorizontalOptions = LayoutOptions.FillAndExpand, IsEnabled = false };
             aantalopvoorraadEntry.Unfocused += (a, c) => {
                 AllFieldsFilledInCheck();
             };
-            aantalopvoorraadEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            aantalopvoorraadEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
             aantalopvoorraadEntry.TextChanged += (a, c) =>
             {
                 StockChanged();
@@ -132,7 +132,7 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Check if minimal stock is filled in
-            minvoorraadLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Minimale voorraad");
+            minvoorraadLabel = App.Current.viewService.CreateDefaultLabel("Minimale voorraad");
             minvoorraadEntry = new Entry { Keyboard = Keyboard.Numeric, Text = "0", Margin = new Thickness(0, -12, 0, 0), HorizontalOptions = LayoutOptions.FillAndExpand };
             minvoorraadEntry.Unfocused += (a, c) =>
             {
@@ -140,7 +140,7 @@ namespace GaltaTia.Views.Scannen
                 // warning reflects the pair and not just one value.
                 MinimalMaximalCheck();
             };
-            minvoorraadEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            minvoorraadEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
             // Add the entry layout
             minvoorraadLayout = new StackLayout
             {
@@ -154,13 +154,13 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Check if maximum stock is filled in
-            maxvoorraadLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Maximale Voorraad");
+            maxvoorraadLabel = App.Current.viewService.CreateDefaultLabel("Maximale Voorraad");
             maxvoorraadEntry = new Entry { Keyboard = Keyboard.Numeric, Text = "0", Margin = new Thickness(0, -12, 0, 0), HorizontalOptions = LayoutOptions.FillAndExpand };
             maxvoorraadEntry.Unfocused += (a, c) =>
             {
                 MinimalMaximalCheck();
             };
-            maxvoorraadEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            maxvoorraadEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
             // Add the entry layout
             maxvoorraadLayout = new StackLayout
             {
@@ -174,9 +174,9 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Entry for stock ordered
-            inbestellingLabel = ((App)Application.Current).viewService.CreateDefaultLabel("In bestelling");
+            inbestellingLabel = App.Current.viewService.CreateDefaultLabel("In bestelling");
             inbestellingEntry = new Entry { IsEnabled = false, Keyboard = Keyboard.Numeric, Text = "0", Margin = new Thickness(0, -12, 0, 0), HorizontalOptions = LayoutOptions.FillAndExpand };
-            inbestellingEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            inbestellingEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
             // Add the entry layout
             inbestellingLayout = new StackLayout
             {
@@ -191,9 +191,9 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Entry for stock status
-            statusLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Status");
+            statusLabel = App.Current.viewService.CreateDefaultLabel("Status");
             statusEntry = new Entry { IsEnabled = false, Text = "", Margin = new Thickness(0, -12, 0, 0), HorizontalOptions = LayoutOptions.FillAndExpand };
-            statusEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            statusEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
             // Add the entry layout
             statusLayout = new StackLayout
             {
@@ -208,7 +208,7 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Switch for voorraadartikel
-            voorraadartikelLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Voorraad artikel");
+            voorraadartikelLabel = App.Current.viewService.CreateDefaultLabel("Voorraad artikel");
             voorraadartikelSwitch = new Switch();
             // A switch change alone enables sending only while the article entry is disabled and
             // the switch has been turned off. In every other case AllFieldsFilledInCheck decides.
@@ -240,7 +240,7 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Picker for Dervingreden
-            dervingredenLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Reden");
+            dervingredenLabel = App.Current.viewService.CreateDefaultLabel("Reden");
             // These texts go to the server as product.Reason unchanged. Changing a text here
             // changes the reason that is stored.
             DervingredenList = new List<string>() { "Voorraad correctie", "Breuk", "Diefstal", "Eigen gebruik", "Over datum", "Tester", "Na Inventarisatie" };
@@ -279,18 +279,18 @@ namespace GaltaTia.Views.Scannen
             };
 
             // Create buttons
-            labelprintenButton = ((App)Application.Current).viewService.CreateDefaultButton("Label printen");
+            labelprintenButton = App.Current.viewService.CreateDefaultButton("Label printen");
             labelprintenButton.IsEnabled = false;
             labelprintenButton.Clicked += (a, c) => {
                 // The label is for the article shown, which may be the replacement of the scanned one.
                 PrintSchaplabel(product.Eancode);
             };
-            communiceerButton = ((App)Application.Current).viewService.CreateDefaultButton("Communiceren");
+            communiceerButton = App.Current.viewService.CreateDefaultButton("Communiceren");
             communiceerButton.IsEnabled = false;
             communiceerButton.Clicked += (a, c) => {
                 AddStockCorrection();
             };
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             // This is bound to "NewPage", so scanning is disabled whenever the binding context has
             // NewPage false.
             scannenButton.SetBinding(VisualElement.IsEnabledProperty, "NewPage");
@@ -358,10 +358,10 @@ namespace GaltaTia.Views.Scannen
             List<Entry> entries = new List<Entry>() { aantalopvoorraadEntry, scannerartikelEntry, artikelEntry, minvoorraadEntry, maxvoorraadEntry };
             List<Button> buttons = new List<Button>() { scannenButton };
 
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
+            App.Current.loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
 
             // Start waiting
-            ((App)Application.Current).loadingService.ShowLoading(loadingImage);
+            App.Current.loadingService.ShowLoading(loadingImage);
             // In case of the internet connection is on
             if (DependencyService.Get<IConnectionManager>().IsConnected())
             {
@@ -376,10 +376,10 @@ namespace GaltaTia.Views.Scannen
                     try
                     {
                         // Wait for API call
-                        p = await ((App)Application.Current).dallatoApiService.GetStockByEAN(eancode);
-                        ps = await ((App)Application.Current).dallatoApiService.GetProductStatusByEAN(eancode);
+                        p = await App.Current.dallatoApiService.GetStockByEAN(eancode);
+                        ps = await App.Current.dallatoApiService.GetProductStatusByEAN(eancode);
                         k = null;
-                        k = await ((App)Application.Current).dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
+                        k = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
                         // In case of product could not be found
                         if (p == null || ps == null)
                             Device.BeginInvokeOnMainThread(async () => {
@@ -395,7 +395,7 @@ namespace GaltaTia.Views.Scannen
                             // is chosen.
                             await FillProductStatusData(ps);
                             // Check for replacement
-                            replacement = await ((App)Application.Current).dallatoApiService.GetReplacementByEancode(p.Eancode);
+                            replacement = await App.Current.dallatoApiService.GetReplacementByEancode(p.Eancode);
 
                             if (replacement != null)
                             {
@@ -407,16 +407,16 @@ namespace GaltaTia.Views.Scannen
 
                                     if (answer)
                                     {
-                                        ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
-                                        ((App)Application.Current).loadingService.ShowLoading(loadingImage);
+                                        App.Current.loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
+                                        App.Current.loadingService.ShowLoading(loadingImage);
                                         // This lambda is outside the try/catch above, so an
                                         // unknown replacement is reported here as an unknown
                                         // article is.
                                         try
                                         {
-                                            Product replacementproduct = await ((App)Application.Current).dallatoApiService.GetStockByEAN(replacement.ReplacementEancode);
+                                            Product replacementproduct = await App.Current.dallatoApiService.GetStockByEAN(replacement.ReplacementEancode);
                                             if (replacementproduct == null) throw new Exception("Product niet bekend");
-                                            List<ProductKPI> kpis = await ((App)Application.Current).dallatoApiService.GetKPIArticle(replacementproduct.Eancode, "Afgelopen6WKHJ");
+                                            List<ProductKPI> kpis = await App.Current.dallatoApiService.GetKPIArticle(replacementproduct.Eancode, "Afgelopen6WKHJ");
                                             await FillProductData(replacementproduct, kpis);
                                             CheckIfExpired(replacementproduct);
                                         }
@@ -426,7 +426,7 @@ namespace GaltaTia.Views.Scannen
                                             SetPageToDefault();
                                             await Application.Current.MainPage.DisplayAlert("Error", e.Message, "OK");
                                         }
-                                        ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, entries);
+                                        App.Current.loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, entries);
                                     }
                                     else
                                     {
@@ -464,7 +464,7 @@ namespace GaltaTia.Views.Scannen
                 await Application.Current.MainPage.DisplayAlert("Error", "U bent niet verbonden met het internet.", "OK");
             }
 
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, entries);
+            App.Current.loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, entries);
         }
 
         /// <summary>
@@ -480,14 +480,14 @@ namespace GaltaTia.Views.Scannen
             artikelEntry = ArtikelEntry;
 
             // Event for hardware & softwarebutton
-            scannerartikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            scannerartikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
 
             // When artikelentry is changed
             artikelEntry.TextChanged += (a, c) => {
                 artikelchanged = true;
             };
 
-            artikelEntry.Focused += ((App)Application.Current).utilityService.OnEntryFocusedSelectAll;
+            artikelEntry.Focused += App.Current.utilityService.OnEntryFocusedSelectAll;
 
             // Event when unfocused
             artikelEntry.Unfocused += (a, c) => {
@@ -508,7 +508,7 @@ namespace GaltaTia.Views.Scannen
                     if (UtilityService.keyboardactive == false)
                         artikelchanged = false;
 
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardImage, artikelEntry, scannerartikelEntry);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -517,10 +517,10 @@ namespace GaltaTia.Views.Scannen
             infoImage.GestureRecognizers.Add(new TapGestureRecognizer()
             {
                 Command = new Command(() => {
-                    ((App)Application.Current).viewService.InfoButtonClicked(infoImage, infoartikelLabels, infoartikelGrid);
-                    ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
+                    App.Current.viewService.InfoButtonClicked(infoImage, infoartikelLabels, infoartikelGrid);
+                    App.Current.utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
                     // Focus voorraad artikelentry
-                    ((App)Application.Current).utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
+                    App.Current.utilityService.FocusArticleField(artikelEntry, scannerartikelEntry, keyboardImage);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -546,7 +546,7 @@ namespace GaltaTia.Views.Scannen
                 product = p;
 
                 // Get employee name
-                User u = ((App)Application.Current).databaseService.GetUser();
+                User u = App.Current.databaseService.GetUser();
                 // Corrections are attributed to the logged-in user, and that name is stored on the
                 // product before anything is sent.
                 product.Employee = u.Username;
@@ -603,14 +603,14 @@ namespace GaltaTia.Views.Scannen
         /// </summary>
         private void CheckIfExpired(Product product)
         {
-            isExpired = ((App)Application.Current).dallatoApiService.GetProduct(product.Eancode);
+            isExpired = App.Current.dallatoApiService.GetProduct(product.Eancode);
 
             if (isExpired)
             {
                 Device.BeginInvokeOnMainThread(() => {
-                    ((App)Application.Current).MainPage.DisplayAlert("Let op", "Dit artikel is niet meer leverbaar.", "OK");
+                    App.Current.MainPage.DisplayAlert("Let op", "Dit artikel is niet meer leverbaar.", "OK");
                     // Get focus on right artilce entry
-                    ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
                 });
             }
         }
@@ -680,7 +680,7 @@ namespace GaltaTia.Views.Scannen
             communiceerButton.Text = "Communiceren";
 
             // Get focus on right article entry
-            ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
         }
 
         /// <summary>
@@ -721,10 +721,10 @@ namespace GaltaTia.Views.Scannen
             List<Button> buttons = new List<Button>() { scannenButton };
 
             // Disable INPUT until we are done
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
+            App.Current.loadingService.EnableDisableButtonsEntries(true, loadingImage, buttons, entries);
 
             // Show loading
-            ((App)Application.Current).loadingService.ShowLoading(loadingImage);
+            App.Current.loadingService.ShowLoading(loadingImage);
 
             // Camera scans switch to the article entry that staff can see, and they are the only
             // path that enables the stock field.
@@ -753,7 +753,7 @@ namespace GaltaTia.Views.Scannen
             }
 
             // Enable input fields
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, entries);
+            App.Current.loadingService.EnableDisableButtonsEntries(false, loadingImage, buttons, entries);
         }
 
         /// <summary>
@@ -804,7 +804,7 @@ namespace GaltaTia.Views.Scannen
             // default shop, so a correction can be sent without a lookup.
             if (product == null)
             {
-                User u = ((App)Application.Current).databaseService.GetUser();
+                User u = App.Current.databaseService.GetUser();
                 product = new Product()
                 {
                     Eancode = artikelEntry.Text,
@@ -847,7 +847,7 @@ namespace GaltaTia.Views.Scannen
                 // Disable entries and buttons
                 if (voorraadartikelSwitch != null)
                     voorraadartikelSwitch.IsEnabled = false;
-                ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, null, buttons, entries);
+                App.Current.loadingService.EnableDisableButtonsEntries(true, null, buttons, entries);
 
                 // In case of the internet connection is on
                 if (DependencyService.Get<IConnectionManager>().IsConnected())
@@ -855,7 +855,7 @@ namespace GaltaTia.Views.Scannen
                     try
                     {
                         List<Product> products = new List<Product>() { product };
-                        await ((App)Application.Current).dallatoApiService.SendStockCorrection(products);
+                        await App.Current.dallatoApiService.SendStockCorrection(products);
                         Plugin.Toast.CrossToastPopUp.Current.ShowToastMessage("Voorraad van artikel is aangepast.");
                         // The page is reset only after a successful send. On failure the input
                         // stays so it can be sent again.
@@ -864,7 +864,7 @@ namespace GaltaTia.Views.Scannen
                     }
                     catch (Exception e)
                     {
-                        ((App)Application.Current).MainPage.DisplayAlert("Error", e.Message, "OK");
+                        App.Current.MainPage.DisplayAlert("Error", e.Message, "OK");
                     }
                 }
                 // Show popup when there is no internetconnection
@@ -885,7 +885,7 @@ namespace GaltaTia.Views.Scannen
                 if (voorraadartikelSwitch != null)
                     voorraadartikelSwitch.IsEnabled = true;
                 // Stop waiting
-                ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, null, new List<Button>() { scannenButton }, entries);
+                App.Current.loadingService.EnableDisableButtonsEntries(false, null, new List<Button>() { scannenButton }, entries);
             }
             else
             {
@@ -905,7 +905,7 @@ namespace GaltaTia.Views.Scannen
         }
         public override async void NewScanValue(object sender, EventArgs e)
         {
-            ((App)Application.Current).utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.KeyboardDisable(keyboardImage, artikelEntry, scannerartikelEntry);
 
             // This expects the event to be a ClipboardChangedEvent. Any other EventArgs throws
             // InvalidCastException.
@@ -922,7 +922,7 @@ namespace GaltaTia.Views.Scannen
             // page.
             base.OnAppearing();
             // Get focus on right article entry
-            ((App)Application.Current).utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
+            App.Current.utilityService.FocusOnRightArticleEntry(artikelEntry, scannerartikelEntry);
         }
     }
 }

@@ -17,8 +17,8 @@ namespace GaltaTia.Views.Scannen.Carousel
         public ArtikelPage()
         {
             
-            var artikelentrystacklayout = ((App)Application.Current).viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
-            var opvoorraadlabel = ((App)Application.Current).viewService.CreateDefaultLabel("Op voorraad");
+            var artikelentrystacklayout = App.Current.viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
+            var opvoorraadlabel = App.Current.viewService.CreateDefaultLabel("Op voorraad");
             // The initial "1" is replaced by the Stock binding once a BindingContext is set.
             opVoorraadEntry = new FocusedEntry(true) {Keyboard = Keyboard.Numeric, Text="1", HorizontalOptions = LayoutOptions.FillAndExpand };
             opVoorraadEntry.SetBinding(Entry.TextProperty, "Stock");
@@ -36,15 +36,15 @@ namespace GaltaTia.Views.Scannen.Carousel
             var opvoorraadentrystacklayout = new StackLayout { Orientation = StackOrientation.Horizontal,Spacing=0,Padding=0 };
             opvoorraadentrystacklayout.Children.Add(opVoorraadEntry);
             opvoorraadentrystacklayout.Children.Add(loadingimage);
-            plusminusbuttonsstack = ((App)Application.Current).viewService.CreatePlusMinusButtonStack(opVoorraadEntry, AllFieldsFilledInCheck);
+            plusminusbuttonsstack = App.Current.viewService.CreatePlusMinusButtonStack(opVoorraadEntry, AllFieldsFilledInCheck);
 
 
-            verwijderenButton = ((App)Application.Current).viewService.CreateDefaultButton("Verwijderen");
+            verwijderenButton = App.Current.viewService.CreateDefaultButton("Verwijderen");
             // Removing is only possible for an existing article (NewPage false), the opposite of
             // scanning and the scanner entry.
             verwijderenButton.SetBinding(Button.IsEnabledProperty, "NewPage", converter: new BooleanInverter());
             verwijderenButton.Clicked += (a, c) => { RemoveArticle(artikelEntry.Text, "Voorraadcontrole"); };
-            toevoegenButton = ((App)Application.Current).viewService.CreateDefaultButton("Communiceren");
+            toevoegenButton = App.Current.viewService.CreateDefaultButton("Communiceren");
             // Starts disabled and stays so until the field checks or the lookup enable it.
             toevoegenButton.IsEnabled = false;
             // The same button reads "Communiceren" for a new page and "Opslaan" otherwise. Both
@@ -52,12 +52,12 @@ namespace GaltaTia.Views.Scannen.Carousel
             toevoegenButton.SetBinding(Button.TextProperty, "NewPage", converter: new BooleanToText("Communiceren", "Opslaan"));
             toevoegenButton.Clicked += (a, c) => { AddStockCorrection("Voorraadcontrole"); };
 
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             scannenButton.SetBinding(Button.IsEnabledProperty, "NewPage"); ;
             scannenButton.Clicked += async (a, c) => { await ScannerService.StartScanning(Navigation, "Voorraadcontrole", ScanningComplete); };
 
 
-            schaplabelButton = ((App)Application.Current).viewService.CreateDefaultButton("Schaplabel printen");
+            schaplabelButton = App.Current.viewService.CreateDefaultButton("Schaplabel printen");
             schaplabelButton.IsEnabled = false;
             schaplabelButton.Clicked += (a, c) => { PrintSchaplabel(artikelEntry.Text); };
 
@@ -153,7 +153,7 @@ namespace GaltaTia.Views.Scannen.Carousel
                     // Switching into keyboard mode clears the pending-change flag, so the text
                     // present before typing does not trigger a lookup.
                     if(!UtilityService.keyboardactive) { artikelchanged = false; }
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardimage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardimage, artikelEntry, scannerartikelEntry);
                 }),
                 NumberOfTapsRequired = 1
             });
@@ -162,7 +162,7 @@ namespace GaltaTia.Views.Scannen.Carousel
             {
                 Command = new Command(() =>
                 {
-                    ((App)Application.Current).viewService.InfoButtonClicked(infoimage, infoArticleLabels,infoArticleGrid);
+                    App.Current.viewService.InfoButtonClicked(infoimage, infoArticleLabels,infoArticleGrid);
                 }),
                 NumberOfTapsRequired = 1
             });

@@ -54,8 +54,8 @@ namespace GaltaTia.Views.Scannen.Carousel
                 buttons.AddRange(plusminusbuttonsstack.Children.OfType<Button>());
             }
             //LOADING SERVICE
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, entries);
-            ((App)Application.Current).loadingService.ShowLoading(loadingimage);
+            App.Current.loadingService.EnableDisableButtonsEntries(true, loadingimage, buttons, entries);
+            App.Current.loadingService.ShowLoading(loadingimage);
             //Geeft allen de laatste voorraad van een ART.nr.
             if (DependencyService.Get<IConnectionManager>().IsConnected())
             {
@@ -66,10 +66,10 @@ namespace GaltaTia.Views.Scannen.Carousel
                 {
                     try
                     {
-                        Product product = await ((App)Application.Current).dallatoApiService.GetStockByEAN(eancode);
+                        Product product = await App.Current.dallatoApiService.GetStockByEAN(eancode);
                         // Both calls share one try, so a failing KPI call also drops a found
                         // product and clears the KPI labels in the catch.
-                        List<ProductKPI> kpi = await ((App)Application.Current).dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
+                        List<ProductKPI> kpi = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
 
                         if (product == null)
                         {
@@ -91,7 +91,7 @@ namespace GaltaTia.Views.Scannen.Carousel
 
                                 // The product is only kept after a successful lookup.
                                 this.product = product;
-                                User user = ((App)Application.Current).databaseService.GetUser();
+                                User user = App.Current.databaseService.GetUser();
                                 this.product.Employee = user.Username;
                                 // The quantity is written with a dot because AddStockCorrection
                                 // parses it with the invariant culture; a comma from a Dutch
@@ -138,7 +138,7 @@ namespace GaltaTia.Views.Scannen.Carousel
                 await Application.Current.MainPage.DisplayAlert("Let Op!", "Geen internet. Aanpassingen zullen lokaal worden opgeslagen.", "OK");
             }
             //De gedeactiveerde elementen worden weer hun standaardkleur waardoor zij weer gebruikt kunnen worden
-            ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, entries);
+            App.Current.loadingService.EnableDisableButtonsEntries(false, loadingimage, buttons, entries);
             // Refocusing the scanner entry readies it for the next hardware scan; it is skipped
             // while the on-screen keyboard mode is active.
             if (!UtilityService.keyboardactive){
@@ -159,10 +159,10 @@ namespace GaltaTia.Views.Scannen.Carousel
             // product object is vanaf lege shopping list null, hierop wordt de shopping list aangemaakt 
             if (product == null)
             {
-                User usr = ((App)Application.Current).databaseService.GetUser();
+                User usr = App.Current.databaseService.GetUser();
 
                 // A kept item keeps its stored data.
-                product = ((App)Application.Current).databaseService.GetProductByEancode(artikelEntry.Text) ?? new Product
+                product = App.Current.databaseService.GetProductByEancode(artikelEntry.Text) ?? new Product
                 {
                     Eancode = artikelEntry.Text,
                     Employee = usr.Username,
@@ -191,14 +191,14 @@ namespace GaltaTia.Views.Scannen.Carousel
                 if(stockproductSwitch != null){
                     stockproductSwitch.IsEnabled = false;
                 }
-                ((App)Application.Current).loadingService.EnableDisableButtonsEntries(true, null, buttons, entries);
+                App.Current.loadingService.EnableDisableButtonsEntries(true, null, buttons, entries);
                 if (hasInternet)
                 {
                     try
                     {
                         //het product wordt toegevoegd aan een lijst en vervolgens wordt het meegestuurd met de API
                         scannedProductList = new List<Product> { product };
-                        await ((App)Application.Current).dallatoApiService.SendStockCorrection(scannedProductList);
+                        await App.Current.dallatoApiService.SendStockCorrection(scannedProductList);
 
                         CrossToastPopUp.Current.ShowToastMessage("Voorraad van artikel is aangepast.");
                         SetPageToDefault();
@@ -217,20 +217,20 @@ namespace GaltaTia.Views.Scannen.Carousel
                 if (stockproductSwitch != null){
                     stockproductSwitch.IsEnabled = true;
                 }
-                ((App)Application.Current).loadingService.EnableDisableButtonsEntries(false, null, new List<Button> { scannenButton }, entries);
+                App.Current.loadingService.EnableDisableButtonsEntries(false, null, new List<Button> { scannenButton }, entries);
             }
             else //de applicatie is niet aan het wachten op het resultaat van het product, in plaats daarvan wordt het lokaal opgeslagen.
             {
                 toevoegenButton.IsEnabled = false;
-                ((App)Application.Current).databaseService.UpdateProduct(product);
-                ((App)Application.Current).databaseService.UpdateEditedScanPage(page);
+                App.Current.databaseService.UpdateProduct(product);
+                App.Current.databaseService.UpdateEditedScanPage(page);
             }
         }
         protected async void ScanningComplete(string eancode, string page, bool scannedfromcamera = false)
         {
             // A code already in the local list is not looked up again; the current list page
             // scrolls to it instead.
-            if (((App)Application.Current).databaseService.GetProductByEancode(eancode) != null)
+            if (App.Current.databaseService.GetProductByEancode(eancode) != null)
             { // het product komt voor in de database
                 scannerartikelEntry.Text = string.Empty;
                 scannerartikelEntry.Unfocus();
@@ -280,8 +280,8 @@ namespace GaltaTia.Views.Scannen.Carousel
             // het product wordt lokaal opgeslagen
             await Task.Run(() =>
             {
-                ((App)Application.Current).databaseService.AddProduct(product);
-                ((App)Application.Current).databaseService.UpdateEditedScanPage(page);
+                App.Current.databaseService.AddProduct(product);
+                App.Current.databaseService.UpdateEditedScanPage(page);
             });
 
             // afhankelijk van de bron, wordt er teruggekeerd naar de bron
@@ -300,7 +300,7 @@ namespace GaltaTia.Views.Scannen.Carousel
 
         protected async void RemoveArticle(string eancode, string page)
         {
-            ((App)Application.Current).databaseService.RemoveProductByEancode(eancode);
+            App.Current.databaseService.RemoveProductByEancode(eancode);
 
             if (page == "Voorraadcontrole")
             {
@@ -325,7 +325,7 @@ namespace GaltaTia.Views.Scannen.Carousel
                     // product loaded by a lookup, else product is null and this throws.
                     Product sendScaplabel = new Product();
                     List<Product> products = new List<Product>();
-                    User usr = ((App)Application.Current).databaseService.GetUser();
+                    User usr = App.Current.databaseService.GetUser();
 
                     sendScaplabel.ArtikelIdentifier = product.ArtikelIdentifier;
                     sendScaplabel.Eancode = eancode;
@@ -338,7 +338,7 @@ namespace GaltaTia.Views.Scannen.Carousel
 
                     try
                     {
-                        await ((App)Application.Current).dallatoApiService.SendStockCorrection(products);
+                        await App.Current.dallatoApiService.SendStockCorrection(products);
                         CrossToastPopUp.Current.ShowToastMessage("Schaplabel is aangevraagd.");
                     }
                     catch

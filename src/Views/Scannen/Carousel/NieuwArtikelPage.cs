@@ -13,9 +13,9 @@ namespace GaltaTia.Views.Scannen.Carousel
     {
         public NieuwArtikelPage()
         {
-            StackLayout ReferenceAndStockLayout = ((App)Application.Current).viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
+            StackLayout ReferenceAndStockLayout = App.Current.viewService.CreateArticleEntryLayout(AddEventsToArtikelEntries);
 
-            Label opVoorraadLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Op voorraad");
+            Label opVoorraadLabel = App.Current.viewService.CreateDefaultLabel("Op voorraad");
 
             opVoorraadEntry = new FocusedEntry(true)
             {
@@ -48,7 +48,7 @@ namespace GaltaTia.Views.Scannen.Carousel
             opVoorraadLayout.Children.Add(opVoorraadEntry);
             opVoorraadLayout.Children.Add(loadingimage);
 
-            Label minVoorraadLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Minimale voorraad");
+            Label minVoorraadLabel = App.Current.viewService.CreateDefaultLabel("Minimale voorraad");
 
             minVoorraadEntry = new FocusedEntry(true)
             {
@@ -60,7 +60,7 @@ namespace GaltaTia.Views.Scannen.Carousel
             minVoorraadEntry.Unfocused += (a, c) => { MinimalMaximalCheck(); };
 
 
-            Label maxVoorraadLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Maximale voorraad");
+            Label maxVoorraadLabel = App.Current.viewService.CreateDefaultLabel("Maximale voorraad");
 
             maxVoorraadEntry = new FocusedEntry(true)
             {
@@ -70,7 +70,7 @@ namespace GaltaTia.Views.Scannen.Carousel
             maxVoorraadEntry.SetBinding(Entry.TextProperty, "Max");
             maxVoorraadEntry.Unfocused += (a, c) => { MinimalMaximalCheck(); };
 
-            Label stockproductLabel = ((App)Application.Current).viewService.CreateDefaultLabel("Voorraad artikel");
+            Label stockproductLabel = App.Current.viewService.CreateDefaultLabel("Voorraad artikel");
 
             stockproductSwitch = new Switch()
             {
@@ -98,20 +98,20 @@ namespace GaltaTia.Views.Scannen.Carousel
             stockSwitchLayout.Children.Add(stockproductLabel);
             stockSwitchLayout.Children.Add(stockproductSwitch);
 
-            verwijderenButton = ((App)Application.Current).viewService.CreateDefaultButton("Verwijderen");
+            verwijderenButton = App.Current.viewService.CreateDefaultButton("Verwijderen");
             // Deleting is possible only for an existing article; BooleanInverter makes the button
             // disabled while NewPage is true.
             verwijderenButton.SetBinding(Button.IsEnabledProperty, "NewPage", BindingMode.Default, new BooleanInverter());
             verwijderenButton.Clicked += (a, c) => { RemoveArticle(artikelEntry.Text, "Nieuwe voorraad"); };
 
-            toevoegenButton = ((App)Application.Current).viewService.CreateDefaultButton("Communiceren");
+            toevoegenButton = App.Current.viewService.CreateDefaultButton("Communiceren");
             toevoegenButton.IsEnabled = false;
             // NewPage true shows "Communiceren", false shows "Opslaan"; the button stays disabled
             // until a check or a lookup enables it.
             toevoegenButton.SetBinding(Button.TextProperty, "NewPage", BindingMode.Default, new BooleanToText("Communiceren", "Opslaan"));
             toevoegenButton.Clicked += (a, c) => { AddStockCorrection("Nieuwe voorraad"); };
 
-            scannenButton = ((App)Application.Current).viewService.CreateDefaultButton("Scannen");
+            scannenButton = App.Current.viewService.CreateDefaultButton("Scannen");
             // Scanning is offered only on a new page, matching the scanner field's bindings.
             scannenButton.SetBinding(Button.IsEnabledProperty, "NewPage");
             scannenButton.Clicked += async (a, c) =>
@@ -119,7 +119,7 @@ namespace GaltaTia.Views.Scannen.Carousel
                 await ScannerService.StartScanning(Navigation,"Nieuwe voorraad",ScanningComplete);
             };
 
-            schaplabelButton = ((App)Application.Current).viewService.CreateDefaultButton("Schaplabel printen");
+            schaplabelButton = App.Current.viewService.CreateDefaultButton("Schaplabel printen");
             schaplabelButton.IsEnabled = false;
             schaplabelButton.Clicked += (a, c) => { PrintSchaplabel(artikelEntry.Text); };
 
@@ -274,7 +274,7 @@ namespace GaltaTia.Views.Scannen.Carousel
                     {
                         artikelchanged = false;
                     }
-                    ((App)Application.Current).utilityService.KeyboardPressed(keyboardimage, artikelEntry, scannerartikelEntry);
+                    App.Current.utilityService.KeyboardPressed(keyboardimage, artikelEntry, scannerartikelEntry);
 
                 }),
                 NumberOfTapsRequired = 1
@@ -285,7 +285,7 @@ namespace GaltaTia.Views.Scannen.Carousel
             {
                 Command = new Command(() =>
                 {
-                    ((App)Application.Current).viewService.InfoButtonClicked(infoimage, infoArticleLabels, infoArticleGrid);
+                    App.Current.viewService.InfoButtonClicked(infoimage, infoArticleLabels, infoArticleGrid);
                 }),
                 NumberOfTapsRequired = 1
             });
