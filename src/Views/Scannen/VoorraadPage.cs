@@ -77,7 +77,7 @@ namespace GaltaTia.Views.Scannen
                 // Scanner text triggers a lookup only on Android releases whose version string
                 // starts with "6". The check reads only the first character, so a release string
                 // such as "10" does not match. Elsewhere scans arrive through NewScanValue.
-                var release = Android.OS.Build.VERSION.Release.ToString();
+                var release = Android.OS.Build.VERSION.Release;
                 // Comparing to string.Empty does not catch a null Text. Calling Substring(0, 1) on
                 // an empty release string would throw.
                 if (scannerartikelEntry.Text != string.Empty && scannerartikelEntry.IsEnabled && !UtilityService.keyboardactive && release.Substring(0, 1) == "6")
@@ -909,10 +909,10 @@ namespace GaltaTia.Views.Scannen
 
             // This expects the event to be a ClipboardChangedEvent. Any other EventArgs throws
             // InvalidCastException.
-            string str = ((ClipboardChangedEvent)e).Value;
-            if (!string.IsNullOrEmpty(str))
+            string value = ((ClipboardChangedEvent)e).Value;
+            if (!string.IsNullOrEmpty(value))
             {
-                ScanningComplete(str, "Voorraad");
+                ScanningComplete(value, "Voorraad");
             }
         }
 

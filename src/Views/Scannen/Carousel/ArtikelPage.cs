@@ -121,7 +121,7 @@ namespace GaltaTia.Views.Scannen.Carousel
             // devices the first handler also fires for the same text.
             scannerartikelEntry.TextChanged += (a, c) =>
             {
-                string version = Android.OS.Build.VERSION.Release.ToString();
+                string version = Android.OS.Build.VERSION.Release;
                 if (scannerartikelEntry.Text != string.Empty && scannerartikelEntry.IsEnabled && !UtilityService.keyboardactive && version.Substring(0, 1) == "6")
                 {
                     ScanningComplete(scannerartikelEntry.Text, "Voorraad", false);

@@ -69,7 +69,7 @@ namespace GaltaTia.Views.Scannen.Carousel
                         Product product = await App.Current.dallatoApiService.GetStockByEAN(eancode);
                         // Both calls share one try, so a failing KPI call also drops a found
                         // product and clears the KPI labels in the catch.
-                        List<ProductKPI> kpi = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
+                        List<ProductKPI> kpis = await App.Current.dallatoApiService.GetKPIArticle(eancode, "Afgelopen6WKHJ");
 
                         if (product == null)
                         {
@@ -106,7 +106,7 @@ namespace GaltaTia.Views.Scannen.Carousel
                                     maxVoorraadEntry.Text = this.product.Maximum.ToString().Replace(',', '.');
                                     stockproductSwitch.IsToggled = this.product.StockProduct;
                                 }
-                                FillMostRecentKPI(kpi);
+                                FillMostRecentKPI(kpis);
                             });
                         }
                     }
@@ -237,17 +237,17 @@ namespace GaltaTia.Views.Scannen.Carousel
 
                 // Index of the top page; "Voorraadcontrole" items are shown by
                 // VoorraadControlePage or EtiketScannenPage.
-                var proper = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
+                var topIndex = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
 
                 // zoekt de juiste lijst die momenteel weergegeven wordt, en scrollt naar het juiste product
                 if (page == "Voorraadcontrole")
                 {
-                    (Application.Current.MainPage.Navigation.NavigationStack[proper] as VoorraadControlePage)?.ScrollToPageByEancode(eancode);
-                    (Application.Current.MainPage.Navigation.NavigationStack[proper] as EtiketScannenPage)?.ScrollToPageByEancode(eancode);
+                    (Application.Current.MainPage.Navigation.NavigationStack[topIndex] as VoorraadControlePage)?.ScrollToPageByEancode(eancode);
+                    (Application.Current.MainPage.Navigation.NavigationStack[topIndex] as EtiketScannenPage)?.ScrollToPageByEancode(eancode);
                 }
                 if (page == "Nieuwe voorraad")
                 {
-                    (Application.Current.MainPage.Navigation.NavigationStack[proper] as NieuweVoorraadPage).ScrollToPageByEancode(eancode);
+                    (Application.Current.MainPage.Navigation.NavigationStack[topIndex] as NieuweVoorraadPage).ScrollToPageByEancode(eancode);
                 }
             }
             else

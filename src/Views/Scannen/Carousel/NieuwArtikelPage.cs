@@ -236,7 +236,7 @@ namespace GaltaTia.Views.Scannen.Carousel
             // when the keyboard is inactive and the Android release string starts with "6", and it
             // passes "Voorraad" rather than "Nieuwe voorraad".
             scannerartikelEntry.TextChanged += (a, c) => {
-                var version = Android.OS.Build.VERSION.Release.ToString();
+                var version = Android.OS.Build.VERSION.Release;
                 // Substring(0, 1) throws on an empty release string; only the first character is
                 // compared, so any release beginning with "6" matches.
                 if (scannerartikelEntry.Text != string.Empty && scannerartikelEntry.IsEnabled && UtilityService.keyboardactive == false && version.Substring(0, 1) == "6")
